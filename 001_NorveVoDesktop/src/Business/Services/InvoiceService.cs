@@ -1,0 +1,6 @@
+namespace WorkshopSuite.Core.Services
+{
+    internal class InvoiceService
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace NorveVo.Core.Models;
+
+public enum NotificationType
+{
+    SMS = 0,
+    Email = 1,
+    Both = 2
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace WorkshopSuite.Core.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddEmailFieldsToCompanySettings : Migration
+    {
+    }
+}
