@@ -7,5 +7,6 @@ namespace WorkshopSuite.Core.Migrations
     /// <inheritdoc />
     public partial class AddEmailFieldsToCompanySettings : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

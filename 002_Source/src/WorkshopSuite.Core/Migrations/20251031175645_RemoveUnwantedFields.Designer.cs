@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
-using QuestPDF.Infrastructure;
 using NorveVo.Core.Data;
 
 #nullable disable
@@ -13,5 +12,6 @@ namespace WorkshopSuite.Migrations
     [Migration("20251031175645_RemoveUnwantedFields")]
     public partial class RemoveUnwantedFields : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }
