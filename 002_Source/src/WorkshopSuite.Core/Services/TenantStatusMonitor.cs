@@ -27,7 +27,7 @@ namespace WorkshopSuite.Services
         /// status snapshot cached in CompanySettings, then returns the effective
         /// state as a <see cref="TenantStatusSnapshot"/> for the caller.
         /// </summary>
-        public async Task<TenantStatusSnapshot?> CheckAsync(CancellationToken cancellationToken)
+        public async Task<TenantStatusSnapshot?> CheckAsync(CancellationToken cancellationToken = default)
         {
             await using var context = new WorkshopDbContext();
 

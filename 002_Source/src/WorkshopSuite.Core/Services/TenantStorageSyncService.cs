@@ -163,7 +163,7 @@ public class TenantStorageSyncService
                 Key = key
             });
 
-            await response.WriteResponseStreamToFileAsync(_databasePath, append: false);
+            await response.WriteResponseStreamToFileAsync(_databasePath, append: false, CancellationToken.None);
         }
         catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.NotFound)
         {

@@ -46,7 +46,7 @@ namespace WorkshopSuite.Services
             };
         }
 
-        public async Task<DesktopUpdateCheckResult?> CheckForUpdateAsync(CancellationToken cancellationToken)
+        public async Task<DesktopUpdateCheckResult?> CheckForUpdateAsync(CancellationToken cancellationToken = default)
         {
             DesktopUpdateManifest? manifest = null;
             if (CloudModeHelper.IsCloudApiMode())
@@ -89,7 +89,7 @@ namespace WorkshopSuite.Services
             };
         }
 
-        public async Task<bool> DownloadAndLaunchInstallerAsync(DesktopUpdateManifest manifest, CancellationToken cancellationToken)
+        public async Task<bool> DownloadAndLaunchInstallerAsync(DesktopUpdateManifest manifest, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrWhiteSpace(manifest.DownloadUrl) || string.IsNullOrWhiteSpace(manifest.Sha256))
             {

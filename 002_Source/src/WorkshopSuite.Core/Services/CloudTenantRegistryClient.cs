@@ -42,7 +42,7 @@ namespace WorkshopSuite.Services
         public async Task<TenantResolveResult?> ResolveTenantAsync(
             string slug,
             string? onboardingCode,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrWhiteSpace(slug))
             {

@@ -55,7 +55,7 @@ public sealed class TenantApiClient : IDisposable
         };
     }
 
-    public async Task<IReadOnlyList<IntakeSummaryDto>> GetTodaysIntakesAsync(DateTime date, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<IntakeSummaryDto>> GetTodaysIntakesAsync(DateTime date, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var todayPath = $"api/intake/today?date={WebUtility.UrlEncode(date.ToString("yyyy-MM-dd"))}";
@@ -79,7 +79,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<IntakeSummaryDto>>(todayContent, SerializerOptions) ?? [];
     }
 
-    public async Task<IReadOnlyList<IntakePhotoDto>> GetIntakePhotosAsync(int intakeId, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<IntakePhotoDto>> GetIntakePhotosAsync(int intakeId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, $"api/intake/{intakeId}/photos", token, cancellationToken);
@@ -88,7 +88,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<IntakePhotoDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task<byte[]> GetIntakePhotoBytesAsync(int intakeId, int photoId, CancellationToken cancellationToken)
+    public async Task<byte[]> GetIntakePhotoBytesAsync(int intakeId, int photoId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, $"api/intake/{intakeId}/photos/{photoId}", token, cancellationToken);
@@ -96,7 +96,7 @@ public sealed class TenantApiClient : IDisposable
         return await response.Content.ReadAsByteArrayAsync(cancellationToken);
     }
 
-    public async Task<DashboardSummaryDto> GetDashboardSummaryAsync(CancellationToken cancellationToken)
+    public async Task<DashboardSummaryDto> GetDashboardSummaryAsync(CancellationToken cancellationToken = default)
     {
         var cacheKey = await BuildCacheKeyAsync("dashboard:summary", cancellationToken);
         if (CacheStore.TryGet(cacheKey, out DashboardSummaryDto cached, out var updatedAt))
@@ -109,7 +109,7 @@ public sealed class TenantApiClient : IDisposable
         return await RefreshDashboardSummaryAsync(cacheKey, cancellationToken);
     }
 
-    public async Task<CompanySettingsDto> GetCompanySettingsAsync(CancellationToken cancellationToken)
+    public async Task<CompanySettingsDto> GetCompanySettingsAsync(CancellationToken cancellationToken = default)
     {
         var cacheKey = await BuildCacheKeyAsync("company:settings", cancellationToken);
         if (CacheStore.TryGet(cacheKey, out CompanySettingsDto cached, out var updatedAt) && IsCacheFresh(updatedAt))
@@ -124,7 +124,7 @@ public sealed class TenantApiClient : IDisposable
         return result;
     }
 
-    public async Task UpdateCompanySettingsAsync(CompanySettingsDto request, CancellationToken cancellationToken)
+    public async Task UpdateCompanySettingsAsync(CompanySettingsDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -134,7 +134,7 @@ public sealed class TenantApiClient : IDisposable
         CacheStore.Set(cacheKey, request);
     }
 
-    public async Task<IReadOnlyList<WorkOrderSummaryDto>> SearchWorkOrdersAsync(string? search, string? status, int count, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<WorkOrderSummaryDto>> SearchWorkOrdersAsync(string? search = null, string? status = null, int count = 50, CancellationToken cancellationToken = default)
     {
         var isDefaultQuery = string.IsNullOrWhiteSpace(search) && string.IsNullOrWhiteSpace(status);
         if (isDefaultQuery)
@@ -168,7 +168,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<WorkOrderSummaryDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task UpdateWorkOrderStatusAsync(int workOrderId, string status, int? staffId, bool queueSms, CancellationToken cancellationToken)
+    public async Task UpdateWorkOrderStatusAsync(int workOrderId, string status, int? staffId, bool queueSms, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(new
@@ -181,7 +181,7 @@ public sealed class TenantApiClient : IDisposable
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<WorkOrderDetailDto> GetWorkOrderAsync(int workOrderId, CancellationToken cancellationToken)
+    public async Task<WorkOrderDetailDto> GetWorkOrderAsync(int workOrderId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, $"api/workorders/{workOrderId}", token, cancellationToken);
@@ -191,7 +191,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Work order response was empty.");
     }
 
-    public async Task<WorkOrderDetailDto> UpdateWorkOrderAsync(int workOrderId, WorkOrderUpsertDto request, CancellationToken cancellationToken)
+    public async Task<WorkOrderDetailDto> UpdateWorkOrderAsync(int workOrderId, WorkOrderUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -202,21 +202,21 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Work order response was empty.");
     }
 
-    public async Task CancelWorkOrderAsync(int workOrderId, CancellationToken cancellationToken)
+    public async Task CancelWorkOrderAsync(int workOrderId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Post, $"api/workorders/{workOrderId}/cancel", token, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task DeleteWorkOrderAsync(int workOrderId, CancellationToken cancellationToken)
+    public async Task DeleteWorkOrderAsync(int workOrderId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Delete, $"api/workorders/{workOrderId}", token, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<IReadOnlyList<NotificationPreviewDto>> GetPendingNotificationsAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<NotificationPreviewDto>> GetPendingNotificationsAsync(CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, "api/notification/pending", token, cancellationToken);
@@ -225,7 +225,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<NotificationPreviewDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task SendNotificationAsync(int notificationId, int staffId, CancellationToken cancellationToken)
+    public async Task SendNotificationAsync(int notificationId, int staffId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(new { notificationId, staffId }, SerializerOptions);
@@ -233,7 +233,7 @@ public sealed class TenantApiClient : IDisposable
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task CancelNotificationAsync(int notificationId, int staffId, CancellationToken cancellationToken)
+    public async Task CancelNotificationAsync(int notificationId, int staffId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(new { notificationId, staffId }, SerializerOptions);
@@ -241,7 +241,7 @@ public sealed class TenantApiClient : IDisposable
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task UpdateNotificationMessageAsync(int notificationId, string message, CancellationToken cancellationToken)
+    public async Task UpdateNotificationMessageAsync(int notificationId, string message, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(new { message }, SerializerOptions);
@@ -249,7 +249,7 @@ public sealed class TenantApiClient : IDisposable
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<DesktopUpdateManifest?> GetLatestDesktopUpdateAsync(string channel, CancellationToken cancellationToken)
+    public async Task<DesktopUpdateManifest?> GetLatestDesktopUpdateAsync(string channel, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var path = $"api/desktop-updates/latest?channel={WebUtility.UrlEncode(channel)}";
@@ -259,7 +259,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<DesktopUpdateManifest>(content, SerializerOptions);
     }
 
-    public async Task<StaffLoginResult> LoginStaffAsync(string username, string password, CancellationToken cancellationToken)
+    public async Task<StaffLoginResult> LoginStaffAsync(string username, string password, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(new
@@ -275,7 +275,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Staff login response was empty.");
     }
 
-    public async Task<IReadOnlyList<CustomerSummaryDto>> GetCustomersAsync(string? search, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<CustomerSummaryDto>> GetCustomersAsync(string? search = null, CancellationToken cancellationToken = default)
     {
         if (!string.IsNullOrWhiteSpace(search))
         {
@@ -298,7 +298,7 @@ public sealed class TenantApiClient : IDisposable
         return await RefreshCustomersAsync(cacheKey, cancellationToken);
     }
 
-    public async Task<CustomerDetailDto> GetCustomerAsync(int customerId, CancellationToken cancellationToken)
+    public async Task<CustomerDetailDto> GetCustomerAsync(int customerId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, $"api/customers/{customerId}", token, cancellationToken);
@@ -308,7 +308,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Customer response was empty.");
     }
 
-    public async Task<CustomerDetailDto> CreateCustomerAsync(CustomerUpsertDto request, CancellationToken cancellationToken)
+    public async Task<CustomerDetailDto> CreateCustomerAsync(CustomerUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -319,7 +319,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Customer response was empty.");
     }
 
-    public async Task<int> MergeCustomerDuplicatesAsync(CancellationToken cancellationToken)
+    public async Task<int> MergeCustomerDuplicatesAsync(CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Post, "api/customers/merge-duplicates", token, cancellationToken);
@@ -342,7 +342,7 @@ public sealed class TenantApiClient : IDisposable
         return 0;
     }
 
-    public async Task<CustomerDetailDto> UpdateCustomerAsync(int customerId, CustomerUpsertDto request, CancellationToken cancellationToken)
+    public async Task<CustomerDetailDto> UpdateCustomerAsync(int customerId, CustomerUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -353,14 +353,14 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Customer response was empty.");
     }
 
-    public async Task DeleteCustomerAsync(int customerId, CancellationToken cancellationToken)
+    public async Task DeleteCustomerAsync(int customerId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Delete, $"api/customers/{customerId}", token, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<IReadOnlyList<VehicleSummaryDto>> GetVehiclesAsync(int? customerId, string? search, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<VehicleSummaryDto>> GetVehiclesAsync(int? customerId = null, string? search = null, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var path = "api/vehicles";
@@ -386,7 +386,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<VehicleSummaryDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task<VehicleDetailDto> CreateVehicleAsync(VehicleUpsertDto request, CancellationToken cancellationToken)
+    public async Task<VehicleDetailDto> CreateVehicleAsync(VehicleUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -397,7 +397,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Vehicle response was empty.");
     }
 
-    public async Task<VehicleDetailDto> UpdateVehicleAsync(int vehicleId, VehicleUpsertDto request, CancellationToken cancellationToken)
+    public async Task<VehicleDetailDto> UpdateVehicleAsync(int vehicleId, VehicleUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -408,14 +408,14 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Vehicle response was empty.");
     }
 
-    public async Task DeleteVehicleAsync(int vehicleId, CancellationToken cancellationToken)
+    public async Task DeleteVehicleAsync(int vehicleId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Delete, $"api/vehicles/{vehicleId}", token, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<IReadOnlyList<ServiceRecordDto>> GetServiceRecordsAsync(int vehicleId, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<ServiceRecordDto>> GetServiceRecordsAsync(int vehicleId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, $"api/vehicles/{vehicleId}/services", token, cancellationToken);
@@ -424,7 +424,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<ServiceRecordDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task<ServiceRecordDto> CreateServiceRecordAsync(int vehicleId, ServiceRecordUpsertDto request, CancellationToken cancellationToken)
+    public async Task<ServiceRecordDto> CreateServiceRecordAsync(int vehicleId, ServiceRecordUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -435,7 +435,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Service record response was empty.");
     }
 
-    public async Task<ServiceRecordDto> UpdateServiceRecordAsync(int vehicleId, int serviceRecordId, ServiceRecordUpsertDto request, CancellationToken cancellationToken)
+    public async Task<ServiceRecordDto> UpdateServiceRecordAsync(int vehicleId, int serviceRecordId, ServiceRecordUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -446,14 +446,14 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Service record response was empty.");
     }
 
-    public async Task DeleteServiceRecordAsync(int vehicleId, int serviceRecordId, CancellationToken cancellationToken)
+    public async Task DeleteServiceRecordAsync(int vehicleId, int serviceRecordId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Delete, $"api/vehicles/{vehicleId}/services/{serviceRecordId}", token, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<IReadOnlyList<InventoryPartSummaryDto>> GetInventoryAsync(string? search, string? category, string? stock, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<InventoryPartSummaryDto>> GetInventoryAsync(string? search = null, string? category = null, string? stock = null, CancellationToken cancellationToken = default)
     {
         var isDefaultQuery = string.IsNullOrWhiteSpace(search) &&
                              string.IsNullOrWhiteSpace(category) &&
@@ -498,7 +498,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<InventoryPartSummaryDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task<InventoryPartDetailDto> GetInventoryPartAsync(int partId, CancellationToken cancellationToken)
+    public async Task<InventoryPartDetailDto> GetInventoryPartAsync(int partId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, $"api/inventory/{partId}", token, cancellationToken);
@@ -508,7 +508,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Inventory part response was empty.");
     }
 
-    public async Task<InventoryPartDetailDto> CreateInventoryPartAsync(InventoryPartUpsertDto request, CancellationToken cancellationToken)
+    public async Task<InventoryPartDetailDto> CreateInventoryPartAsync(InventoryPartUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -519,7 +519,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Inventory part response was empty.");
     }
 
-    public async Task<InventoryPartDetailDto> UpdateInventoryPartAsync(int partId, InventoryPartUpsertDto request, CancellationToken cancellationToken)
+    public async Task<InventoryPartDetailDto> UpdateInventoryPartAsync(int partId, InventoryPartUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -530,14 +530,14 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Inventory part response was empty.");
     }
 
-    public async Task DeactivateInventoryPartAsync(int partId, CancellationToken cancellationToken)
+    public async Task DeactivateInventoryPartAsync(int partId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Post, $"api/inventory/{partId}/deactivate", token, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<IReadOnlyList<StockTransactionDto>> GetStockHistoryAsync(int partId, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<StockTransactionDto>> GetStockHistoryAsync(int partId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, $"api/inventory/{partId}/history", token, cancellationToken);
@@ -546,7 +546,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<StockTransactionDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task AdjustStockAsync(int partId, StockAdjustmentRequest request, CancellationToken cancellationToken)
+    public async Task AdjustStockAsync(int partId, StockAdjustmentRequest request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -554,7 +554,7 @@ public sealed class TenantApiClient : IDisposable
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<IReadOnlyList<InvoiceSummaryDto>> GetInvoicesAsync(int count, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<InvoiceSummaryDto>> GetInvoicesAsync(int count, CancellationToken cancellationToken = default)
     {
         var cacheKey = await BuildCacheKeyAsync($"invoices:page1:{count}", cancellationToken);
         if (CacheStore.TryGet(cacheKey, out IReadOnlyList<InvoiceSummaryDto> cached, out var updatedAt))
@@ -573,7 +573,7 @@ public sealed class TenantApiClient : IDisposable
         return result;
     }
 
-    public async Task<InvoiceDetailDto> GetInvoiceAsync(int invoiceId, CancellationToken cancellationToken)
+    public async Task<InvoiceDetailDto> GetInvoiceAsync(int invoiceId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, $"api/invoices/{invoiceId}", token, cancellationToken);
@@ -583,7 +583,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Invoice response was empty.");
     }
 
-    public async Task<InvoiceDetailDto> CreateInvoiceAsync(InvoiceUpsertDto request, CancellationToken cancellationToken)
+    public async Task<InvoiceDetailDto> CreateInvoiceAsync(InvoiceUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -594,7 +594,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Invoice response was empty.");
     }
 
-    public async Task<InvoiceDetailDto> UpdateInvoiceAsync(int invoiceId, InvoiceUpsertDto request, CancellationToken cancellationToken)
+    public async Task<InvoiceDetailDto> UpdateInvoiceAsync(int invoiceId, InvoiceUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -605,7 +605,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Invoice response was empty.");
     }
 
-    public async Task RecordInvoicePaymentAsync(int invoiceId, PaymentCreateDto request, CancellationToken cancellationToken)
+    public async Task RecordInvoicePaymentAsync(int invoiceId, PaymentCreateDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -613,14 +613,14 @@ public sealed class TenantApiClient : IDisposable
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task ArchiveInvoiceAsync(int invoiceId, CancellationToken cancellationToken)
+    public async Task ArchiveInvoiceAsync(int invoiceId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Post, $"api/invoices/{invoiceId}/archive", token, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<FinancialOverviewDto> GetFinancialOverviewAsync(CancellationToken cancellationToken)
+    public async Task<FinancialOverviewDto> GetFinancialOverviewAsync(CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, "api/reports/financial-overview", token, cancellationToken);
@@ -629,7 +629,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<FinancialOverviewDto>(content, SerializerOptions) ?? new FinancialOverviewDto();
     }
 
-    public async Task<IReadOnlyList<RepeatCustomerDto>> GetRepeatCustomersAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<RepeatCustomerDto>> GetRepeatCustomersAsync(CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, "api/reports/repeat-customers", token, cancellationToken);
@@ -638,7 +638,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<RepeatCustomerDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task<IReadOnlyList<VehicleReportRowDto>> SearchVehicleReportAsync(string term, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<VehicleReportRowDto>> SearchVehicleReportAsync(string term, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var path = $"api/reports/vehicle-search?term={WebUtility.UrlEncode(term)}";
@@ -648,14 +648,34 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<VehicleReportRowDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task DeleteInvoiceAsync(int invoiceId, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<FinancialReportRowDto>> GetFinancialReportAsync(DateTime from, DateTime to, string groupBy, CancellationToken cancellationToken = default)
+    {
+        var token = await EnsureTokenAsync(cancellationToken);
+        var path = $"api/reports/financial?from={WebUtility.UrlEncode(from.ToString("yyyy-MM-dd"))}&to={WebUtility.UrlEncode(to.ToString("yyyy-MM-dd"))}&groupBy={WebUtility.UrlEncode(groupBy)}";
+        using var response = await SendWithFallbackAsync(HttpMethod.Get, path, token, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        var content = await response.Content.ReadAsStringAsync(cancellationToken);
+        return JsonSerializer.Deserialize<List<FinancialReportRowDto>>(content, SerializerOptions) ?? [];
+    }
+
+    public async Task<IReadOnlyList<TechnicianReportRowDto>> GetTechnicianReportAsync(DateTime from, DateTime to, CancellationToken cancellationToken = default)
+    {
+        var token = await EnsureTokenAsync(cancellationToken);
+        var path = $"api/reports/technicians?from={WebUtility.UrlEncode(from.ToString("yyyy-MM-dd"))}&to={WebUtility.UrlEncode(to.ToString("yyyy-MM-dd"))}";
+        using var response = await SendWithFallbackAsync(HttpMethod.Get, path, token, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        var content = await response.Content.ReadAsStringAsync(cancellationToken);
+        return JsonSerializer.Deserialize<List<TechnicianReportRowDto>>(content, SerializerOptions) ?? [];
+    }
+
+    public async Task DeleteInvoiceAsync(int invoiceId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Delete, $"api/invoices/{invoiceId}", token, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<IReadOnlyList<StaffSummaryDto>> GetStaffAsync(string? search, string? role, string? status, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<StaffSummaryDto>> GetStaffAsync(string? search = null, string? role = null, string? status = null, CancellationToken cancellationToken = default)
     {
         var isDefaultQuery = string.IsNullOrWhiteSpace(search) &&
                              string.IsNullOrWhiteSpace(role) &&
@@ -700,7 +720,7 @@ public sealed class TenantApiClient : IDisposable
         return JsonSerializer.Deserialize<List<StaffSummaryDto>>(content, SerializerOptions) ?? [];
     }
 
-    public async Task<StaffDetailDto> GetStaffDetailAsync(int staffId, CancellationToken cancellationToken)
+    public async Task<StaffDetailDto> GetStaffDetailAsync(int staffId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Get, $"api/staff/{staffId}", token, cancellationToken);
@@ -710,7 +730,7 @@ public sealed class TenantApiClient : IDisposable
                ?? throw new InvalidOperationException("Staff response was empty.");
     }
 
-    public async Task<StaffDetailDto> CreateStaffAsync(StaffUpsertDto request, CancellationToken cancellationToken)
+    public async Task<StaffDetailDto> CreateStaffAsync(StaffUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -723,7 +743,7 @@ public sealed class TenantApiClient : IDisposable
         return result;
     }
 
-    public async Task<StaffDetailDto> UpdateStaffAsync(int staffId, StaffUpsertDto request, CancellationToken cancellationToken)
+    public async Task<StaffDetailDto> UpdateStaffAsync(int staffId, StaffUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -736,7 +756,7 @@ public sealed class TenantApiClient : IDisposable
         return result;
     }
 
-    public async Task ActivateStaffAsync(int staffId, CancellationToken cancellationToken)
+    public async Task ActivateStaffAsync(int staffId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Post, $"api/staff/{staffId}/activate", token, cancellationToken);
@@ -744,7 +764,7 @@ public sealed class TenantApiClient : IDisposable
         await InvalidateStaffCacheAsync(cancellationToken);
     }
 
-    public async Task DeactivateStaffAsync(int staffId, CancellationToken cancellationToken)
+    public async Task DeactivateStaffAsync(int staffId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Post, $"api/staff/{staffId}/deactivate", token, cancellationToken);
@@ -752,7 +772,7 @@ public sealed class TenantApiClient : IDisposable
         await InvalidateStaffCacheAsync(cancellationToken);
     }
 
-    public async Task SetStaffPasswordAsync(int staffId, string newPassword, CancellationToken cancellationToken)
+    public async Task SetStaffPasswordAsync(int staffId, string newPassword, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(new SetPasswordRequest { NewPassword = newPassword }, SerializerOptions);
@@ -761,7 +781,7 @@ public sealed class TenantApiClient : IDisposable
         await InvalidateStaffCacheAsync(cancellationToken);
     }
 
-    public async Task<string> GenerateTechnicianPinAsync(int staffId, CancellationToken cancellationToken)
+    public async Task<string> GenerateTechnicianPinAsync(int staffId, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         using var response = await SendWithFallbackAsync(HttpMethod.Post, $"api/staff/{staffId}/technicianpin", token, cancellationToken);
@@ -776,7 +796,7 @@ public sealed class TenantApiClient : IDisposable
         return payload.Pin;
     }
 
-    public async Task<int> CreateWorkOrderAsync(WorkOrderUpsertDto request, CancellationToken cancellationToken)
+    public async Task<int> CreateWorkOrderAsync(WorkOrderUpsertDto request, CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(request, SerializerOptions);
@@ -802,7 +822,7 @@ public sealed class TenantApiClient : IDisposable
         string? workOrderStatus,
         string? description,
         string? customerConcerns,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var token = await EnsureTokenAsync(cancellationToken);
         var payload = JsonSerializer.Serialize(new ProcessIntakeRequest
