@@ -61,11 +61,11 @@ namespace WorkshopSuite.Views
 
                     var todaysRevenue = context.Payments
                         .Where(p => p.PaymentDate >= today && p.PaymentDate < tomorrow)
-                        .Sum(p => p.Amount ?? 0m);
+                        .Sum(p => p.Amount);
 
                     var yesterdayRevenue = context.Payments
                         .Where(p => p.PaymentDate >= yesterday && p.PaymentDate < today)
-                        .Sum(p => p.Amount ?? 0m);
+                        .Sum(p => p.Amount);
 
                     var firstDayOfMonth = new DateTime(now.Year, now.Month, 1);
                     var firstDayOfNextMonth = firstDayOfMonth.AddMonths(1);

@@ -520,8 +520,8 @@ namespace WorkshopSuite.Views
             {
                 if (TenantStorageSyncService.Instance.IsCloudStorageEnabled)
                 {
-                    var photos = await GetCloudPhotosAsync(intakeId);
-                    var firstPhoto = photos.FirstOrDefault();
+                    var cloudPhotos = await GetCloudPhotosAsync(intakeId);
+                    var firstPhoto = cloudPhotos.FirstOrDefault();
                     if (firstPhoto != null)
                     {
                         try
@@ -1042,9 +1042,10 @@ namespace WorkshopSuite.Views
 
                         var workOrderId = await _tenantApiClient.ProcessIntakeAsync(
                             intakeId,
-                            stage: "Booked",
-                            serviceRequested: selectedCloudIntake.ServiceRequested,
-                            complaintDescription: selectedCloudIntake.ComplaintDescription);
+                            null,
+                            "Booked",
+                            selectedCloudIntake.ServiceRequested,
+                            selectedCloudIntake.ComplaintDescription);
 
                         MessageBox.Show(
                             workOrderId.HasValue

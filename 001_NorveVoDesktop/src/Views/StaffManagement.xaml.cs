@@ -306,7 +306,7 @@ namespace WorkshopSuite.Views
                 return;
             }
 
-            if (staff.Role is not StaffRole.Technician and not StaffRole.HeadTechnician)
+            if (staff.Role is not StaffRole.Technician and not StaffRole.SeniorTechnician)
             {
                 MessageBox.Show("PINs can only be generated for technician roles.",
                     "Staff Management",

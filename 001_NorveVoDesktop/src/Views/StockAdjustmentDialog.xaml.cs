@@ -58,7 +58,7 @@ namespace WorkshopSuite.Views
             }
 
             // Check if removing more than available
-            if (_transactionType == TransactionType.Usage && quantity > _part.QuantityOnHand)
+            if (_transactionType == TransactionType.Adjustment && quantity > _part.QuantityOnHand)
             {
                 var result = MessageBox.Show(
                     $"You are trying to remove {quantity} units, but only {_part.QuantityOnHand} are available.\n\n" +
@@ -118,7 +118,7 @@ namespace WorkshopSuite.Views
                         part.QuantityOnHand += quantity;
                         part.LastRestocked = DateTime.Now;
                     }
-                    else if (_transactionType == TransactionType.Usage)
+                    else if (_transactionType == TransactionType.Adjustment)
                     {
                         part.QuantityOnHand -= quantity;
                     }

@@ -634,9 +634,10 @@ namespace WorkshopSuite
                 {
                     CheckinsComparisonText.Text = todaysCheckins > 0 ? "Busier than last week" : "No intakes in the past week";
                 }
-                PendingCheckinsText.Text = context.VehicleIntakes.Count(i => i.Status == IntakeStatus.New).ToString();
+                PendingCheckinsText.Text = context.VehicleIntakes.Count(i => i.Status == IntakeStatus.Pending).ToString();
                 OpenNotificationsText.Text = context.CustomerNotifications.Count(n => n.Status == NotificationStatus.Pending).ToString();
                 ActiveCustomersText.Text = context.Customers.Count(c => c.IsActive).ToString();
+                TotalCustomersText.Text = $"{ActiveCustomersText.Text} active customers";
                 if (CurrentDateText != null)
                     CurrentDateText.Text = DateTime.Now.ToString("f");
                 var activeWorkOrders = context.WorkOrders.Count(w => w.Status != WorkOrderStatus.Completed && w.Status != WorkOrderStatus.Cancelled);
@@ -645,7 +646,7 @@ namespace WorkshopSuite
                 var todayAppointments = context.WorkOrders.Count(w => w.CompletedDate.HasValue && w.CompletedDate.Value.Date == today && w.Status == WorkOrderStatus.Completed);
                 TodayAppointmentsText.Text = $"{todayAppointments} completed today";
 
-                var pendingApprovals = context.WorkOrders.Count(w => w.Status == WorkOrderStatus.Estimate);
+                var pendingApprovals = context.WorkOrders.Count(w => w.Status == WorkOrderStatus.AwaitingApproval);
                 PendingApprovalsText.Text = pendingApprovals.ToString();
                 if (PendingApprovalsBannerTitleText != null)
                 {
@@ -654,14 +655,14 @@ namespace WorkshopSuite
                         : $"{pendingApprovals} Pending Customer Approvals";
                 }
 
-                var outstandingInvoices = context.Invoices.Where(i => i.Status != InvoiceStatus.Paid && i.Status != InvoiceStatus.Voided);
+                var outstandingInvoices = context.Invoices.Where(i => i.Status != InvoiceStatus.Paid && i.Status != InvoiceStatus.Cancelled);
                 var outstandingBalances = outstandingInvoices.Select(i => i.TotalAmount - i.AmountPaid).ToList();
                 decimal outstandingAmount = outstandingBalances.Where(balance => balance > 0).Sum();
                 var outstandingCount = outstandingInvoices.Count();
                 OutstandingAmountText.Text = outstandingAmount.ToString("C");
                 OutstandingInvoicesText.Text = outstandingCount == 1 ? "1 unpaid invoice" : $"{outstandingCount} unpaid invoices";
 
-                var totalTechs = context.Staff.Count(s => s.IsActive && (s.Role == StaffRole.Mechanic || s.Role == StaffRole.Technician));
+                var totalTechs = context.Staff.Count(s => s.IsActive && (s.Role == StaffRole.SeniorTechnician || s.Role == StaffRole.Technician));
                 var techsWithWork = context.WorkOrders
                     .Where(w => w.AssignedTechnicianId != null && w.Status != WorkOrderStatus.Completed && w.Status != WorkOrderStatus.Cancelled)
                     .Select(w => w.AssignedTechnicianId)
@@ -707,8 +708,8 @@ namespace WorkshopSuite
                     _tenantApiClient.GetCustomersAsync(),
                     _tenantApiClient.GetStaffAsync(),
                     _tenantApiClient.GetInventoryAsync(),
-                    _tenantApiClient.GetInvoicesAsync(top: 50),
-                    _tenantApiClient.SearchWorkOrdersAsync(top: 50));
+                    _tenantApiClient.GetInvoicesAsync(count: 50),
+                    _tenantApiClient.SearchWorkOrdersAsync(count: 50));
             }
             catch
             {
@@ -731,7 +732,7 @@ namespace WorkshopSuite
 
         private void ReviewPendingApprovals_Click(object sender, RoutedEventArgs e)
         {
-            new WorkOrderWindow(WorkOrderStatus.Estimate).ShowDialog();
+            new WorkOrderWindow(WorkOrderStatus.AwaitingApproval).ShowDialog();
         }
 
         private void StartDashboardTimer()
@@ -759,7 +760,7 @@ namespace WorkshopSuite
                         ? null
                         : searchText,
                     status: _jobBoardStatusFilter?.ToString(),
-                    top: 50);
+                    count: 50);
 
                 var localView = cloudFiltered
                     .OrderByDescending(w => w.CreatedDate)
@@ -1582,6 +1583,7 @@ namespace WorkshopSuite
             PendingCheckinsText.Text = summary.PendingCheckins.ToString();
             OpenNotificationsText.Text = summary.OpenNotifications.ToString();
             ActiveCustomersText.Text = summary.ActiveCustomers.ToString();
+            TotalCustomersText.Text = $"{summary.ActiveCustomers} active customers";
             if (CurrentDateText != null)
             {
                 CurrentDateText.Text = today.ToString("f");

@@ -79,7 +79,7 @@ namespace WorkshopSuite.Views
             {
                 InvoiceStatus.Paid => System.Windows.Media.Brushes.Green,
                 InvoiceStatus.Overdue => System.Windows.Media.Brushes.Red,
-                InvoiceStatus.Partial => System.Windows.Media.Brushes.Orange,
+                InvoiceStatus.PartiallyPaid => System.Windows.Media.Brushes.Orange,
                 _ => System.Windows.Media.Brushes.Gray
             };
 

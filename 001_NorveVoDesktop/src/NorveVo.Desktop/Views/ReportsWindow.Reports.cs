@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
+using QuestPDF.Infrastructure;
 using WorkshopSuite.Services;
 using NorveVo.Core.Data;
 using NorveVo.Core.Models;
@@ -158,6 +159,18 @@ namespace WorkshopSuite.Views
             }
         }
 
+        private static IContainer HeaderCell(IContainer c)
+            => c.Background(QuestPDF.Helpers.Colors.Grey.Lighten2).Padding(4).Border(1);
+
+        private static IContainer Cell(IContainer c)
+            => c.Padding(3).Border(1);
+
+        private static IContainer BodyCell(IContainer c)
+            => c.PaddingVertical(2).BorderBottom(1).BorderColor(Colors.Grey.Lighten2);
+
+        private static string GetValue(Type type, object item, string property)
+            => System.Convert.ToString(type.GetProperty(property)?.GetValue(item)) ?? string.Empty;
+
         private readonly TenantApiClient _tenantApiClient = new();
 
         public ReportsWindow()
@@ -230,15 +243,15 @@ namespace WorkshopSuite.Views
                     .Where(c =>
                         (c.FirstName != null && c.FirstName.ToLower().Contains(normalized)) ||
                         (c.LastName != null && c.LastName.ToLower().Contains(normalized)) ||
-                        (c.MobilePhone != null && c.MobilePhone.Contains(searchTerm)) ||
+                        (c.PhoneNumber != null && c.PhoneNumber.Contains(searchTerm)) ||
                         (c.Email != null && c.Email.ToLower().Contains(normalized)))
                     .OrderBy(c => c.LastName)
                     .ThenBy(c => c.FirstName)
                     .Select(c => new
                     {
-                        CustomerId = c.Id,
+                        CustomerId = c.CustomerId,
                         CustomerName = (c.FirstName ?? "") + " " + (c.LastName ?? ""),
-                        c.MobilePhone,
+                        c.PhoneNumber,
                         c.Email
                     })
                     .ToListAsync();
@@ -290,17 +303,17 @@ namespace WorkshopSuite.Views
             {
                 await using var context = new WorkshopDbContext();
 
-                var history = await context.JobCards
+                var history = await context.WorkOrders
                     .Where(jc => jc.CustomerId == customerId)
-                    .OrderByDescending(jc => jc.CreatedAtUtc)
+                    .OrderByDescending(jc => jc.CreatedDate)
                     .Select(jc => new
                     {
-                        ReferenceNumber = "WO" + jc.Id.ToString("D5"),
-                        Date = jc.CreatedAtUtc,
-                        jc.Summary,
-                        AdminStatus = jc.AdminStatus.ToString(),
-                        TotalAmount = jc.JobItems.Sum(ji => ji.TotalPrice),
-                        RawItems = jc.JobItems
+                        ReferenceNumber = "WO" + jc.WorkOrderId.ToString("D5"),
+                        Date = jc.CreatedDate,
+                        jc.Description,
+                        AdminStatus = jc.Status.ToString(),
+                        TotalAmount = jc.WorkOrderItems.Sum(ji => ji.Total),
+                        RawItems = jc.WorkOrderItems
                     })
                     .ToListAsync();
 
@@ -315,9 +328,8 @@ namespace WorkshopSuite.Views
                             grp.Key.UnitPrice,
                             // show new qty and new total
                             Quantity = grp.Sum(i => (int?)i.Quantity) ?? 0,
-                            TotalPrice = grp.Sum(i => (decimal?)i.TotalPrice) ?? 0m,
+                            TotalPrice = grp.Sum(i => (decimal?)i.Total) ?? 0m,
                             Type = grp.FirstOrDefault()?.ItemType.ToString() ?? string.Empty,
-                            IsTaxable = grp.FirstOrDefault()?.IsTaxable ?? false
                         })
                         .ToList();
 
@@ -325,7 +337,7 @@ namespace WorkshopSuite.Views
                     {
                         jc.ReferenceNumber,
                         jc.Date,
-                        jc.Summary,
+                        jc.Description,
                         jc.AdminStatus,
                         jc.TotalAmount,
                         JobItems = blendedJobItems
@@ -505,16 +517,16 @@ namespace WorkshopSuite.Views
 
         private async Task LoadLowStockReport(WorkshopDbContext context)
         {
-            var result = await context.InventoryItems
-                .Where(i => !i.IsService && i.QuantityOnHand <= i.ReorderLevel)
-                .OrderBy(i => i.Sku)
+            var result = await context.InventoryParts
+                .Where(i => i.QuantityOnHand <= i.MinimumStockLevel)
+                .OrderBy(i => i.PartNumber)
                 .Select(i => new
                 {
-                    i.Sku,
-                    i.Name,
+                    i.PartNumber,
+                    i.PartName,
                     i.QuantityOnHand,
-                    i.ReorderLevel,
-                    i.UnitPrice
+                    i.MinimumStockLevel,
+                    i.SellingPrice
                 })
                 .ToListAsync();
 
@@ -529,16 +541,15 @@ namespace WorkshopSuite.Views
 
         private async Task LoadAllPartsReport(WorkshopDbContext context)
         {
-            var result = await context.InventoryItems
-                .Where(i => !i.IsService)
-                .OrderBy(i => i.Sku)
+            var result = await context.InventoryParts
+                .OrderBy(i => i.PartNumber)
                 .Select(i => new
                 {
-                    i.Sku,
-                    i.Name,
+                    i.PartNumber,
+                    i.PartName,
                     i.QuantityOnHand,
-                    i.ReorderLevel,
-                    i.UnitPrice
+                    i.MinimumStockLevel,
+                    i.SellingPrice
                 })
                 .ToListAsync();
 
@@ -553,17 +564,16 @@ namespace WorkshopSuite.Views
 
         private async Task LoadHighValueReport(WorkshopDbContext context)
         {
-            var result = await context.InventoryItems
-                .Where(i => !i.IsService)
-                .OrderByDescending(i => i.QuantityOnHand * i.UnitPrice)
+            var result = await context.InventoryParts
+                .OrderByDescending(i => i.QuantityOnHand * i.SellingPrice)
                 .Take(20)
                 .Select(i => new
                 {
-                    i.Sku,
-                    i.Name,
+                    i.PartNumber,
+                    i.PartName,
                     i.QuantityOnHand,
-                    i.UnitPrice,
-                    TotalValue = i.QuantityOnHand * i.UnitPrice
+                    i.SellingPrice,
+                    TotalValue = i.QuantityOnHand * i.SellingPrice
                 })
                 .ToListAsync();
 
@@ -580,24 +590,22 @@ namespace WorkshopSuite.Views
         {
             var thirtyDaysAgo = System.DateTime.UtcNow.AddDays(-30);
 
-            var recentSalesLines = context.JobItems
-                .Where(ji => ji.ItemType == ItemType.Product &&
-                             ji.InventoryItemId != null &&
-                             ji.JobCard != null &&
-                             ji.JobCard.CreatedAtUtc >= thirtyDaysAgo);
+            var recentSalesLines = context.StockTransactions
+                .Where(ji => ji.Type == TransactionType.Sale &&
+                             ji.TransactionDate >= thirtyDaysAgo);
 
-            var result = await context.InventoryItems
-                .Where(i => !i.IsService &&
-                            recentSalesLines.Any(ji => ji.InventoryItemId == i.Id))
+            var result = await context.InventoryParts
+                .Where(i =>
+                            recentSalesLines.Any(ji => ji.PartId == i.PartId))
                 .Take(20)
                 .Select(i => new
                 {
-                    i.Sku,
-                    i.Name,
+                    i.PartNumber,
+                    i.PartName,
                     SalesTransactions = recentSalesLines
-                        .Count(ji => ji.InventoryItemId == i.Id),
+                        .Count(ji => ji.PartId == i.PartId),
                     UnitsSold = recentSalesLines
-                        .Where(ji => ji.InventoryItemId == i.Id)
+                        .Where(ji => ji.PartId == i.PartId)
                         .Sum(ji => (int?)ji.Quantity) ?? 0,
                     i.QuantityOnHand
                 })
@@ -621,24 +629,22 @@ namespace WorkshopSuite.Views
         {
             var ninetyDaysAgo = System.DateTime.UtcNow.AddDays(-90);
 
-            var recentSalesLines = context.JobItems
-                .Where(ji => ji.ItemType == ItemType.Product &&
-                             ji.InventoryItemId != null &&
-                             ji.JobCard != null &&
-                             ji.JobCard.CreatedAtUtc >= ninetyDaysAgo);
+            var recentSalesLines = context.StockTransactions
+                .Where(ji => ji.Type == TransactionType.Sale &&
+                             ji.TransactionDate >= ninetyDaysAgo);
 
-            var result = await context.InventoryItems
-                .Where(i => !i.IsService &&
+            var result = await context.InventoryParts
+                .Where(i =>
                             i.QuantityOnHand > 0 &&
-                            recentSalesLines.All(ji => ji.InventoryItemId != i.Id))
+                            recentSalesLines.All(ji => ji.PartId != i.PartId))
                 .Take(20)
                 .Select(i => new
                 {
-                    i.Sku,
-                    i.Name,
+                    i.PartNumber,
+                    i.PartName,
                     i.QuantityOnHand,
-                    i.UnitPrice,
-                    TotalValue = i.QuantityOnHand * i.UnitPrice,
+                    i.SellingPrice,
+                    TotalValue = i.QuantityOnHand * i.SellingPrice,
                     Status = "No Sales (90 days)"
                 })
                 .ToListAsync();
@@ -672,9 +678,9 @@ namespace WorkshopSuite.Views
             {
                 await using var context = new WorkshopDbContext();
 
-                var result = await context.JobCards
-                    .Where(jc => jc.CreatedAtUtc >= fromDate &&
-                                 jc.CreatedAtUtc < toDate &&
+                var result = await context.WorkOrders
+                    .Where(jc => jc.CreatedDate >= fromDate &&
+                                 jc.CreatedDate < toDate &&
                                  jc.CustomerId != null)
                     .GroupBy(jc => jc.CustomerId)
                     .Select(g => new
@@ -683,8 +689,8 @@ namespace WorkshopSuite.Views
                             ? jc.Customer.FirstName + " " + jc.Customer.LastName
                             : "Unknown"),
                         TotalJobs = g.Count(),
-                        TotalSpent = g.Sum(jc => jc.JobItems.Sum(ji => (decimal?)ji.TotalPrice) ?? 0),
-                        AvgJobValue = g.Average(jc => jc.JobItems.Sum(ji => (decimal?)ji.TotalPrice) ?? 0)
+                        TotalSpent = g.Sum(jc => jc.WorkOrderItems.Sum(ji => (decimal?)ji.Total) ?? 0),
+                        AvgJobValue = g.Average(jc => jc.WorkOrderItems.Sum(ji => (decimal?)ji.Total) ?? 0)
                     })
                     .OrderByDescending(x => x.TotalSpent)
                     .Take(20)
@@ -736,31 +742,31 @@ namespace WorkshopSuite.Views
                 }
 
                 var customers = await context.Customers
-                    .Include(c => c.JobCards)
-                        .ThenInclude(jc => jc.JobItems)
+                    .Include(c => c.WorkOrders)
+                        .ThenInclude(jc => jc.WorkOrderItems)
                     .ToListAsync();
 
                 var result = customers
-                    .Where(c => c.JobCards.Any(jc =>
-                        jc.CreatedAtUtc >= fromDate &&
-                        jc.CreatedAtUtc < toDate))
+                    .Where(c => c.WorkOrders.Any(jc =>
+                        jc.CreatedDate >= fromDate &&
+                        jc.CreatedDate < toDate))
                     .Select(c => new
                     {
                         CustomerName = c.FirstName + " " + c.LastName,
                         Email = c.Email,
-                        Phone = c.MobilePhone,
-                        Visits30 = c.JobCards.Count(jc => jc.CreatedAtUtc >= DateTime.UtcNow.AddDays(-30)),
-                        Visits60 = c.JobCards.Count(jc => jc.CreatedAtUtc >= DateTime.UtcNow.AddDays(-60)),
-                        Visits90 = c.JobCards.Count(jc => jc.CreatedAtUtc >= DateTime.UtcNow.AddDays(-90)),
-                        TotalVisits = c.JobCards.Count(),
-                        Total90Days = c.JobCards.Where(jc => jc.CreatedAtUtc >= DateTime.UtcNow.AddDays(-90))
-                                                  .Sum(jc => jc.JobItems.Sum(ji => (decimal?)ji.TotalPrice) ?? 0),
-                        LastVisit = c.JobCards.OrderByDescending(jc => jc.CreatedAtUtc).FirstOrDefault() != null ?
-                                         c.JobCards.OrderByDescending(jc => jc.CreatedAtUtc).First().CreatedAtUtc : (DateTime?)null,
-                        DaysSinceVisit = c.JobCards.OrderByDescending(jc => jc.CreatedAtUtc).FirstOrDefault() != null ?
-                                            (DateTime.UtcNow - c.JobCards.OrderByDescending(jc => jc.CreatedAtUtc).First().CreatedAtUtc).Days : int.MaxValue,
-                        RiskLevel = c.JobCards.Count(jc => jc.CreatedAtUtc >= DateTime.UtcNow.AddDays(-90)) >= minVisits ? "Excellent" :
-                                    c.JobCards.Count(jc => jc.CreatedAtUtc >= DateTime.UtcNow.AddDays(-90)) >= Math.Max(1, minVisits - 1) ? "Monitor" : "At Risk"
+                        Phone = c.PhoneNumber,
+                        Visits30 = c.WorkOrders.Count(jc => jc.CreatedDate >= DateTime.UtcNow.AddDays(-30)),
+                        Visits60 = c.WorkOrders.Count(jc => jc.CreatedDate >= DateTime.UtcNow.AddDays(-60)),
+                        Visits90 = c.WorkOrders.Count(jc => jc.CreatedDate >= DateTime.UtcNow.AddDays(-90)),
+                        TotalVisits = c.WorkOrders.Count(),
+                        Total90Days = c.WorkOrders.Where(jc => jc.CreatedDate >= DateTime.UtcNow.AddDays(-90))
+                                                  .Sum(jc => jc.WorkOrderItems.Sum(ji => (decimal?)ji.Total) ?? 0),
+                        LastVisit = c.WorkOrders.OrderByDescending(jc => jc.CreatedDate).FirstOrDefault() != null ?
+                                         c.WorkOrders.OrderByDescending(jc => jc.CreatedDate).First().CreatedDate : (DateTime?)null,
+                        DaysSinceVisit = c.WorkOrders.OrderByDescending(jc => jc.CreatedDate).FirstOrDefault() != null ?
+                                            (DateTime.UtcNow - c.WorkOrders.OrderByDescending(jc => jc.CreatedDate).First().CreatedDate).Days : int.MaxValue,
+                        RiskLevel = c.WorkOrders.Count(jc => jc.CreatedDate >= DateTime.UtcNow.AddDays(-90)) >= minVisits ? "Excellent" :
+                                    c.WorkOrders.Count(jc => jc.CreatedDate >= DateTime.UtcNow.AddDays(-90)) >= Math.Max(1, minVisits - 1) ? "Monitor" : "At Risk"
                     })
                     .OrderByDescending(x => x.Visits90)
                     .Take(100)
@@ -806,28 +812,28 @@ namespace WorkshopSuite.Views
                 var d90 = now.AddDays(-90);
 
                 var customers = await context.Customers
-                    .Include(c => c.JobCards)
-                        .ThenInclude(jc => jc.JobItems)
+                    .Include(c => c.WorkOrders)
+                        .ThenInclude(jc => jc.WorkOrderItems)
                     .ToListAsync();
 
                 var atRisk = customers
                     .Select(c => new
                     {
-                        c.Id,
+                        c.CustomerId,
                         CustomerName = c.FirstName + " " + c.LastName,
                         c.Email,
-                        c.MobilePhone,
-                        LastVisit = c.JobCards
-                            .OrderByDescending(jc => jc.CreatedAtUtc)
-                            .Select(jc => (DateTime?)jc.CreatedAtUtc)
+                        c.PhoneNumber,
+                        LastVisit = c.WorkOrders
+                            .OrderByDescending(jc => jc.CreatedDate)
+                            .Select(jc => (DateTime?)jc.CreatedDate)
                             .FirstOrDefault(),
-                        Total30 = c.JobCards
-                            .Where(jc => jc.CreatedAtUtc >= d30)
-                            .Sum(jc => jc.JobItems.Sum(ji => (decimal?)ji.TotalPrice) ?? 0),
-                        Total90 = c.JobCards
-                            .Where(jc => jc.CreatedAtUtc >= d90)
-                            .Sum(jc => jc.JobItems.Sum(ji => (decimal?)ji.TotalPrice) ?? 0),
-                        TotalJobs = c.JobCards.Count()
+                        Total30 = c.WorkOrders
+                            .Where(jc => jc.CreatedDate >= d30)
+                            .Sum(jc => jc.WorkOrderItems.Sum(ji => (decimal?)ji.Total) ?? 0),
+                        Total90 = c.WorkOrders
+                            .Where(jc => jc.CreatedDate >= d90)
+                            .Sum(jc => jc.WorkOrderItems.Sum(ji => (decimal?)ji.Total) ?? 0),
+                        TotalJobs = c.WorkOrders.Count()
                     })
                     .Where(c =>
                         c.TotalJobs > 0 &&
@@ -840,7 +846,7 @@ namespace WorkshopSuite.Views
                     {
                         c.CustomerName,
                         c.Email,
-                        c.MobilePhone,
+                        c.PhoneNumber,
                         LastVisitDate = c.LastVisit.HasValue
                             ? c.LastVisit.Value.ToLocalTime().ToString("yyyy-MM-dd")
                             : "N/A",

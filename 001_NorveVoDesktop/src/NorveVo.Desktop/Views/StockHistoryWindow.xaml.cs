@@ -59,7 +59,7 @@ namespace WorkshopSuite.Views
 
                 // Calculate totals
                 var added = transactions.Where(t => t.Type == TransactionType.Purchase).Sum(t => t.Quantity);
-                var removed = transactions.Where(t => t.Type == TransactionType.Use || t.Type == TransactionType.Adjustment).Sum(t => t.Quantity);
+                var removed = transactions.Where(t => t.Type == TransactionType.Sale || t.Type == TransactionType.Adjustment).Sum(t => t.Quantity);
 
                 TotalAddedText.Text = added.ToString();
                 TotalRemovedText.Text = removed.ToString();

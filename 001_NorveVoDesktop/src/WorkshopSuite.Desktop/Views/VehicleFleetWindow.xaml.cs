@@ -98,10 +98,10 @@ namespace WorkshopSuite.Views
                 List<Staff> technicians;
                 if (CloudModeHelper.IsCloudApiMode())
                 {
-                    var apiStaff = await _tenantApiClient.GetStaffAsync(search: null, role: null, isActive: "active");
+                    var apiStaff = await _tenantApiClient.GetStaffAsync(search: null, role: null, status: "active");
                     technicians = apiStaff
                         .Where(s => Enum.TryParse<StaffRole>(s.Role, ignoreCase: true, out var roleEnum) &&
-                                    (roleEnum == StaffRole.Staff || roleEnum == StaffRole.Manager || roleEnum == StaffRole.Admin))
+                                    (roleEnum == StaffRole.Staff || roleEnum == StaffRole.Manager || roleEnum == StaffRole.Owner))
                         .Select(s => new Staff
                         {
                             StaffId = s.StaffId,
@@ -116,7 +116,7 @@ namespace WorkshopSuite.Views
                 {
                     using var context = new WorkshopDbContext();
                     technicians = await context.Staff
-                        .Where(s => s.IsActive && (s.Role == StaffRole.Staff || s.Role == StaffRole.Manager || s.Role == StaffRole.Admin))
+                        .Where(s => s.IsActive && (s.Role == StaffRole.Staff || s.Role == StaffRole.Manager || s.Role == StaffRole.Owner))
                         .OrderBy(s => s.LastName)
                         .ToListAsync();
                 }

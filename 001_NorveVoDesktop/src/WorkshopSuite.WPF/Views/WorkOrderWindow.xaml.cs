@@ -410,7 +410,7 @@ namespace WorkshopSuite.Views
                 CompletedDate = summary.CompletedDate,
                 Status = Enum.TryParse<WorkOrderStatus>(summary.Status, true, out var parsedStatus)
                     ? parsedStatus
-                    : WorkOrderStatus.Created,
+                    : WorkOrderStatus.Pending,
                 Customer = new Customer { FullName = summary.CustomerName },
                 Vehicle = new Vehicle
                 {

@@ -570,11 +570,6 @@ namespace WorkshopSuite.Views
         }
 
 
-        private static IContainer HeaderCell(IContainer c)
-            => c.Background(QuestPDF.Helpers.Colors.Grey.Lighten2).Padding(4).Border(1);
-
-        private static IContainer Cell(IContainer c)
-            => c.Padding(3).Border(1);
 
 
 

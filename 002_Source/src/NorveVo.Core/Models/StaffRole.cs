@@ -8,5 +8,6 @@ public enum StaffRole
     SeniorTechnician = 3,
     ServiceAdvisor = 4,
     PartClerk = 5,
-    Receptionist = 6
+    Receptionist = 6,
+    Staff = 7
 }

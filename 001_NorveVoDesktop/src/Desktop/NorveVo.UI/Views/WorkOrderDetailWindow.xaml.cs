@@ -78,7 +78,7 @@ namespace WorkshopSuite.Views
                     var staffDtos = await _tenantApiClient.GetStaffAsync(null, null, "active");
                     var technicians = staffDtos
                         .Where(s => Enum.TryParse<StaffRole>(s.Role, true, out var role)
-                            && (role == StaffRole.Technician || role == StaffRole.Supervisor))
+                            && (role == StaffRole.Technician || role == StaffRole.SeniorTechnician))
                         .Select(MapStaffSummaryToEntity)
                         .OrderBy(s => s.FullName)
                         .ToList();
@@ -95,7 +95,7 @@ namespace WorkshopSuite.Views
                         CustomerCombo.ItemsSource = customers;
 
                         var technicians = context.Staff
-                            .Where(s => s.IsActive && (s.Role == StaffRole.Technician || s.Role == StaffRole.Supervisor))
+                            .Where(s => s.IsActive && (s.Role == StaffRole.Technician || s.Role == StaffRole.SeniorTechnician))
                             .OrderBy(s => s.LastName)
                             .ToList();
                         TechnicianCombo.ItemsSource = technicians;

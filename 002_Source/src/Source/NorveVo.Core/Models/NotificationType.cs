@@ -4,5 +4,6 @@ public enum NotificationType
 {
     SMS = 0,
     Email = 1,
-    Both = 2
+    Both = 2,
+    VehicleReady = 3
 }

@@ -873,7 +873,7 @@ namespace WorkshopSuite.Views
                 WorkOrderId = detail.WorkOrderId,
                 WorkOrderNumber = detail.WorkOrderNumber,
                 CreatedDate = detail.CreatedDate,
-                Status = Enum.TryParse<WorkOrderStatus>(detail.Status, true, out var s) ? s : WorkOrderStatus.Received,
+                Status = Enum.TryParse<WorkOrderStatus>(detail.Status, true, out var s) ? s : WorkOrderStatus.Pending,
                 CustomerId = detail.CustomerId,
                 VehicleId = detail.VehicleId,
                 Customer = new Customer { CustomerId = detail.CustomerId, FullName = detail.CustomerName, Email = detail.CustomerEmail, PhoneNumber = detail.CustomerPhone },
