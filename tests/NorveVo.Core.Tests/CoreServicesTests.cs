@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using Microsoft.EntityFrameworkCore;
 using NorveVo.Core.Data;
 using WorkshopSuite.Core.Security;
@@ -127,5 +129,38 @@ public class CoreServicesTests
         var sms = new SMSService(new SMSSettings { EnableSMS = false, AccountSid = "AC1", AuthToken = "t", FromPhoneNumber = "+15550000000" });
 
         Assert.False(await sms.SendSMSAsync("5551234567", "Your vehicle is ready"));
+    }
+
+    [Fact]
+    public async Task DesktopUpdateCheck_ComparesTheManifestWithTheRunningApp()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+
+        var running = Assembly.GetEntryAssembly()!.GetName().Version!;
+        var latest = new Version(running.Major, running.Minor + 1, 0);
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var serve = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            var body = Encoding.UTF8.GetBytes($"{{\"version\":\"{latest}\",\"downloadUrl\":\"http://127.0.0.1:{port}/setup.exe\"}}");
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
+        });
+
+        TestConfig.SetAppSetting("DesktopUpdates.ManifestUrl", $"http://127.0.0.1:{port}/{{channel}}/latest.json");
+        using var updates = new DesktopUpdateService();
+        var result = await updates.CheckForUpdateAsync();
+        await serve;
+
+        Assert.NotNull(result);
+        Assert.Equal(running, result!.CurrentVersion);
+        Assert.Equal(latest, result.LatestVersion);
+        Assert.True(result.IsUpdateAvailable);
     }
 }

@@ -75,9 +75,7 @@ namespace WorkshopSuite.Views
             {
                 if (CloudModeHelper.IsCloudApiMode())
                 {
-                    var pin = await _tenantApiClient.GenerateTechnicianPinAsync(_staff.StaffId);
-                    _currentPin = pin;
-                    PinDisplay.Text = _currentPin;
+                    // The server stored the shown PIN when it generated it
                 }
                 else
                 {

@@ -1080,7 +1080,7 @@ namespace WorkshopSuite.Views
                     if (result == MessageBoxResult.Yes)
                     {
                         // Open work order dialog
-                        var workOrderWindow = new WorkOrderWindow();
+                        var workOrderWindow = new WorkOrderDetailWindow();
                         if (workOrderWindow.ShowDialog() == true)
                         {
                             // Work order created, mark intake as processed

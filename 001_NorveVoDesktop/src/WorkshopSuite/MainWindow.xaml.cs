@@ -1025,15 +1025,17 @@ namespace WorkshopSuite
 
         private void OpenNotificationCenter_Click(object sender, RoutedEventArgs e)
         {
-            if (_notificationCenterWindow == null || !_notificationCenterWindow.IsLoaded)
+            var existed = _notificationCenterWindow != null && _notificationCenterWindow.IsLoaded;
+            if (!existed)
             {
                 _notificationCenterWindow = new NotificationCenter();
                 _notificationCenterWindow.Closed += (_, _) => _notificationCenterWindow = null;
             }
 
-            _notificationCenterWindow.Show();
+            _notificationCenterWindow!.Show();
             _notificationCenterWindow.Activate();
-            _notificationCenterWindow.LoadNotificationsAsync();
+            if (existed)
+                _notificationCenterWindow.LoadNotificationsAsync();
         }
 
         private void ThemeToggle_Checked(object sender, RoutedEventArgs e)
@@ -1476,7 +1478,7 @@ namespace WorkshopSuite
                     OldStatus = oldStatus,
                     NewStatus = newStatus,
                     ChangedAt = DateTime.Now,
-                    ChangedByStaffId = defaultStaffId,
+                    ChangedByStaffId = GetCurrentStaffId() ?? defaultStaffId,
                     Notes = "Dashboard quick action"
                 });
 

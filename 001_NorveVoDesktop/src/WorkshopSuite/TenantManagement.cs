@@ -115,7 +115,7 @@ namespace WorkshopSuite
                     StorageBucket = result.StorageBucket,
                     StorageKeyPrefix = result.StorageKeyPrefix,
                     StorageRegion = result.StorageRegion,
-                    UseApiStorage = string.Equals(result.StorageMode, "CloudS3", StringComparison.OrdinalIgnoreCase)
+                    UseApiStorage = string.Equals(result.StorageMode, "CloudS3", StringComparison.OrdinalIgnoreCase) || string.Equals(result.StorageMode, "S3", StringComparison.OrdinalIgnoreCase)
                 };
 
                 // Apply it through the storage sync service.
@@ -164,6 +164,7 @@ namespace WorkshopSuite
             try
             {
                 using var context = new WorkshopDbContext();
+                context.Database.EnsureCreated();
                 var settings = await context.CompanySettings.FirstOrDefaultAsync();
 
                 if (settings == null)

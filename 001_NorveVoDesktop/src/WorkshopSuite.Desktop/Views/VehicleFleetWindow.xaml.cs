@@ -391,6 +391,10 @@ namespace WorkshopSuite.Views
                     record.PartsUsed = request.PartsUsed;
                     record.Notes = request.Notes;
 
+                    var vehicle = await context.Vehicles.FindAsync(vehicleId);
+                    if (vehicle != null && (vehicle.LastServiceDate == null || record.ServiceDate > vehicle.LastServiceDate))
+                        vehicle.LastServiceDate = record.ServiceDate;
+
                     await context.SaveChangesAsync();
                 }
 

@@ -217,7 +217,7 @@ namespace WorkshopSuite.Views
 
                 if (CloudModeHelper.IsCloudApiMode())
                 {
-                    workOrder = WorkOrderGrid.SelectedItem as WorkOrder;
+                    workOrder = (sender as FrameworkElement)?.DataContext as WorkOrder;
                     if (workOrder == null)
                     {
                         MessageBox.Show(

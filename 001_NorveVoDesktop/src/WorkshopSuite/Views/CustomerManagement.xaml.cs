@@ -166,6 +166,8 @@ namespace WorkshopSuite.Views
 
         private async Task LoadCustomerToFormAsync(Customer customer)
         {
+            if (CloudModeHelper.IsCloudApiMode())
+                customer = BuildCustomerFromDetail(await _tenantApiClient.GetCustomerAsync(customer.CustomerId));
             FirstNameBox.Text = customer.FirstName;
             LastNameBox.Text = customer.LastName;
             EmailBox.Text = customer.Email;

@@ -174,7 +174,7 @@ namespace WorkshopSuite.Services
 
         private static Version GetCurrentAppVersion()
         {
-            var version = Assembly.GetExecutingAssembly().GetName().Version;
+            var version = Assembly.GetEntryAssembly()?.GetName().Version;
             return version ?? new Version(0, 0, 0, 0);
         }
 

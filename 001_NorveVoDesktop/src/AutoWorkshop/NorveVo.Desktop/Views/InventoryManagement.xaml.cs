@@ -391,7 +391,7 @@ namespace WorkshopSuite.Views
 
         #region Stock Management
 
-        private void AddStock_Click(object sender, RoutedEventArgs e)
+        private async void AddStock_Click(object sender, RoutedEventArgs e)
         {
             if (_currentPart == null)
             {
@@ -403,12 +403,15 @@ namespace WorkshopSuite.Views
             var dialog = new StockAdjustmentDialog(_currentPart, TransactionType.Purchase);
             if (dialog.ShowDialog() == true)
             {
-                LoadPartsAsync();
-                LoadPartToForm(_currentPart);
+                await LoadPartsAsync();
+                if (CloudModeHelper.IsCloudApiMode())
+                    await LoadPartFromApiAsync(_currentPart.PartId);
+                else
+                    LoadPartToForm(_allParts.First(p => p.PartId == _currentPart.PartId));
             }
         }
 
-        private void RemoveStock_Click(object sender, RoutedEventArgs e)
+        private async void RemoveStock_Click(object sender, RoutedEventArgs e)
         {
             if (_currentPart == null)
             {
@@ -420,8 +423,11 @@ namespace WorkshopSuite.Views
             var dialog = new StockAdjustmentDialog(_currentPart, TransactionType.Adjustment);
             if (dialog.ShowDialog() == true)
             {
-                LoadPartsAsync();
-                LoadPartToForm(_currentPart);
+                await LoadPartsAsync();
+                if (CloudModeHelper.IsCloudApiMode())
+                    await LoadPartFromApiAsync(_currentPart.PartId);
+                else
+                    LoadPartToForm(_allParts.First(p => p.PartId == _currentPart.PartId));
             }
         }
 

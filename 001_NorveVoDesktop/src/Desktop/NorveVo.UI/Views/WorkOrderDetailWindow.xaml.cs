@@ -139,6 +139,8 @@ namespace WorkshopSuite.Views
                     InternalNotesBox.Text = detail.InternalNotes;
                     MileageInBox.Text = detail.MileageIn?.ToString();
                     MileageOutBox.Text = detail.MileageOut?.ToString();
+                    IsEstimateCheck.IsChecked = detail.IsEstimate;
+                    CustomerApprovedCheck.IsChecked = detail.CustomerApproved;
 
                     taxRate = detail.TaxRate * 100;
                     discountRate = detail.DiscountRate * 100;
@@ -194,6 +196,8 @@ namespace WorkshopSuite.Views
                     InternalNotesBox.Text = workOrder.Notes;
                     MileageInBox.Text = workOrder.MileageIn?.ToString();
                     MileageOutBox.Text = workOrder.MileageOut?.ToString();
+                    IsEstimateCheck.IsChecked = workOrder.IsEstimate;
+                    CustomerApprovedCheck.IsChecked = workOrder.CustomerApproved;
                     taxRate = workOrder.TaxRate;
                     discountRate = workOrder.DiscountRate;
                     TaxRateBox.Text = taxRate.ToString("F2");
@@ -450,6 +454,8 @@ namespace WorkshopSuite.Views
                         workOrder.AssignedTechnicianId = TechnicianCombo.SelectedValue as int?;
                         workOrder.ScheduledDate = ScheduledDatePicker.SelectedDate;
                         workOrder.Status = (WorkOrderStatus)StatusCombo.SelectedItem;
+                        if (workOrder.Status == WorkOrderStatus.Completed && workOrder.CompletedDate == null)
+                            workOrder.CompletedDate = DateTime.Now;
                         workOrder.Description = DescriptionBox.Text;
                         workOrder.CustomerConcerns = CustomerConcernsBox.Text;
                         workOrder.TechnicianNotes = TechnicianNotesBox.Text;

@@ -111,6 +111,7 @@ namespace WorkshopSuite.Views
                     existing.WorkOrderNumber = preview.WorkOrderNumber;
                     existing.PhoneNumber = preview.PhoneNumber;
                     existing.CreatedAt = preview.CreatedAt;
+                    NotificationsGrid.Items.Refresh();
                 }
                 else
                 {
