@@ -10,7 +10,7 @@ namespace WorkshopSuite.Views;
 
 public partial class ReportsWindow : Window
 {
-    private async Task LoadInventoryReport(WorkshopDbContext context)
+    private async Task LoadAllPartsReport(WorkshopDbContext context)
     {
         List<object> parts;
 

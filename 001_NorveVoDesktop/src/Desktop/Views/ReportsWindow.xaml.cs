@@ -52,7 +52,7 @@ namespace WorkshopSuite.Views
                             .Select(c => new AtRiskCustomerRow
                             {
                                 CustomerName = c.FirstName + " " + c.LastName,
-                                TotalSpent = c.WorkOrders.Sum(w => w.TotalAmount) ?? 0,
+                                TotalSpent = c.WorkOrders.Sum(w => (decimal?)w.TotalAmount) ?? 0,
                                 VisitCount = c.WorkOrders.Count,
                                 FirstVisit = c.WorkOrders.Min(w => (DateTime?)w.CreatedDate),
                                 LastVisit = c.WorkOrders.Max(w => (DateTime?)w.CreatedDate)
@@ -115,6 +115,18 @@ namespace WorkshopSuite.Views
                 MessageBox.Show($"Error generating at-risk customers report:\n\n{ex.Message}",
                     "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        private void GenerateAtRiskAnalytics_Click(object sender, RoutedEventArgs e) => GenerateAnalyticsReport();
+
+        private void HideAllGrids()
+        {
+            AnalyticsReportGrid.Visibility = Visibility.Collapsed;
+            InventoryReportResultsGrid.Visibility = Visibility.Collapsed;
+            TopCustomersResultsGrid.Visibility = Visibility.Collapsed;
+            JobTypeAnalysisResultsGrid.Visibility = Visibility.Collapsed;
+            AgingReceivablesResultsGrid.Visibility = Visibility.Collapsed;
+            RepeatCustomersResultsGrid.Visibility = Visibility.Collapsed;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace WorkshopSuite.Views
 {
     public partial class ReportsWindow : Window
     {
-        private async Task LoadInventoryReportAsync(WorkshopDbContext context)
+        private async Task LoadFastMovingReport(WorkshopDbContext context)
         {
             var thirtyDaysAgo = DateTime.Today.AddDays(-30);
 
@@ -23,7 +23,7 @@ namespace WorkshopSuite.Views
                 foreach (var p in inv)
                 {
                     var txs = await _tenantApiClient.GetStockHistoryAsync(p.PartId);
-                    int soldRecent = txs.Where(t => t.Type == 1 && t.TransactionDate >= thirtyDaysAgo)
+                    int soldRecent = txs.Where(t => (int)t.Type == 1 && t.TransactionDate >= thirtyDaysAgo)
                                         .Sum(t => t.Quantity);
                     if (soldRecent <= 0) continue;
                     rows.Add(new {

@@ -17,7 +17,7 @@ namespace WorkshopSuite.Views
 {
     public partial class ReportsWindow : Window
     {
-        private async Task LoadInventoryReportAsync(WorkshopDbContext context)
+        private async Task LoadHighValueReport(WorkshopDbContext context)
         {
             if (CloudModeHelper.IsCloudApiMode())
             {

@@ -15,7 +15,7 @@ namespace WorkshopSuite.Views
 {
     public partial class ReportsWindow : Window
     {
-        private async Task LoadInventoryReportAsync(WorkshopDbContext context)
+        private async Task LoadLowStockReport(WorkshopDbContext context)
         {
             // In cloud (API) mode, use the API client instead of local EF Core queries
             List<object> lowStock;

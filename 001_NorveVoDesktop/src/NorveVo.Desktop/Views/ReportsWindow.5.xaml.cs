@@ -14,7 +14,7 @@ namespace WorkshopSuite.Views;
 
 public partial class ReportsWindow : Window
 {
-    private async Task LoadInventoryReport(WorkshopDbContext context)
+    private async Task LoadSlowMovingReport(WorkshopDbContext context)
     {
         var sixMonthsAgo = DateTime.Today.AddMonths(-6);
 
@@ -27,7 +27,7 @@ public partial class ReportsWindow : Window
             {
                 var history = await _tenantApiClient.GetStockHistoryAsync(p.PartId);
                 var lastSale = history
-                    .Where(t => t.Type == TransactionType.Removed)
+                    .Where(t => t.Type == TransactionType.Sale)
                     .OrderByDescending(t => t.TransactionDate)
                     .Select(t => (DateTime?)t.TransactionDate)
                     .FirstOrDefault();
@@ -61,7 +61,7 @@ public partial class ReportsWindow : Window
                     UnitCost = p.CostPrice,
                     TotalValue = p.QuantityOnHand * p.CostPrice,
                     LastSale = context.StockTransactions
-                        .Where(t => t.PartId == p.PartId && t.Type == TransactionType.Removed)
+                        .Where(t => t.PartId == p.PartId && t.Type == TransactionType.Sale)
                         .OrderByDescending(t => t.TransactionDate)
                         .Select(t => (DateTime?)t.TransactionDate)
                         .FirstOrDefault()

@@ -210,7 +210,7 @@ namespace WorkshopSuite.Views
 
             if (searchTerm.Length >= 3)
             {
-                await LoadCustomerListAsync(searchTerm);
+                await SearchCustomersAsync(searchTerm);
             }
         }
 
@@ -228,7 +228,7 @@ namespace WorkshopSuite.Views
                 return;
             }
 
-            await LoadCustomerListAsync(searchTerm);
+            await SearchCustomersAsync(searchTerm);
         }
 
         private async Task LoadCustomerListAsync(string searchTerm)
@@ -297,7 +297,7 @@ namespace WorkshopSuite.Views
             await LoadCustomerHistoryAsync(customerId);
         }
 
-        private async Task LoadCustomerHistoryAsync(int customerId)
+        private async Task LoadCustomerItemHistoryAsync(int customerId)
         {
             try
             {
@@ -368,7 +368,7 @@ namespace WorkshopSuite.Views
 
         #region Financial Reports
 
-        private async void GenerateFinancialReport_Click(object sender, RoutedEventArgs e)
+        private async void GenerateFinancialReportGrouped_Click(object sender, RoutedEventArgs e)
         {
             if (FinancialFromDate.SelectedDate == null ||
                 FinancialToDate.SelectedDate == null)
@@ -464,7 +464,7 @@ namespace WorkshopSuite.Views
 
         #region Customer Insights Reports
 
-        private async void GenerateInventoryReport_Click(object sender, RoutedEventArgs e)
+        private async void GenerateInventoryItemsReport_Click(object sender, RoutedEventArgs e)
         {
             if (InventoryReportTypeCombo.SelectedItem is not ComboBoxItem selectedItem)
             {
@@ -515,7 +515,7 @@ namespace WorkshopSuite.Views
             }
         }
 
-        private async Task LoadLowStockReport(WorkshopDbContext context)
+        private async Task LoadLowStockItemsReport(WorkshopDbContext context)
         {
             var result = await context.InventoryParts
                 .Where(i => i.QuantityOnHand <= i.MinimumStockLevel)
@@ -539,7 +539,7 @@ namespace WorkshopSuite.Views
             InventoryReportResultsGrid.ItemsSource = result;
         }
 
-        private async Task LoadAllPartsReport(WorkshopDbContext context)
+        private async Task LoadAllItemsReport(WorkshopDbContext context)
         {
             var result = await context.InventoryParts
                 .OrderBy(i => i.PartNumber)
@@ -562,7 +562,7 @@ namespace WorkshopSuite.Views
             InventoryReportResultsGrid.ItemsSource = result;
         }
 
-        private async Task LoadHighValueReport(WorkshopDbContext context)
+        private async Task LoadHighValueItemsReport(WorkshopDbContext context)
         {
             var result = await context.InventoryParts
                 .OrderByDescending(i => i.QuantityOnHand * i.SellingPrice)
@@ -586,7 +586,7 @@ namespace WorkshopSuite.Views
             InventoryReportResultsGrid.ItemsSource = result;
         }
 
-        private async Task LoadFastMovingReport(WorkshopDbContext context)
+        private async Task LoadFastMovingItemsReport(WorkshopDbContext context)
         {
             var thirtyDaysAgo = System.DateTime.UtcNow.AddDays(-30);
 
@@ -625,7 +625,7 @@ namespace WorkshopSuite.Views
             InventoryReportResultsGrid.ItemsSource = ordered;
         }
 
-        private async Task LoadSlowMovingReport(WorkshopDbContext context)
+        private async Task LoadSlowMovingItemsReport(WorkshopDbContext context)
         {
             var ninetyDaysAgo = System.DateTime.UtcNow.AddDays(-90);
 

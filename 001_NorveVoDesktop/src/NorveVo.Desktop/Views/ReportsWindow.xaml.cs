@@ -60,7 +60,7 @@ public partial class ReportsWindow : Window
                 .Select(c => new RepeatCustomerRow
                 {
                     CustomerName = c.FirstName + " " + c.LastName,
-                    TotalSpent = c.WorkOrders.Sum(w => w.TotalAmount) ?? 0,
+                    TotalSpent = c.WorkOrders.Sum(w => (decimal?)w.TotalAmount) ?? 0,
                     VisitCount = c.WorkOrders.Count,
                     FirstVisit = c.WorkOrders.Min(w => (DateTime?)w.CreatedDate),
                     LastVisit = c.WorkOrders.Max(w => (DateTime?)w.CreatedDate)

@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
-using WorkshopSuite.Infrastructure.Api;
 using WorkshopSuite.Models;
 using WorkshopSuite.Services;
 using NorveVo.Core.Data;

@@ -118,10 +118,10 @@ namespace WorkshopSuite.Views
                     .Select(g => new
                     {
                         Period = $"{g.Key.Year}-{g.Key.Month:00}",
-                        WorkOrders = g.Count(),
-                        Revenue = g.Sum(w => w.TotalAmount).ToString("C"),
-                        Parts = g.Sum(w => partsTotals[w.WorkOrderId]).ToString("C"),
-                        Labor = g.Sum(w => laborTotals[w.WorkOrderId]).ToString("C"),
+                        WorkOrderCount = g.Count(),
+                        TotalRevenue = g.Sum(w => w.TotalAmount).ToString("C"),
+                        PartsRevenue = g.Sum(w => partsTotals[w.WorkOrderId]).ToString("C"),
+                        LaborRevenue = g.Sum(w => laborTotals[w.WorkOrderId]).ToString("C"),
                         AvgTicket = g.Average(w => w.TotalAmount).ToString("C")
                     })
                     .OrderBy(x => x.Period)

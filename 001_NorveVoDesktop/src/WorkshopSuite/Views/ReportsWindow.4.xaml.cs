@@ -51,7 +51,7 @@ namespace WorkshopSuite.Views
                         {
                             CustomerId = c.CustomerId,
                             CustomerName = c.FirstName + " " + c.LastName,
-                            TotalSpent = c.WorkOrders.Where(w => w.Status == NorveVo.Core.Models.Enums.WorkOrderStatus.Closed).Sum(w => (decimal?)w.TotalAmount) ?? 0,
+                            TotalSpent = c.WorkOrders.Where(w => w.Status == NorveVo.Core.Models.WorkOrderStatus.Completed).Sum(w => (decimal?)w.TotalAmount) ?? 0,
                             VisitCount = c.WorkOrders.Count,
                             FirstVisit = c.WorkOrders.Min(w => (DateTime?)w.CreatedDate),
                             LastVisit = c.WorkOrders.Max(w => (DateTime?)w.CreatedDate)
@@ -68,7 +68,7 @@ namespace WorkshopSuite.Views
                 var rankedCustomers = customerData
                     .Select(c =>
                     {
-                        var lastVisit = GetNullableDate(c.LastVisit);
+                        DateTime? lastVisit = GetNullableDate(c.LastVisit);
                         return new
                         {
                             CustomerName = c.CustomerName,
@@ -115,5 +115,7 @@ namespace WorkshopSuite.Views
                 MessageBox.Show("Error generating top customers report:\n\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
+
+        private async void GenerateTopCustomersAllTime_Click(object sender, RoutedEventArgs e) => await GenerateTopCustomersReportAsync();
     }
 }

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using WorkshopSuite.Services;
 using NorveVo.Core.Data;
 using NorveVo.Core.Models;
-using NorveVo.Core.Services;
 
 namespace WorkshopSuite.Views
 {
@@ -37,7 +36,7 @@ namespace WorkshopSuite.Views
                     var staff = await _tenantApiClient.GetStaffAsync(null, null, "active");
                     var technicians = staff.Where(s =>
                         Enum.TryParse<StaffRole>(s.Role, true, out var role) &&
-                        (role == StaffRole.Technician || role == StaffRole.Sales)).ToList();
+                        (role == StaffRole.Technician || role == StaffRole.ServiceAdvisor)).ToList();
 
                     var workOrders = await _tenantApiClient.SearchWorkOrdersAsync(null, "Completed", 200);
                     var completedWo = workOrders.Where(w =>
@@ -51,7 +50,7 @@ namespace WorkshopSuite.Views
                         var techId = detail.AssignedTechnicianId ?? 0;
                         if (techId == 0) continue;
 
-                        var labor = detail.Items.Where(i => IsItemType(i.ItemType, ItemType.LaborHour)).Sum(i => (decimal?)i.LaborHours ?? i.Quantity);
+                        var labor = detail.Items.Where(i => IsItemType(i.ItemType, ItemType.Labor)).Sum(i => (decimal?)i.LaborHours ?? i.Quantity);
                         if (!techStats.TryGetValue(techId, out var s)) s = (0, 0m, 0m, 0m);
                         s.jobs++;
                         s.labor += labor;
@@ -66,7 +65,7 @@ namespace WorkshopSuite.Views
                             var tech = technicians.FirstOrDefault(t => t.StaffId == kv.Key);
                             return new
                             {
-                                TechnicianName = tech != null ? $"{tech.FirstName} {tech.LastName}" : "Unknown",
+                                TechnicianName = tech != null ? tech.FullName : "Unknown",
                                 JobsCompleted = kv.Value.jobs,
                                 LaborHours = kv.Value.labor,
                                 Revenue = kv.Value.revenue,
@@ -84,7 +83,7 @@ namespace WorkshopSuite.Views
                     reportData = await context.Staff
                         .AsNoTracking()
                         .Where(s => s.IsActive && 
-                        (s.Role == NorveVo.Core.Models.StaffRole.Technician || s.Role == NorveVo.Core.Models.StaffRole.Sales))
+                        (s.Role == NorveVo.Core.Models.StaffRole.Technician || s.Role == NorveVo.Core.Models.StaffRole.ServiceAdvisor))
                         .Select(s => new
                         {
                             TechnicianName = s.FirstName + " " + s.LastName,
@@ -95,7 +94,7 @@ namespace WorkshopSuite.Views
                             LaborHours = context.WorkOrderItems
                                 .Where(i => i.WorkOrder != null && 
                                            i.WorkOrder.AssignedTechnicianId == s.StaffId &&
-                                           i.ItemType == NorveVo.Core.Models.ItemType.LaborHour &&
+                                           i.ItemType == NorveVo.Core.Models.ItemType.Labor &&
                                            i.WorkOrder.CompletedDate >= from && 
                                            i.WorkOrder.CompletedDate < to &&
                                            i.WorkOrder.Status == NorveVo.Core.Models.WorkOrderStatus.Completed)
@@ -104,12 +103,12 @@ namespace WorkshopSuite.Views
                                 .Where(w => w.CompletedDate >= from && 
                                            w.CompletedDate < to && 
                                            w.Status == NorveVo.Core.Models.WorkOrderStatus.Completed)
-                                .Sum(w => w.TotalAmount) ?? 0,
+                                .Sum(w => (decimal?)w.TotalAmount) ?? 0,
                             AvgTicket = s.AssignedWorkOrders
                                 .Where(w => w.CompletedDate >= from && 
                                            w.CompletedDate < to && 
                                            w.Status == NorveVo.Core.Models.WorkOrderStatus.Completed)
-                                .Average(w => w.TotalAmount) ?? 0
+                                .Average(w => (decimal?)w.TotalAmount) ?? 0
                         })
                         .Where(t => t.JobsCompleted > 0)
                         .OrderByDescending(t => t.Revenue)
@@ -146,5 +145,7 @@ namespace WorkshopSuite.Views
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
+
+        private async void RunTechnicianReport_Click(object sender, RoutedEventArgs e) => await RunTechnicianReportAsync();
     }
 }
