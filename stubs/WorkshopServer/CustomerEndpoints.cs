@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using NorveVo.Core.Data;
 using NorveVo.Core.Models;
 using WorkshopSuite.Models;
+using WorkshopSuite.Services;
 
 namespace WorkshopServer;
 
@@ -13,26 +14,12 @@ internal static class CustomerEndpoints
         tenant.MapGet("/customers", async (string? search, int? page, int? pageSize) =>
         {
             await using var db = new WorkshopDbContext();
-            var customers = await db.Customers.AsNoTracking().Include(c => c.WorkOrders).Where(c => c.IsActive)
-                .OrderBy(c => c.LastName).ThenBy(c => c.FirstName).ToListAsync();
-            var spent = await db.Payments.GroupBy(p => p.Invoice!.CustomerId)
-                .Select(g => new { CustomerId = g.Key, Amount = g.Sum(p => p.Amount) }).ToDictionaryAsync(x => x.CustomerId, x => x.Amount);
-            var vehicles = await db.Vehicles.GroupBy(v => v.CustomerId)
-                .Select(g => new { CustomerId = g.Key, Count = g.Count() }).ToDictionaryAsync(x => x.CustomerId, x => x.Count);
-
             var term = search?.Trim();
             var size = Math.Max(1, pageSize ?? 100);
-            return customers
-                .Where(c => string.IsNullOrEmpty(term) || new[] { c.FirstName, c.LastName, c.FullName, c.Email, c.PhoneNumber }
+            return (await DtoMapping.CustomerSummariesAsync(db))
+                .Where(c => string.IsNullOrEmpty(term) || new[] { c.FullName, c.Email, c.Phone }
                     .Any(f => f != null && f.Contains(term, StringComparison.OrdinalIgnoreCase)))
                 .Skip((Math.Max(1, page ?? 1) - 1) * size).Take(size)
-                .Select(c => new CustomerSummaryDto
-                {
-                    CustomerId = c.CustomerId, FullName = c.FullName, Email = c.Email, Phone = c.PhoneNumber,
-                    CreatedDate = c.CreatedDate, LastVisit = c.LastVisit,
-                    TotalSpent = spent.GetValueOrDefault(c.CustomerId), VehicleCount = vehicles.GetValueOrDefault(c.CustomerId),
-                    WorkOrderCount = c.WorkOrders.Count
-                })
                 .ToList();
         });
 

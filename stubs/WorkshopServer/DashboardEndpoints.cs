@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using NorveVo.Core.Data;
 using NorveVo.Core.Models;
 using WorkshopSuite.Models;
+using WorkshopSuite.Services;
 
 namespace WorkshopServer;
 
@@ -37,7 +38,7 @@ internal static class DashboardEndpoints
                 TechsWithActiveWork = await open.Where(w => w.AssignedTechnicianId != null).Select(w => w.AssignedTechnicianId).Distinct().CountAsync(),
                 JobBoard = (await open.AsNoTracking().Include(w => w.Customer).Include(w => w.Vehicle).Include(w => w.WorkOrderItems)
                         .OrderByDescending(w => w.CreatedDate).Take(8).ToListAsync())
-                    .Select(Mapping.WorkOrderSummary).ToList(),
+                    .Select(DtoMapping.WorkOrderSummary).ToList(),
                 Notifications = (await db.CustomerNotifications.AsNoTracking().Include(n => n.Customer).Include(n => n.WorkOrder)
                         .Where(n => n.Status == NotificationStatus.Pending).OrderBy(n => n.CreatedAt).Take(5).ToListAsync())
                     .Select(n => new NotificationPreviewDto

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using NorveVo.Core.Data;
 using NorveVo.Core.Models;
 using WorkshopSuite.Models;
+using WorkshopSuite.Services;
 
 namespace WorkshopServer;
 
@@ -15,7 +16,7 @@ internal static class InvoiceEndpoints
             await using var db = new WorkshopDbContext();
             return (await db.Invoices.AsNoTracking().Include(i => i.Customer).Include(i => i.WorkOrder)
                 .OrderByDescending(i => i.InvoiceDate).ThenByDescending(i => i.InvoiceId).Take(count ?? 50).ToListAsync())
-                .Select(Mapping.InvoiceSummary);
+                .Select(DtoMapping.InvoiceSummary);
         });
 
         tenant.MapGet("/invoices/{id:int}", async (int id) =>

@@ -8,6 +8,7 @@ using NorveVo.Core.Data;
 using NorveVo.Core.Models;
 using WorkshopSuite.Core.Services;
 using WorkshopSuite.Models;
+using WorkshopSuite.Services;
 
 namespace WorkshopServer;
 
@@ -129,7 +130,7 @@ internal static class LocalServerEndpoints
                     "out" => p.QuantityOnHand <= 0,
                     _ => true
                 })
-                .Select(Mapping.Part<InventoryPartSummaryDto>)
+                .Select(DtoMapping.Part<InventoryPartSummaryDto>)
                 .ToList();
         });
     }

@@ -1,27 +1,12 @@
 // Stand-in for the tenant API: entities of the desktop's database in the DTO shapes the clients read.
 using NorveVo.Core.Models;
 using WorkshopSuite.Models;
+using static WorkshopSuite.Services.DtoMapping;
 
 namespace WorkshopServer;
 
 internal static class Mapping
 {
-    public static string VehicleName(Vehicle? v) => v == null ? string.Empty : $"{v.Year} {v.Make} {v.Model}";
-
-    public static WorkOrderItemDto Item(WorkOrderItem i) => new()
-    {
-        WorkOrderItemId = i.WorkOrderItemId, ItemType = i.ItemType.ToString(), Description = i.Description,
-        Quantity = i.Quantity, UnitPrice = i.UnitPrice, Total = i.Total, Discount = i.Discount,
-        LaborHours = i.LaborHours, LaborRate = i.LaborRate
-    };
-
-    public static WorkOrderSummaryDto WorkOrderSummary(WorkOrder w) => new()
-    {
-        WorkOrderId = w.WorkOrderId, WorkOrderNumber = w.WorkOrderNumber, CreatedDate = w.CreatedDate,
-        CompletedDate = w.CompletedDate, Status = w.Status.ToString(), CustomerName = w.Customer?.FullName ?? string.Empty,
-        Vehicle = VehicleName(w.Vehicle), TotalAmount = w.TotalAmount, Items = w.WorkOrderItems.Select(Item).ToList()
-    };
-
     public static WorkOrderDetailDto WorkOrderDetail(WorkOrder w) => new()
     {
         WorkOrderId = w.WorkOrderId, WorkOrderNumber = w.WorkOrderNumber, CustomerId = w.CustomerId,
@@ -32,14 +17,6 @@ internal static class Mapping
         TechnicianNotes = w.TechnicianNotes, InternalNotes = w.Notes, MileageIn = w.MileageIn, MileageOut = w.MileageOut,
         TaxRate = w.TaxRate, DiscountRate = w.DiscountRate, IsEstimate = w.IsEstimate, CustomerApproved = w.CustomerApproved,
         Items = w.WorkOrderItems.Select(Item).ToList()
-    };
-
-    public static InvoiceSummaryDto InvoiceSummary(Invoice i) => new()
-    {
-        InvoiceId = i.InvoiceId, InvoiceNumber = i.InvoiceNumber, InvoiceDate = i.InvoiceDate,
-        CustomerName = i.Customer?.FullName ?? string.Empty, WorkOrderId = i.WorkOrderId,
-        WorkOrderNumber = i.WorkOrder?.WorkOrderNumber ?? string.Empty, TotalAmount = i.TotalAmount,
-        AmountPaid = i.AmountPaid, Balance = i.Balance, Status = i.Status, IsOverdue = i.IsOverdue
     };
 
     public static InvoiceDetailDto InvoiceDetail(Invoice i) => new()
@@ -82,14 +59,6 @@ internal static class Mapping
         ServiceRecordId = r.ServiceRecordId, VehicleId = r.VehicleId, ServiceDate = r.ServiceDate, ServiceType = r.ServiceType,
         Description = r.Description, MileageAtService = r.MileageAtService, Cost = r.Cost, PerformedBy = r.PerformedBy,
         TechnicianId = r.TechnicianId, PartsUsed = r.PartsUsed, Notes = r.Notes
-    };
-
-    public static T Part<T>(InventoryPart p) where T : InventoryPartSummaryDto, new() => new()
-    {
-        PartId = p.PartId, PartNumber = p.PartNumber, PartName = p.PartName, Category = p.Category,
-        QuantityOnHand = p.QuantityOnHand, MinimumStockLevel = p.MinimumStockLevel, ReorderQuantity = p.ReorderQuantity,
-        CostPrice = p.CostPrice, SellingPrice = p.SellingPrice, Location = p.Location, Supplier = p.Supplier,
-        CreatedDate = p.CreatedDate, LastRestocked = p.LastRestocked
     };
 
     public static InventoryPartDetailDto PartDetail(InventoryPart p)

@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using NorveVo.Core.Data;
 using NorveVo.Core.Models;
 using WorkshopSuite.Models;
+using WorkshopSuite.Services;
 
 namespace WorkshopServer;
 
@@ -64,7 +65,7 @@ internal static class ReportEndpoints
                 .Take(200)
                 .Select(v => new VehicleReportRowDto
                 {
-                    CustomerName = v.Customer.FullName, Vehicle = Mapping.VehicleName(v), LicensePlate = v.LicensePlate, Vin = v.VIN,
+                    CustomerName = v.Customer.FullName, Vehicle = DtoMapping.VehicleName(v), LicensePlate = v.LicensePlate, Vin = v.VIN,
                     LastServiceDate = v.LastServiceDate, WorkOrderCount = v.WorkOrders.Count
                 })
                 .ToList();

@@ -30,7 +30,7 @@ internal static class WorkOrderEndpoints
                     w.WorkOrderNumber, w.Customer.FullName, w.Vehicle.Make, w.Vehicle.Model, w.Vehicle.LicensePlate, w.Description
                 }.Any(f => f != null && f.Contains(term, StringComparison.OrdinalIgnoreCase)))
                 .Take(count ?? 50)
-                .Select(Mapping.WorkOrderSummary);
+                .Select(DtoMapping.WorkOrderSummary);
             return Results.Ok(list);
         });
 
@@ -96,7 +96,7 @@ internal static class WorkOrderEndpoints
                 {
                     WorkOrderId = id, CustomerId = workOrder.CustomerId, NotificationType = NotificationType.VehicleReady,
                     Status = NotificationStatus.Pending, PhoneNumber = workOrder.Customer.PhoneNumber, Email = workOrder.Customer.Email,
-                    Message = $"Good news! Your {Mapping.VehicleName(workOrder.Vehicle)} is ready for pickup. Work Order: {workOrder.WorkOrderNumber}"
+                    Message = $"Good news! Your {DtoMapping.VehicleName(workOrder.Vehicle)} is ready for pickup. Work Order: {workOrder.WorkOrderNumber}"
                 };
                 db.CustomerNotifications.Add(notification);
             }

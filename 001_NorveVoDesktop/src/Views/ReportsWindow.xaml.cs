@@ -16,9 +16,9 @@ namespace WorkshopSuite.Views;
 
 public partial class ReportsWindow : Window
 {
-    private readonly ReportsViewModel _viewModel;
+    private ReportsViewModel _viewModel = null!;
 
-    public ReportsWindow(ReportsViewModel viewModel)
+    private void InitializeViewModel(ReportsViewModel viewModel)
     {
         InitializeComponent();
         _viewModel = viewModel;
@@ -31,7 +31,7 @@ public partial class ReportsWindow : Window
         await _viewModel.LoadDataAsync();
     }
 
-    private async void GenerateFinancialReport_Click(object sender, RoutedEventArgs e)
+    private async void GenerateFinancialTransactions_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -61,7 +61,7 @@ public partial class ReportsWindow : Window
         ShowToast("CSV export is on the Roadmap", "ToastInfo");
     }
 
-    private async void ExportFinancialPdf_Click(object sender, RoutedEventArgs e)
+    private async void ExportFinancialTransactionsPdf_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -224,7 +224,7 @@ public partial class ReportsWindow : Window
             container.PaddingVertical(2);
     }
 
-    private async void GenerateTechnicianReport_Click(object sender, RoutedEventArgs e)
+    private async void GenerateTechnicianReportVm_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -243,7 +243,7 @@ public partial class ReportsWindow : Window
         }
     }
 
-    private async void GenerateInventoryReport_Click(object sender, RoutedEventArgs e)
+    private async void GenerateInventoryReportVm_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -266,7 +266,7 @@ public partial class ReportsWindow : Window
         }
     }
 
-    private async void GenerateTopCustomers_Click(object sender, RoutedEventArgs e)
+    private async void GenerateTopCustomersVm_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -279,7 +279,7 @@ public partial class ReportsWindow : Window
         }
     }
 
-    private async void GenerateRepeatCustomers_Click(object sender, RoutedEventArgs e)
+    private async void GenerateRepeatCustomersVm_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -302,7 +302,7 @@ public partial class ReportsWindow : Window
         }
     }
 
-    private async void GenerateAtRiskCustomers_Click(object sender, RoutedEventArgs e)
+    private async void GenerateAtRiskCustomersVm_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -326,13 +326,13 @@ public partial class ReportsWindow : Window
         }
     }
 
-    private void CustomerSearchBox_TextChanged(object sender, TextChangedEventArgs e)
+    private void CustomerSearchBoxVm_TextChanged(object sender, TextChangedEventArgs e)
     {
         var customers = _viewModel.SearchCustomers(CustomerSearchBox.Text);
         CustomerListGrid.ItemsSource = customers;
     }
 
-    private void CustomerSearchBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void CustomerSearchBoxVm_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         if (e.Key == System.Windows.Input.Key.Down && CustomerListGrid.Items.Count > 0)
         {
@@ -341,7 +341,7 @@ public partial class ReportsWindow : Window
         }
     }
 
-    private async void LoadCustomerHistory_Click(object sender, RoutedEventArgs e)
+    private async void LoadCustomerHistoryVm_Click(object sender, RoutedEventArgs e)
     {
         if (CustomerListGrid.SelectedItem is not Data.CustomerDto selectedCustomer)
         {
@@ -354,8 +354,21 @@ public partial class ReportsWindow : Window
         CustomerHistorySummary.Text = $"Łącznie wizyt: {_viewModel.TotalCustomerOrders}, Łączne przychody: {_viewModel.LifetimeValue:C}";
     }
 
-    private void BackToDashboard_Click(object sender, RoutedEventArgs e)
+    private void BackToDashboardVm_Click(object sender, RoutedEventArgs e)
     {
         Close();
     }
+
+    private void ShowToast(string message, string styleKey)
+    {
+        MessageBox.Show(this, message, Title, MessageBoxButton.OK, styleKey == "ToastError" ? MessageBoxImage.Error : MessageBoxImage.Information);
+    }
+
+    private static string? BuildDateRangeSubtitle(DateTime? from, DateTime? to) => (from, to) switch
+    {
+        (null, null) => null,
+        (_, null) => $"From {from:yyyy-MM-dd}",
+        (null, _) => $"To {to:yyyy-MM-dd}",
+        _ => $"{from:yyyy-MM-dd} - {to:yyyy-MM-dd}"
+    };
 }

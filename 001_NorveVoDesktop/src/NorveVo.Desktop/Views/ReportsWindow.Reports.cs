@@ -11,6 +11,7 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using WorkshopSuite.Services;
+using WorkshopSuite.ViewModels;
 using NorveVo.Core.Data;
 using NorveVo.Core.Models;
 
@@ -177,6 +178,10 @@ namespace WorkshopSuite.Views
         {
             InitializeComponent();
             InitializeDates();
+            InitializeLocalApiOverview();
+            InitializeQuickReports();
+            InitializeViewModel(new ReportsViewModel());
+            InitializeStockReports(new ReportService());
         }
 
         #region Initialization

@@ -8,7 +8,7 @@ namespace WorkshopSuite.Views
 {
     public partial class ReportsWindow : Window
     {
-        public ReportsWindow()
+        private void InitializeLocalApiOverview()
         {
             InitializeComponent();
             StatusText.Text = $"Connected to: {LocalApiService.ServerAddress}";

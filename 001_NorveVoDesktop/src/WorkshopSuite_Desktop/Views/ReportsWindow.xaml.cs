@@ -22,7 +22,7 @@ public partial class ReportsWindow : Window
     private List<InvoiceSummaryDto> _filteredInvoices = [];
     private List<InventoryPartSummaryDto> _inventoryParts = [];
 
-    public ReportsWindow()
+    private void InitializeQuickReports()
     {
         InitializeComponent();
         Log.Info("ReportsWindow constructed.");
@@ -215,17 +215,17 @@ public partial class ReportsWindow : Window
     private void ShowInventoryReport()
     {
         var parts = _inventoryParts ?? [];
-        var lowStock = parts.Where(p => p.QuantityOnHand <= p.ReorderLevel).ToList();
-        var totalValue = parts.Sum(p => p.QuantityOnHand * p.UnitCost);
+        var lowStock = parts.Where(p => p.QuantityOnHand <= p.MinimumStockLevel).ToList();
+        var totalValue = parts.Sum(p => p.QuantityOnHand * p.CostPrice);
 
         var data = parts.Select(p => new
         {
-            SKU = p.Sku,
-            Name = p.Name,
+            SKU = p.PartNumber,
+            Name = p.PartName,
             Category = p.Category.ToString(),
             OnHand = p.QuantityOnHand,
-            Reorder = p.ReorderLevel,
-            Cost = p.UnitCost.ToString("C"),
+            Reorder = p.MinimumStockLevel,
+            Cost = p.CostPrice.ToString("C"),
             Supplier = p.Supplier,
         });
 
@@ -270,23 +270,23 @@ public partial class ReportsWindow : Window
     {
         var parts = _inventoryParts ?? [];
         var lowStock = parts
-            .Where(p => p.QuantityOnHand <= p.ReorderLevel)
-            .OrderBy(p => p.QuantityOnHand - p.ReorderLevel)
+            .Where(p => p.QuantityOnHand <= p.MinimumStockLevel)
+            .OrderBy(p => p.QuantityOnHand - p.MinimumStockLevel)
             .ToList();
 
         var data = lowStock.Select(p => new
         {
-            SKU = p.Sku,
-            Name = p.Name,
+            SKU = p.PartNumber,
+            Name = p.PartName,
             Category = p.Category.ToString(),
             OnHand = p.QuantityOnHand,
-            Reorder = p.ReorderLevel,
-            Shortage = p.ReorderLevel - p.QuantityOnHand,
+            Reorder = p.MinimumStockLevel,
+            Shortage = p.MinimumStockLevel - p.QuantityOnHand,
             Supplier = p.Supplier,
         });
 
         ReportResultsGrid.ItemsSource = data.ToList();
-        SummaryText.Text = $"{lowStock.Count} items at or below reorder level  |  Total shortage: {lowStock.Sum(p => p.ReorderLevel - p.QuantityOnHand)}";
+        SummaryText.Text = $"{lowStock.Count} items at or below reorder level  |  Total shortage: {lowStock.Sum(p => p.MinimumStockLevel - p.QuantityOnHand)}";
     }
 
     private void ShowRevenueByService()
@@ -327,8 +327,8 @@ public partial class ReportsWindow : Window
                 Name = c.FullName,
                 TotalSpent = c.TotalSpent,
                 Orders = c.WorkOrderCount,
-                FirstVisit = c.FirstVisitDate,
-                LastVisit = c.LastVisitDate,
+                FirstVisit = c.CreatedDate,
+                LastVisit = c.LastVisit,
             })
             .ToList();
 
@@ -348,12 +348,12 @@ public partial class ReportsWindow : Window
 
         var data = repeatCustomers
             .OrderByDescending(c => c.WorkOrderCount)
-            .Select(c => new RepeatCustomerRow(
+            .Select(c => new RepeatVisitRow(
                 c.FullName,
                 string.IsNullOrWhiteSpace(c.Phone) ? "N/A" : c.Phone,
                 c.WorkOrderCount,
-                c.FirstVisitDate?.ToString("yyyy-MM-dd") ?? "N/A",
-                c.LastVisitDate?.ToString("yyyy-MM-dd") ?? "N/A",
+                c.CreatedDate.ToString("yyyy-MM-dd"),
+                c.LastVisit?.ToString("yyyy-MM-dd") ?? "N/A",
                 c.TotalSpent));
 
         ReportResultsGrid.ItemsSource = data.ToList();
@@ -572,17 +572,23 @@ public partial class ReportsWindow : Window
 
     private void HideMessage() => MessagePanel.Visibility = Visibility.Collapsed;
 
+    private static string GetCategoryName(string itemType) =>
+        IsItemType(itemType, ItemType.Part) ? "Parts"
+        : IsItemType(itemType, ItemType.Labor) ? "Labor"
+        : IsItemType(itemType, ItemType.Service) ? "Services"
+        : "Other";
+
     // ==================================================================
     // RECORD MODELS
     // ==================================================================
 
-    private record RepeatCustomerRow(string Name, string Phone, int Visits, string FirstVisit, string LastVisit, decimal TotalSpent);
+    private record RepeatVisitRow(string Name, string Phone, int Visits, string FirstVisit, string LastVisit, decimal TotalSpent);
 
     // ==================================================================
     // NAME SPLITTING HELPERS
     // ==================================================================
 
-    private static string ExtractFirstName(string fullName)
+    private static string SplitFirstName(string fullName)
     {
         if (string.IsNullOrWhiteSpace(fullName))
             return "";
@@ -591,7 +597,7 @@ public partial class ReportsWindow : Window
         return words.Length > 0 ? words[0] : "";
     }
 
-    private static string ExtractLastName(string fullName)
+    private static string SplitLastName(string fullName)
     {
         if (string.IsNullOrWhiteSpace(fullName))
             return "";

@@ -31,3 +31,14 @@ public sealed class TechnicianReportRowDto
     public decimal Revenue { get; set; }
     public decimal AvgTicket { get; set; }
 }
+
+/// <summary>The local web server's inventory total, as currency text.</summary>
+public sealed class InventorySummaryDto
+{
+    public string TotalValue { get; set; } = string.Empty;
+}
+
+/// <summary>Appointments are not part of this workshop's data; the reports' store of them stays empty.</summary>
+public sealed class AppointmentSummaryDto
+{
+}

@@ -16,18 +16,18 @@ namespace WorkshopSuite.Views
 {
     public partial class ReportsWindow : Window
     {
-        private readonly IReportService _reportService;
+        private IReportService _reportService = null!;
         private CancellationTokenSource? _reportCts;
         private bool _reportRunning;
 
-        public ReportsWindow(IReportService reportService)
+        private void InitializeStockReports(IReportService reportService)
         {
             _reportService = reportService;
             InitializeComponent();
-            Loaded += ReportsWindow_Loaded;
+            Loaded += StockReports_Loaded;
         }
 
-        private void ReportsWindow_Loaded(object sender, RoutedEventArgs e)
+        private void StockReports_Loaded(object sender, RoutedEventArgs e)
         {
             EndDatePicker.SelectedDate = DateTime.Today;
             StartDatePicker.SelectedDate = DateTime.Today.AddMonths(-1);
@@ -393,7 +393,7 @@ namespace WorkshopSuite.Views
         {
             if (!TryGetDateRange(out var start, out var end)) return;
             var rows = (await _reportService.GetStockActivityReportAsync(start.Value, end.Value)).ToList();
-            var soldInclVat = rows.Where(x => x.Type == NorveVo.Core.Models.TransactionType.Out).Sum(x => x.TotalValue);
+            var soldInclVat = rows.Where(x => x.Type == NorveVo.Core.Models.TransactionType.Sale).Sum(x => x.TotalValue);
             ActivityGrid.ItemsSource = rows;
             StatementSeriesPanel.Visibility = Visibility.Visible;
             StatementSeries.ItemsSource = BuildStockMovementSeries(rows, start.Value, end.Value);
@@ -444,6 +444,22 @@ namespace WorkshopSuite.Views
             TyreSalesGrid.ItemsSource = rowList;
             LowStockText.Text = $"Tyre sales: {rowList.Count} rows ({start:d} - {end:d}), ex VAT: {rowList.Sum(r => r.TyreSalePrice):C}";
         }
+
+        /// <summary>One point per day of the range: that day's moved quantity and value.</summary>
+        private List<StockMovementPoint> BuildStockMovementSeries(IEnumerable<WorkshopSuite.Services.Reports.StockActivityRow> rows, DateTime start, DateTime end)
+        {
+            var byDay = rows.GroupBy(r => r.TransactionDate.Date).ToDictionary(g => g.Key, g => (Quantity: g.Sum(r => r.Quantity), Value: g.Sum(r => r.TotalValue)));
+            var points = new List<StockMovementPoint>();
+            for (var day = start.Date; day <= end.Date; day = day.AddDays(1))
+            {
+                var (quantity, value) = byDay.GetValueOrDefault(day);
+                points.Add(new StockMovementPoint(day, quantity, value));
+            }
+
+            return points;
+        }
+
+        public sealed record StockMovementPoint(DateTime Date, int Quantity, decimal Value);
 
         private void CancelReport_Click(object sender, RoutedEventArgs e)
         {
