@@ -182,6 +182,7 @@ namespace WorkshopSuite.Views
             InitializeQuickReports();
             InitializeViewModel(new ReportsViewModel());
             InitializeStockReports(new ReportService());
+            InitializeIntelligenceTabs();
         }
 
         #region Initialization

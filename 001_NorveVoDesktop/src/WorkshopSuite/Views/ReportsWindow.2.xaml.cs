@@ -23,7 +23,7 @@ namespace WorkshopSuite.Views
         {
             QuestPDF.Settings.License = LicenseType.Community;
         }
-        public ReportsWindow()
+        private void InitializeIntelligenceTabs()
         {
             InitializeComponent();
             CmbUsageRange.SelectedIndex = 1; // Default 30 days
@@ -371,15 +371,15 @@ namespace WorkshopSuite.Views
 
                         foreach (var item in items)
                         {
-                            var gross = decimal.TryParse(item.Gross?.ToString()?.Replace("$", "")?.Replace(",", ""), out var g) ? g : 0;
+                            var gross = decimal.TryParse(item.Gross?.ToString()?.Replace("$", "")?.Replace(",", ""), out decimal g) ? g : 0;
                             total += gross;
                             
-                            var qty = decimal.TryParse(item.Unit?.ToString()?.Replace("$", "")?.Replace(",", ""), out var u) ? u : 1;
+                            var qty = decimal.TryParse(item.Unit?.ToString()?.Replace("$", "")?.Replace(",", ""), out decimal u) ? u : 1;
                             
-                            var wsPrice = decimal.TryParse(item.WS?.ToString()?.Replace("$", "")?.Replace(",", ""), out var ws) ? ws : 0;
+                            var wsPrice = decimal.TryParse(item.WS?.ToString()?.Replace("$", "")?.Replace(",", ""), out decimal ws) ? ws : 0;
                             wsSum += wsPrice;
                             
-                            var factoryPrice = decimal.TryParse(item.BF?.ToString()?.Replace("$", "")?.Replace(",", ""), out var bf) ? bf : 0;
+                            var factoryPrice = decimal.TryParse(item.BF?.ToString()?.Replace("$", "")?.Replace(",", ""), out decimal bf) ? bf : 0;
                             factSum += factoryPrice;
                             
                             var type = item.Type?.ToString() ?? "";
@@ -424,17 +424,17 @@ namespace WorkshopSuite.Views
 
                             foreach (var item in items)
                             {
-                                table.Cell().Element(Cell).Text(item.Date?.ToString("yyyy-MM-dd") ?? "");
-                                table.Cell().Element(Cell).Text(item.Part ?? "");
-                                table.Cell().Element(Cell).Text(item.Sku ?? "");
-                                table.Cell().Element(Cell).Text(item.Unit ?? "");
-                                table.Cell().Element(Cell).Text(item.WS?.ToString() ?? "");
-                                table.Cell().Element(Cell).Text(item.WSPct?.ToString() ?? "");
-                                table.Cell().Element(Cell).Text(item.BF?.ToString() ?? "");
-                                table.Cell().Element(Cell).Text(item.BFPct?.ToString() ?? "");
-                                table.Cell().Element(Cell).Text(item.Gross ?? "");
-                                table.Cell().Element(Cell).Text(item.GrossPct ?? "");
-                                table.Cell().Element(Cell).Text(item.Type ?? "");
+                                table.Cell().Element(Cell).Text($"{item.Date?.ToString("yyyy-MM-dd") ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.Part ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.Sku ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.Unit ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.WS?.ToString() ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.WSPct?.ToString() ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.BF?.ToString() ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.BFPct?.ToString() ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.Gross ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.GrossPct ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.Type ?? ""}");
                             }
                         });
                     });
@@ -552,13 +552,13 @@ namespace WorkshopSuite.Views
 
                             foreach (var item in list)
                             {
-                                table.Cell().Element(Cell).Text(item.Date?.ToString("yyyy-MM-dd") ?? "");
-                                table.Cell().Element(Cell).Text(item.CaseNumber ?? "");
-                                table.Cell().Element(Cell).Text(item.Part ?? "");
-                                table.Cell().Element(Cell).Text(item.QtyCharged ?? "");
-                                table.Cell().Element(Cell).Text(item.Wholesale ?? "");
-                                table.Cell().Element(Cell).Text(item.BelowFloor ?? "");
-                                table.Cell().Element(Cell).Text(item.Gross ?? "");
+                                table.Cell().Element(Cell).Text($"{item.Date?.ToString("yyyy-MM-dd") ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.CaseNumber ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.Part ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.QtyCharged ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.Wholesale ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.BelowFloor ?? ""}");
+                                table.Cell().Element(Cell).Text($"{item.Gross ?? ""}");
                             }
                         });
                     });
@@ -621,26 +621,25 @@ namespace WorkshopSuite.Views
                 using var context = new WorkshopDbContext();
                 var oneYearAgo = DateTime.Today.AddYears(-1);
                 var allCustomersData = await context.Customers
-                    .Include(c => c.InsuranceJobs)
-                    .Include(c => c.ShopJobs)
-                    .Where(c => c.InsuranceJobs.Count > 1 || c.ShopJobs.Count > 1) // Regular customers only
+                    .Include(c => c.WorkOrders)
+                    .Where(c => c.WorkOrders.Count > 1) // Regular customers only
                     .ToListAsync();
 
-                var atRiskRegulars = new System.Collections.Generic.List<AtRiskCustomerRow>();
+                var atRiskRegulars = new System.Collections.Generic.List<AtRiskRegularRow>();
                 foreach (var customer in allCustomersData)
                 {
-                    var allJobs = customer.InsuranceJobs.Concat(customer.ShopJobs).ToList();
-                    var lastVisit = allJobs.Max(j => (DateTime?)j.CreatedAt);
+                    var allJobs = customer.WorkOrders.ToList();
+                    var lastVisit = allJobs.Max(j => (DateTime?)j.CreatedDate);
                     
                     // At risk = 6+ months since last visit
                     if (lastVisit.HasValue && lastVisit.Value < sixMonthsAgo)
                     {
-                        var firstVisit = allJobs.Min(j => (DateTime?)j.CreatedAt);
-                        var totalSpent = allJobs.Sum(j => j.BillingAmount ?? j.InvoiceAmount ?? 0);
+                        var firstVisit = allJobs.Min(j => (DateTime?)j.CreatedDate);
+                        var totalSpent = allJobs.Sum(j => j.TotalAmount);
                         
-                        atRiskRegulars.Add(new AtRiskCustomerRow
+                        atRiskRegulars.Add(new AtRiskRegularRow
                         {
-                            CustomerName = customer.Name ?? "Unknown",
+                            CustomerName = customer.FullName ?? "Unknown",
                             TotalSpent = totalSpent,
                             VisitCount = allJobs.Count,
                             FirstVisit = firstVisit,
@@ -796,6 +795,28 @@ namespace WorkshopSuite.Views
 
         #region Helpers
 
+        private Window? GetOwner() => this;
+
+        /// <summary>Payments per day in the financial tab's range; empty when the database cannot be read.</summary>
+        private Dictionary<DateTime, decimal> LoadDailyRevenueSafe()
+        {
+            try
+            {
+                var from = (DpFinFrom.SelectedDate ?? DateTime.Today.AddDays(-30)).Date;
+                var to = (DpFinTo.SelectedDate ?? DateTime.Today).Date.AddDays(1);
+                using var context = new WorkshopDbContext();
+                return context.Payments.AsNoTracking()
+                    .Where(p => p.PaymentDate >= from && p.PaymentDate < to)
+                    .AsEnumerable()
+                    .GroupBy(p => p.PaymentDate.Date)
+                    .ToDictionary(g => g.Key, g => g.Sum(p => p.Amount));
+            }
+            catch (Exception)
+            {
+                return new Dictionary<DateTime, decimal>();
+            }
+        }
+
         private string FormatPercent(decimal pct)
         {
             var result = pct.ToString("P2");
@@ -805,7 +826,7 @@ namespace WorkshopSuite.Views
         }
 
         // Helper class for at-risk customers
-        public class AtRiskCustomerRow
+        public class AtRiskRegularRow
         {
             public string CustomerName { get; set; } = string.Empty;
             public decimal TotalSpent { get; set; }
