@@ -174,9 +174,9 @@ namespace QuestPDF.Fluent
 
         public static void Element(this IContainer container, Action<IContainer> handler) => handler(container);
 
-        public static IContainer AlignLeft(this IContainer container) => Wrap(container, new AlignElement(TextAlign.Left));
-        public static IContainer AlignCenter(this IContainer container) => Wrap(container, new AlignElement(TextAlign.Center));
-        public static IContainer AlignRight(this IContainer container) => Wrap(container, new AlignElement(TextAlign.Right));
+        public static IContainer AlignLeft(this IContainer container) => Wrap(container, new ContextElement(c => c.Align = TextAlign.Left));
+        public static IContainer AlignCenter(this IContainer container) => Wrap(container, new ContextElement(c => c.Align = TextAlign.Center));
+        public static IContainer AlignRight(this IContainer container) => Wrap(container, new ContextElement(c => c.Align = TextAlign.Right));
 
         public static IContainer Height(this IContainer container, float value) => Wrap(container, new HeightElement(value));
         public static IContainer Height(this IContainer container, float value, Unit unit) => Wrap(container, new HeightElement(Units.ToPoints(value, unit)));
@@ -202,7 +202,10 @@ namespace QuestPDF.Fluent
         public static IContainer Background(this IContainer container, string color) => Wrap(container, new BackgroundElement(color));
 
         public static IContainer DefaultTextStyle(this IContainer container, Func<TextStyle, TextStyle> handler)
-            => Wrap(container, new StyleElement(handler(TextStyle.Default)));
+        {
+            var style = handler(TextStyle.Default);
+            return Wrap(container, new ContextElement(c => c.Style = style.Over(c.Style)));
+        }
 
         public static ImageDescriptor Image(this IContainer container, byte[] imageData)
         {

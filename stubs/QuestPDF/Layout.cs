@@ -120,7 +120,8 @@ namespace QuestPDF.Fluent
             => Inner.Draw(context, x, y, width, height);
     }
 
-    internal sealed class AlignElement(TextAlign align) : Decorator
+    /// <summary>Sets the text alignment or default text style inherited by what it holds.</summary>
+    internal sealed class ContextElement(Action<DrawContext> apply) : Decorator
     {
         public override double Measure(DrawContext context, double width) => With(context, () => Inner.Measure(context, width));
 
@@ -129,26 +130,10 @@ namespace QuestPDF.Fluent
 
         private double With(DrawContext context, Func<double> action)
         {
-            var previous = context.Align;
-            context.Align = align;
+            var (style, align) = (context.Style, context.Align);
+            apply(context);
             try { return action(); }
-            finally { context.Align = previous; }
-        }
-    }
-
-    internal sealed class StyleElement(TextStyle style) : Decorator
-    {
-        public override double Measure(DrawContext context, double width) => With(context, () => Inner.Measure(context, width));
-
-        public override void Draw(DrawContext context, double x, double y, double width, double height)
-            => With(context, () => { Inner.Draw(context, x, y, width, height); return 0d; });
-
-        private double With(DrawContext context, Func<double> action)
-        {
-            var previous = context.Style;
-            context.Style = style.Over(previous);
-            try { return action(); }
-            finally { context.Style = previous; }
+            finally { (context.Style, context.Align) = (style, align); }
         }
     }
 
