@@ -42,7 +42,7 @@ internal static class Mapping
     {
         CustomerId = c.CustomerId, FirstName = c.FirstName, LastName = c.LastName, Email = c.Email, Phone = c.PhoneNumber,
         Address = c.Address, City = c.City, Province = c.Province, PostalCode = c.PostalCode, Notes = c.Notes,
-        CreatedDate = c.CreatedDate, LastVisit = c.LastVisit,
+        CreatedDate = c.CreatedDate, LastVisit = c.WorkOrders.Max(w => (DateTime?)w.CreatedDate),
         WorkOrders = c.WorkOrders.OrderByDescending(w => w.CreatedDate).Select(WorkOrderSummary).ToList(),
         Invoices = invoices.OrderByDescending(i => i.InvoiceDate).Select(InvoiceSummary).ToList()
     };

@@ -33,8 +33,14 @@ public class ReportDataTests
             invoice.InvoiceItems.Add(new InvoiceItem { ItemType = InvoiceItemType.Labor, Description = "Install", Quantity = 1, UnitPrice = 100m });
             invoice.InvoiceItems.Add(new InvoiceItem { ItemType = InvoiceItemType.Fee, Description = "Shop fee", Quantity = 1, UnitPrice = 15m });
             var archived = new Invoice { Customer = customer, WorkOrder = Job(customer, vehicle, 99m, DateTime.Today), InvoiceNumber = "INV-00002", InvoiceDate = DateTime.Today, Status = InvoiceStatus.Cancelled, TotalAmount = 99m };
+            var check = Job(customer, vehicle, 40m, DateTime.Today, sam);
+            check.WorkOrderItems.Add(new WorkOrderItem { ItemType = ItemType.Labor, Description = "Check", Quantity = 1, LaborHours = 1m, Total = 40m });
+            var second = new Invoice { Customer = customer, WorkOrder = check, InvoiceNumber = "INV-00003", InvoiceDate = DateTime.Today, TotalAmount = 40m };
+            second.InvoiceItems.Add(new InvoiceItem { ItemType = InvoiceItemType.Labor, Description = "Check", Quantity = 1, UnitPrice = 40m });
+            var cancelled = Job(customer, vehicle, 999m, DateTime.Today);
+            cancelled.Status = WorkOrderStatus.Cancelled;
             var part = new InventoryPart { PartNumber = "BP-1", PartName = "Brake pads", CostPrice = 20m, SellingPrice = 50m, QuantityOnHand = 8 };
-            db.AddRange(invoice, archived, part);
+            db.AddRange(invoice, archived, second, cancelled, part);
             db.SaveChanges();
             workOrderId = job.WorkOrderId;
             db.StockTransactions.AddRange(
@@ -45,21 +51,21 @@ public class ReportDataTests
         }
 
         var report = await Reports.GetFinancialReportAsync(DateTime.Today.AddDays(-1), DateTime.Today);
-        var parts = Assert.Single(report.PartsRev);
+        var parts = report.PartsRev.Single(p => p.InvoiceNum == "INV-00001");
         Assert.Equal(("INV-00001", "Sam Lee", 3, 100m, 15m, 236.25m), (parts.InvoiceNum, parts.Tech, parts.Items, parts.PartsOnly, parts.FeesOnly, parts.Total));
         Assert.Equal((40m, 60m), (parts.Cost, parts.Gross));
         Assert.Equal((40m, 60m, 0.6m), (report.TotalCost, report.GrossProfit, report.GrossPct));
-        var labor = Assert.Single(report.LaborRev);
+        var labor = report.LaborRev.Single(l => l.InvoiceNum == "INV-00001");
         Assert.Equal((1m, 100m), (labor.Hours, labor.Amount));
         var technician = Assert.Single(report.LaborParams);
-        Assert.Equal(("STF-004", 1.5m, 1m, -0.5m, 1, 1), (technician.TechNum, technician.ProductiveHours, technician.InvoiceHours, technician.Variance, technician.InvoicesCount, technician.JobsCount));
+        Assert.Equal(("STF-004", 2.5m, 2m, -0.5m, 276.25m, 2, 2), (technician.TechNum, technician.ProductiveHours, technician.InvoiceHours, technician.Variance, technician.RevenueAmount, technician.InvoicesCount, technician.JobsCount));
         Assert.Empty((await Reports.GetFinancialReportAsync(DateTime.Today.AddDays(1), DateTime.Today.AddDays(2))).PartsRev);
 
         var usage = Assert.Single(await Reports.GetUsageReportAsync(30));
         Assert.Equal((10, 2, 8), (usage.QuantityIn, usage.QuantityOut, usage.Net));
 
         var vin = Assert.Single(await Reports.GetVinReportAsync());
-        Assert.Equal(("VIN-1", 2, 335.25m), (vin.Vin, vin.WorkOrders, vin.TotalSpent));
+        Assert.Equal(("VIN-1", 3, 375.25m), (vin.Vin, vin.WorkOrders, vin.TotalSpent));
     }
 
     [Fact]
@@ -127,7 +133,9 @@ public class ReportDataTests
             var cid = new Customer { FullName = "Cid Roe", PhoneNumber = "555-3", IsActive = true };
             var gone = new Customer { FullName = "Old Shop", PhoneNumber = "555-4", IsActive = false };
             var annCar = Car(ann);
-            db.WorkOrders.AddRange(
+            var cancelled = Job(bob, Car(bob), 500m, new DateTime(2025, 4, 4));
+            cancelled.Status = WorkOrderStatus.Cancelled;
+            db.WorkOrders.AddRange(cancelled,
                 Job(ann, annCar, 100m, new DateTime(2025, 1, 10)), Job(ann, annCar, 50m, new DateTime(2025, 6, 1)),
                 Job(bob, Car(bob), 20m, new DateTime(2025, 3, 3)), Job(gone, Car(gone), 900m, new DateTime(2025, 3, 3)));
             db.Customers.Add(cid);
@@ -153,8 +161,9 @@ public class ReportDataTests
             var truck = new Vehicle { Customer = ann, Make = "Ford", Model = "F150", Year = 2015, VIN = "V3", LicensePlate = "F1" };
             var open = Job(ann, accord, 50m, DateTime.Today);
             open.Status = WorkOrderStatus.InProgress;
-            db.WorkOrders.AddRange(Job(ann, civic, 90m, DateTime.Today), Job(ann, accord, 50m, DateTime.Today), open);
-            db.Vehicles.Add(truck);
+            var cancelled = Job(ann, truck, 999m, DateTime.Today);
+            cancelled.Status = WorkOrderStatus.Cancelled;
+            db.WorkOrders.AddRange(Job(ann, civic, 90m, DateTime.Today), Job(ann, accord, 50m, DateTime.Today), open, cancelled);
             db.SaveChanges();
         }
 

@@ -17,7 +17,7 @@ public class ReportServicesTests : IClassFixture<StandInServer>
     {
         using var db = new WorkshopDbContext();
         var technician = db.Staff.Single(s => s.Username == "sam.lee");
-        var customer = new Customer { FirstName = "Ann", LastName = "Lee", FullName = "Ann Lee", PhoneNumber = "5551234567", IsActive = true, CreatedDate = DateTime.Today.AddYears(-1) };
+        var customer = new Customer { FirstName = "Ann", LastName = "Lee", FullName = "Ann Lee", PhoneNumber = "5551234567", IsActive = true, CreatedDate = DateTime.Today.AddYears(-1), LastVisit = DateTime.Today.AddYears(-1) };
         var vehicle = new Vehicle { Customer = customer, Make = "Honda", Model = "Civic", Year = 2018, VIN = "VIN1", LicensePlate = "ABC1" };
         var completed = new WorkOrder
         {
@@ -46,7 +46,7 @@ public class ReportServicesTests : IClassFixture<StandInServer>
         Assert.Empty(await AppointmentMemoryStore.Shared.GetAllAsync() ?? []);
         return string.Join(" | ",
             string.Join(";", workOrders.OrderBy(w => w.WorkOrderNumber).Select(w => $"{w.WorkOrderNumber} {w.Status} {w.CustomerName} {w.Vehicle} {w.TotalAmount} [{string.Join(",", w.Items!.Select(i => $"{i.ItemType}:{i.Total}"))}]")),
-            string.Join(";", customers.Select(c => $"{c.FullName} spent {c.TotalSpent} vehicles {c.VehicleCount} orders {c.WorkOrderCount}")),
+            string.Join(";", customers.Select(c => $"{c.FullName} spent {c.TotalSpent} vehicles {c.VehicleCount} orders {c.WorkOrderCount} last {c.LastVisit:yyyy-MM-dd}")),
             string.Join(";", invoices.Select(i => $"{i.InvoiceNumber} {i.WorkOrderNumber} {i.Balance} {i.Status}")),
             string.Join(";", parts.Select(p => $"{p.PartNumber} {p.QuantityOnHand}")));
     }
@@ -60,7 +60,7 @@ public class ReportServicesTests : IClassFixture<StandInServer>
         var local = await SnapshotAsync();
         Assert.Equal(
             "WO-2026-0001 Completed Ann Lee 2018 Honda Civic 250 [Part:100,Labor:150];WO-2026-0002 Booked Ann Lee 2018 Honda Civic 80 [] | " +
-            "Ann Lee spent 100 vehicles 1 orders 2 | INV-00001 WO-2026-0001 150 PartiallyPaid | BP-1 3;OF-1 2",
+            $"Ann Lee spent 100 vehicles 1 orders 2 last {DateTime.Today:yyyy-MM-dd} | INV-00001 WO-2026-0001 150 PartiallyPaid | BP-1 3;OF-1 2",
             local);
 
         // "Revenue by Service" (quick reports) groups the work orders' lines by their type

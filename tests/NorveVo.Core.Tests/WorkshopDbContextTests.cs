@@ -61,6 +61,32 @@ public class WorkshopDbContextTests
     }
 
     [Fact]
+    public void DeletingWorkOrderOrVehicle_KeepsNotificationsAndCheckIns()
+    {
+        using (var seed = TestAppData.FreshDatabase())
+        {
+            var customer = new Customer { FirstName = "Ann", LastName = "Lee", FullName = "Ann Lee", PhoneNumber = "5551234567", IsActive = true };
+            var vehicle = new Vehicle { Customer = customer, Make = "Honda", Model = "Civic", Year = 2018, VIN = "VIN1", LicensePlate = "ABC1" };
+            var workOrder = new WorkOrder { Customer = customer, Vehicle = vehicle, WorkOrderNumber = "WO-1", CreatedDate = DateTime.Now };
+            seed.CustomerNotifications.Add(new CustomerNotification { Customer = customer, WorkOrder = workOrder, Status = NotificationStatus.Pending, Message = "Ready" });
+            seed.VehicleIntakes.Add(new VehicleIntake { Customer = customer, Vehicle = new Vehicle { Customer = customer, Make = "Ford", Model = "Focus", VIN = "VIN2" } });
+            seed.SaveChanges();
+        }
+
+        // WorkOrderWindow and VehicleFleetWindow delete the row without loading what points at it
+        using (var context = new WorkshopDbContext())
+        {
+            context.WorkOrders.Remove(context.WorkOrders.Include(w => w.Invoice).Single());
+            context.Vehicles.Remove(context.Vehicles.Single(v => v.VIN == "VIN2"));
+            context.SaveChanges();
+        }
+
+        using var check = new WorkshopDbContext();
+        Assert.Null(check.CustomerNotifications.Single().WorkOrderId);
+        Assert.Null(check.VehicleIntakes.Single().VehicleId);
+    }
+
+    [Fact]
     public async Task PaymentsSummedPerCustomer_RunOnSqlite()
     {
         using (var seed = TestAppData.FreshDatabase())

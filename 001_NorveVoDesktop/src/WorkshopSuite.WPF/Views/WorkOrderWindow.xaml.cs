@@ -203,7 +203,7 @@ namespace WorkshopSuite.Views
             }
         }
 
-        private void CancelWorkOrderMenu_Click(object sender, RoutedEventArgs e)
+        private async void CancelWorkOrderMenu_Click(object sender, RoutedEventArgs e)
         {
             var workOrderId = GetWorkOrderIdFromContext(sender);
             if (!workOrderId.HasValue)
@@ -276,7 +276,7 @@ namespace WorkshopSuite.Views
 
                 if (CloudModeHelper.IsCloudApiMode())
                 {
-                    _tenantApiClient.CancelWorkOrderAsync(workOrderId.Value).GetAwaiter().GetResult();
+                    await _tenantApiClient.CancelWorkOrderAsync(workOrderId.Value);
                 }
                 else
                 {
@@ -308,7 +308,7 @@ namespace WorkshopSuite.Views
             }
         }
 
-        private void DeleteWorkOrderMenu_Click(object sender, RoutedEventArgs e)
+        private async void DeleteWorkOrderMenu_Click(object sender, RoutedEventArgs e)
         {
             var workOrderId = GetWorkOrderIdFromContext(sender);
             if (!workOrderId.HasValue)
@@ -331,7 +331,7 @@ namespace WorkshopSuite.Views
 
                 if (CloudModeHelper.IsCloudApiMode())
                 {
-                    _tenantApiClient.DeleteWorkOrderAsync(workOrderId.Value).GetAwaiter().GetResult();
+                    await _tenantApiClient.DeleteWorkOrderAsync(workOrderId.Value);
                 }
                 else
                 {

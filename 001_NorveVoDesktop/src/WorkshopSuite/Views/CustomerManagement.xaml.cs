@@ -396,7 +396,12 @@ namespace WorkshopSuite.Views
                             CustomerId = _currentCustomer.CustomerId,
                             Make = VehicleMakeBox.Text?.Trim() ?? string.Empty,
                             Model = VehicleModelBox.Text?.Trim() ?? string.Empty,
-                            VIN = VINBox.Text?.Trim() ?? string.Empty
+                            VIN = VINBox.Text?.Trim() ?? string.Empty,
+                            LicensePlate = _currentVehicle?.LicensePlate,
+                            Color = _currentVehicle?.Color,
+                            EngineType = _currentVehicle?.EngineType,
+                            Transmission = _currentVehicle?.Transmission,
+                            Notes = _currentVehicle?.Notes
                         };
 
                         if (int.TryParse(VehicleYearBox.Text, out var vYear))

@@ -53,6 +53,19 @@ public class WorkshopDbContext : DbContext
             .WithMany(s => s.AssignedWorkOrders)
             .HasForeignKey(w => w.AssignedTechnicianId);
 
+        // Rows the windows delete keep the notifications and check-ins that point at them
+        modelBuilder.Entity<CustomerNotification>()
+            .HasOne(n => n.WorkOrder)
+            .WithMany()
+            .HasForeignKey(n => n.WorkOrderId)
+            .OnDelete(DeleteBehavior.SetNull);
+
+        modelBuilder.Entity<VehicleIntake>()
+            .HasOne(i => i.Vehicle)
+            .WithMany()
+            .HasForeignKey(i => i.VehicleId)
+            .OnDelete(DeleteBehavior.SetNull);
+
         modelBuilder.Entity<InventoryPart>()
             .HasIndex(p => p.PartNumber)
             .IsUnique();

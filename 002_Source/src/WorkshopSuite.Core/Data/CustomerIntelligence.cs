@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using NorveVo.Core.Data;
+using NorveVo.Core.Models;
 
 namespace WorkshopSuite.Data;
 
@@ -9,7 +10,7 @@ public static class CustomerIntelligence
     public static async Task<CustomerIntelligenceReport> GetCustomerIntelligenceAsync()
     {
         await using var db = new WorkshopDbContext();
-        var customers = (await db.Customers.AsNoTracking().Include(c => c.WorkOrders).Where(c => c.IsActive).ToListAsync())
+        var customers = (await db.Customers.AsNoTracking().Include(c => c.WorkOrders.Where(w => w.Status != WorkOrderStatus.Cancelled)).Where(c => c.IsActive).ToListAsync())
             .Select(c => new CustomerRevenue
             {
                 Name = c.FullName, Phone = c.PhoneNumber, TotalRevenue = c.WorkOrders.Sum(w => w.TotalAmount), VisitCount = c.WorkOrders.Count,

@@ -48,14 +48,15 @@ public static class Reports
         }).ToList();
 
         var laborParams = invoices.Where(i => i.WorkOrder.AssignedTechnician != null)
-            .GroupBy(i => i.WorkOrder.AssignedTechnician!)
+            .GroupBy(i => i.WorkOrder.AssignedTechnician!.StaffId)
             .Select(g =>
             {
+                var technician = g.First().WorkOrder.AssignedTechnician!;
                 var productive = g.SelectMany(i => i.WorkOrder.WorkOrderItems).Where(x => x.ItemType == ItemType.Labor).Sum(x => x.LaborHours ?? x.Quantity);
                 var invoiced = g.SelectMany(i => i.InvoiceItems).Where(x => x.ItemType == InvoiceItemType.Labor).Sum(x => x.Quantity);
                 return new LaborParam
                 {
-                    TechNum = g.Key.StaffNumber, TechName = g.Key.FullName, ProductiveHours = productive, InvoiceHours = invoiced,
+                    TechNum = technician.StaffNumber, TechName = technician.FullName, ProductiveHours = productive, InvoiceHours = invoiced,
                     TotalHours = invoiced, Variance = invoiced - productive, Efficiency = productive == 0 ? 0 : invoiced / productive,
                     RevenueAmount = g.Sum(i => i.TotalAmount), InvoicesCount = g.Count(), JobsCount = g.Select(i => i.WorkOrderId).Distinct().Count()
                 };
@@ -97,7 +98,7 @@ public static class Reports
     public static async Task<List<VinRow>> GetVinReportAsync()
     {
         await using var db = new WorkshopDbContext();
-        return (await db.Vehicles.AsNoTracking().Include(v => v.Customer).Include(v => v.WorkOrders).ToListAsync())
+        return (await db.Vehicles.AsNoTracking().Include(v => v.Customer).Include(v => v.WorkOrders.Where(w => w.Status != WorkOrderStatus.Cancelled)).ToListAsync())
             .Select(v => new VinRow
             {
                 Vin = v.VIN, Vehicle = $"{v.Year} {v.Make} {v.Model}", Plate = v.LicensePlate, Customer = v.Customer.FullName,

@@ -69,7 +69,7 @@ public static class VehicleIntelligence
     private static async Task<List<Vehicle>> LoadAsync()
     {
         await using var db = new WorkshopDbContext();
-        return await db.Vehicles.AsNoTracking().Include(v => v.Customer).Include(v => v.WorkOrders).ToListAsync();
+        return await db.Vehicles.AsNoTracking().Include(v => v.Customer).Include(v => v.WorkOrders.Where(w => w.Status != WorkOrderStatus.Cancelled)).ToListAsync();
     }
 }
 

@@ -58,7 +58,7 @@ public static class DtoMapping
         return customers.Select(c => new CustomerSummaryDto
         {
             CustomerId = c.CustomerId, FullName = c.FullName, Email = c.Email, Phone = c.PhoneNumber,
-            CreatedDate = c.CreatedDate, LastVisit = c.LastVisit,
+            CreatedDate = c.CreatedDate, LastVisit = c.WorkOrders.Max(w => (DateTime?)w.CreatedDate),
             TotalSpent = spent.GetValueOrDefault(c.CustomerId), VehicleCount = vehicles.GetValueOrDefault(c.CustomerId),
             WorkOrderCount = c.WorkOrders.Count
         }).ToList();
