@@ -53,7 +53,6 @@ internal static class VehicleEndpoints
             if (vehicle == null) return Results.NotFound();
             if (await db.WorkOrders.AnyAsync(w => w.VehicleId == id)) return Results.Conflict("This vehicle has work orders and cannot be deleted.");
 
-            foreach (var intake in db.VehicleIntakes.Where(i => i.VehicleId == id)) intake.VehicleId = null;
             db.ServiceRecords.RemoveRange(vehicle.ServiceRecords);
             db.Vehicles.Remove(vehicle);
             await db.SaveChangesAsync();

@@ -127,7 +127,6 @@ internal static class WorkOrderEndpoints
             if (workOrder == null) return Results.NotFound();
             if (workOrder.Invoice != null) return Results.Conflict("This work order has an invoice and cannot be deleted.");
 
-            foreach (var notification in db.CustomerNotifications.Where(n => n.WorkOrderId == id)) notification.WorkOrderId = null;
             db.WorkOrders.Remove(workOrder);
             await db.SaveChangesAsync();
             return Results.Ok();
