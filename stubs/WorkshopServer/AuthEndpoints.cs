@@ -2,6 +2,7 @@
 // other endpoints require; staff sign in against the staff in the desktop's database.
 using Microsoft.EntityFrameworkCore;
 using NorveVo.Core.Data;
+using NorveVo.Core.Models;
 using WorkshopSuite.Helpers;
 using WorkshopSuite.Models;
 
@@ -25,7 +26,8 @@ internal static class AuthEndpoints
             return Results.Ok(new { accessToken = token, expiresAt });
         });
 
-        // As LoginWindow does locally: a staff member without a password sets it at the first sign-in
+        // As LoginWindow does locally: a staff member without a password sets it at the first sign-in,
+        // until an owner or manager has a password (from then on they set the others' passwords)
         tenant.MapPost("/staff/login", async (StaffLogin request) =>
         {
             await using var db = new WorkshopDbContext();
@@ -36,6 +38,8 @@ internal static class AuthEndpoints
 
             if (string.IsNullOrEmpty(staff.PasswordHash))
             {
+                if (await db.Staff.AnyAsync(s => s.IsActive && s.CanLogin && (s.Role == StaffRole.Owner || s.Role == StaffRole.Manager) && !string.IsNullOrEmpty(s.PasswordHash)))
+                    return Results.Unauthorized();
                 staff.PasswordHash = PasswordHelper.HashPassword(request.Password);
                 await db.SaveChangesAsync();
             }

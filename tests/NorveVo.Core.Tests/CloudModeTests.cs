@@ -51,8 +51,34 @@ public class CloudModeTests : IClassFixture<StandInServer>
         var wrong = await Assert.ThrowsAsync<HttpRequestException>(() => api.LoginStaffAsync("john.doe", "guess"));
         Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
 
+        // Once an owner has a password, an account without one is not claimed by whoever signs in first
+        var unset = await Assert.ThrowsAsync<HttpRequestException>(() => api.LoginStaffAsync("sam.lee", "Taken#1"));
+        Assert.Equal(HttpStatusCode.Unauthorized, unset.StatusCode);
+
         using var anonymous = new HttpClient();
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"{_server.BaseUrl}api/staff")).StatusCode);
+    }
+
+    [Fact]
+    public async Task PrimaryAddressTimesOut_FallbackAddressAnswers()
+    {
+        _server.UseShop();
+        var silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); // takes connections, never answers
+        silent.Start();
+        try
+        {
+            TestConfig.SetAppSetting("TenantRegistry.BaseUrl", $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/");
+            TestConfig.SetAppSetting("TenantRegistry.FallbackBaseUrl", _server.BaseUrl);
+            TestConfig.SetAppSetting("TenantRegistry.TimeoutSeconds", "5");
+            using var api = new TenantApiClient();
+            Assert.Equal("Owner", (await api.LoginStaffAsync("john.doe", "Garage#1")).Role);
+        }
+        finally
+        {
+            TestConfig.SetAppSetting("TenantRegistry.FallbackBaseUrl", string.Empty);
+            TestConfig.SetAppSetting("TenantRegistry.TimeoutSeconds", "15");
+            silent.Stop();
+        }
     }
 
     [Fact]

@@ -87,7 +87,7 @@ public class ReportDataTests
         var sold = await Inventory.GetPartsSoldAsync(DateTime.Today, DateTime.Today);
         Assert.Equal(2, sold.Count);
         var soldPads = sold.Single(r => r.Sku == "BP-1");
-        Assert.Equal((150m, 60m, 90m, 60m, 40m, 75m, "Parts"), (soldPads.WS, soldPads.BF, soldPads.Gross, soldPads.GrossPct, soldPads.BFPct, soldPads.WSPct, soldPads.Type));
+        Assert.Equal((3, 150m, 60m, 90m, 60m, 40m, 75m, "Parts"), (soldPads.Qty, soldPads.WS, soldPads.BF, soldPads.Gross, soldPads.GrossPct, soldPads.BFPct, soldPads.WSPct, soldPads.Type));
         Assert.Empty(await Inventory.GetPartsSoldAsync(DateTime.Today.AddDays(1), DateTime.Today.AddDays(1)));
 
         Assert.Empty(await Inventory.GetTransfersAsync());

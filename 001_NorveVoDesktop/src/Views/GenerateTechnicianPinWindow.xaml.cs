@@ -27,12 +27,12 @@ namespace WorkshopSuite.Views
             Loaded += async (_, _) => await GenerateNewPinAsync();
         }
 
-        private async Task GenerateNewPinAsync()
+        private async Task GenerateNewPinAsync(bool save = false)
         {
             if (CloudModeHelper.IsCloudApiMode())
             {
-                var pin = await _tenantApiClient.GenerateTechnicianPinAsync(_staff.StaffId);
-                _currentPin = pin;
+                // The server stores each PIN it generates: ask for one only on Save, so Cancel keeps the technician's PIN
+                _currentPin = save ? await _tenantApiClient.GenerateTechnicianPinAsync(_staff.StaffId) : string.Empty;
             }
             else
             {
@@ -65,7 +65,7 @@ namespace WorkshopSuite.Views
 
         private async void SavePin_Click(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrEmpty(_currentPin))
+            if (string.IsNullOrEmpty(_currentPin) && !CloudModeHelper.IsCloudApiMode())
             {
                 MessageBox.Show("Generate a PIN before saving.", "Technician PIN", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -75,7 +75,7 @@ namespace WorkshopSuite.Views
             {
                 if (CloudModeHelper.IsCloudApiMode())
                 {
-                    // The server stored the shown PIN when it generated it
+                    await GenerateNewPinAsync(save: true);
                 }
                 else
                 {
@@ -94,7 +94,7 @@ namespace WorkshopSuite.Views
                     await context.SaveChangesAsync();
                 }
 
-                MessageBox.Show("Technician PIN saved. Share it securely with the technician.", "Technician PIN", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show($"Technician PIN {_currentPin} saved. Share it securely with the technician.", "Technician PIN", MessageBoxButton.OK, MessageBoxImage.Information);
                 DialogResult = true;
                 Close();
             }

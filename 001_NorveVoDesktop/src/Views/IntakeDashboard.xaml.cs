@@ -71,7 +71,7 @@ namespace WorkshopSuite.Views
                     {
                         using (QRCode qrCode = new QRCode(qrCodeData))
                         {
-                            System.Drawing.Bitmap qrCodeImage = qrCode.GetGraphic(20);
+                            using System.Drawing.Bitmap qrCodeImage = qrCode.GetGraphic(20);
                             using (MemoryStream memory = new MemoryStream())
                             {
                                 qrCodeImage.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
@@ -110,7 +110,9 @@ namespace WorkshopSuite.Views
                     _cachedCloudIntakes = allIntakes;
                     var pendingIntakes = allIntakes.Where(i => i.Status == IntakeStatus.Pending).ToList();
 
+                    var selectedId = _selectedIntakeId; // new items clear the selection: select the same check-in again
                     IntakeDataGrid.ItemsSource = pendingIntakes;
+                    IntakeDataGrid.SelectedItem = pendingIntakes.FirstOrDefault(i => i.IntakeId == selectedId);
                     TotalTodayText.Text = allIntakes.Count.ToString();
                     PendingCountText.Text = pendingIntakes.Count.ToString();
                     ProcessedCountText.Text = allIntakes.Count(i => i.Status == IntakeStatus.Processed).ToString();
@@ -154,7 +156,9 @@ namespace WorkshopSuite.Views
                 var pendingLocalIntakes = allLocalIntakes.Where(i => i.Status == IntakeStatus.Pending).ToList();
 
                 // Update UI
+                var selectedLocalId = _selectedIntakeId; // new items clear the selection: select the same check-in again
                 IntakeDataGrid.ItemsSource = pendingLocalIntakes;
+                IntakeDataGrid.SelectedItem = pendingLocalIntakes.FirstOrDefault(i => i.IntakeId == selectedLocalId);
                 TotalTodayText.Text = allLocalIntakes.Count.ToString();
                 PendingCountText.Text = pendingLocalIntakes.Count.ToString();
                 ProcessedCountText.Text = allLocalIntakes.Count(i => i.Status == IntakeStatus.Processed).ToString();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -59,7 +60,7 @@ public partial class ReportsWindow : Window
         decimal totalValue;
         if (CloudModeHelper.IsCloudApiMode())
         {
-            totalValue = parts.Sum(p => decimal.Parse((string)p.GetType().GetProperty("TotalValue")!.GetValue(p)!.ToString()!.Replace("$", "").Replace(",", "")));
+            totalValue = parts.Sum(p => decimal.Parse((string)p.GetType().GetProperty("TotalValue")!.GetValue(p)!.ToString()!, NumberStyles.Currency));
         }
         else
         {

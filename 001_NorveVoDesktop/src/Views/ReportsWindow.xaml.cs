@@ -152,10 +152,10 @@ public partial class ReportsWindow : Window
                                 {
                                     h.Cell().Element(HeaderCell).Text("Nr");
                                     h.Cell().Element(HeaderCell).Text(transactionsLang);
-                                    h.Cell().Element(HeaderCell).Text("%");
+                                    h.Cell().Element(HeaderCell).Text(columnLabel3);
                                     h.Cell().Element(HeaderCell).Text(dateLabel);
                                     h.Cell().Element(HeaderCell).Text(amountLabel);
-                                    h.Cell().Element(HeaderCell).Text(columnLabel3);
+                                    h.Cell().Element(HeaderCell).Text(descLabel);
                                     h.Cell().Element(HeaderCell).Text(columnLabel5);
                                     if (isUserTierAdmin) h.Cell().Element(HeaderCell).Text(techLabel);
                                 });
@@ -210,7 +210,7 @@ public partial class ReportsWindow : Window
         }
         catch (Exception ex)
         {
-            ShowToast(LocalizationHelper.Get("PdfExportError") ?? "Nie udało się wygenerować pliku PDF", "ToastError");
+            ShowToast($"{LocalizationHelper.Get("PdfExportError") ?? "Nie udało się wygenerować pliku PDF"}: {ex.Message}", "ToastError");
         }
 
         static IContainer HeaderCell(IContainer container) =>
@@ -349,9 +349,16 @@ public partial class ReportsWindow : Window
             return;
         }
 
-        var history = await _viewModel.GetCustomerHistoryAsync(selectedCustomer.Id);
-        CustomerHistoryGrid.ItemsSource = history;
-        CustomerHistorySummary.Text = $"Łącznie wizyt: {_viewModel.TotalCustomerOrders}, Łączne przychody: {_viewModel.LifetimeValue:C}";
+        try
+        {
+            var history = await _viewModel.GetCustomerHistoryAsync(selectedCustomer.Id);
+            CustomerHistoryGrid.ItemsSource = history;
+            CustomerHistorySummary.Text = $"Łącznie wizyt: {_viewModel.TotalCustomerOrders}, Łączne przychody: {_viewModel.LifetimeValue:C}";
+        }
+        catch (Exception ex)
+        {
+            WorkshopSuite.Helpers.DialogHelper.ShowError(this, ex.Message);
+        }
     }
 
     private void BackToDashboardVm_Click(object sender, RoutedEventArgs e)

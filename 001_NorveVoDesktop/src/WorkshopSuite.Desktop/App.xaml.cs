@@ -137,8 +137,9 @@ namespace WorkshopSuite
                             WorkingDirectory = webProjectPath,
                             UseShellExecute = false,
                             CreateNoWindow = true,
-                            RedirectStandardOutput = true,
-                            RedirectStandardError = true
+                            // Nothing reads the output: a redirected pipe would fill up and block the server
+                            RedirectStandardOutput = false,
+                            RedirectStandardError = false
                         }
                     };
                     _webServerProcess.Start();
@@ -187,8 +188,9 @@ namespace WorkshopSuite
                             WorkingDirectory = tenantApiPath,
                             UseShellExecute = false,
                             CreateNoWindow = true,
-                            RedirectStandardOutput = true,
-                            RedirectStandardError = true
+                            // Nothing reads the output: a redirected pipe would fill up and block the server
+                            RedirectStandardOutput = false,
+                            RedirectStandardError = false
                         }
                     };
                     _tenantApiProcess.Start();

@@ -189,6 +189,13 @@ namespace WorkshopSuite
 
                 if (string.IsNullOrEmpty(staffMatch.PasswordHash))
                 {
+                    // Only until an owner or manager can sign in; from then on they set passwords in Staff Management
+                    if (context.Staff.Any(s => s.IsActive && s.CanLogin && (s.Role == StaffRole.Owner || s.Role == StaffRole.Manager) && !string.IsNullOrEmpty(s.PasswordHash)))
+                    {
+                        MessageBox.Show("No password is set for this account. Ask an owner or manager to set one in Staff Management.", "Login Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
+
                     try
                     {
                         staffMatch.PasswordHash = PasswordHelper.HashPassword(password);

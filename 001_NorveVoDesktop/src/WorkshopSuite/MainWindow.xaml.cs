@@ -84,6 +84,7 @@ namespace WorkshopSuite
         protected override void OnClosed(EventArgs e)
         {
             _updateCheckTimer?.Stop();
+            _dashboardTimer?.Stop();
             _tenantApiClient.Dispose();
             _desktopUpdateService.Dispose();
             _ = _signalRService?.DisposeAsync();
@@ -862,7 +863,14 @@ namespace WorkshopSuite
             }
 
             var raw = GlobalSearchBox.Text;
-            await ApplyGlobalSearchAsync(raw);
+            try
+            {
+                await ApplyGlobalSearchAsync(raw);
+            }
+            catch (Exception ex)
+            {
+                AddDashboardEvent("Search Failed", ex.Message, icon: "⚠", accent: "#EF4444");
+            }
         }
 
         private void GlobalSearchBox_GotFocus(object sender, RoutedEventArgs e)

@@ -76,8 +76,9 @@ namespace WorkshopSuite.Views
                     FirstVisit = c.FirstVisit?.ToString("d") ?? string.Empty,
                     LastVisit = c.LastVisit.Value.ToString("d"),
                     Days = (int)(DateTime.Now - c.LastVisit.Value).TotalDays,
-                    Status = (DateTime.Now - c.LastVisit.Value).TotalDays < 90 ? "At Risk" :
-                            (DateTime.Now - c.LastVisit.Value).TotalDays < 180 ? "Very At Risk" : "Critical"
+                    // Days past the six months that put the customer on this list
+                    Status = (sixMonthsAgo - c.LastVisit.Value).TotalDays < 90 ? "At Risk" :
+                            (sixMonthsAgo - c.LastVisit.Value).TotalDays < 180 ? "Very At Risk" : "Critical"
                 }).ToList();
 
                 AnalyticsReportGrid.ItemsSource = chartData;

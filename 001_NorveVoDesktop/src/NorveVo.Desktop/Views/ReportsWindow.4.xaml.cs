@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -67,8 +68,7 @@ namespace WorkshopSuite.Views
             if (CloudModeHelper.IsCloudApiMode())
             {
                 totalValue = lowStock.Sum(p =>
-                    (decimal)decimal.Parse(((dynamic)p).TotalValue.ToString()
-                        .Replace("$", "").Replace(",", ""))
+                    (decimal)decimal.Parse(((dynamic)p).TotalValue.ToString(), NumberStyles.Currency)
                 );
             }
             else

@@ -603,7 +603,6 @@ namespace WorkshopSuite.Views
             var result = await context.InventoryParts
                 .Where(i =>
                             recentSalesLines.Any(ji => ji.PartId == i.PartId))
-                .Take(20)
                 .Select(i => new
                 {
                     i.PartNumber,
@@ -615,6 +614,8 @@ namespace WorkshopSuite.Views
                         .Sum(ji => (int?)ji.Quantity) ?? 0,
                     i.QuantityOnHand
                 })
+                .OrderByDescending(x => x.UnitsSold) // the 20 that sold most, not any 20
+                .Take(20)
                 .ToListAsync();
 
             var ordered = result
@@ -813,12 +814,14 @@ namespace WorkshopSuite.Views
             {
                 await using var context = new WorkshopDbContext();
 
-                var now = DateTime.UtcNow;
+                // The analysis is made as of the end of the chosen range, on the work orders inside it
+                var from = AtRiskFromDate.SelectedDate.Value.Date;
+                var now = AtRiskToDate.SelectedDate.Value.Date.AddDays(1);
                 var d30 = now.AddDays(-30);
                 var d90 = now.AddDays(-90);
 
                 var customers = await context.Customers
-                    .Include(c => c.WorkOrders)
+                    .Include(c => c.WorkOrders.Where(jc => jc.CreatedDate >= from && jc.CreatedDate < now))
                         .ThenInclude(jc => jc.WorkOrderItems)
                     .ToListAsync();
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Windows;
@@ -141,8 +142,8 @@ namespace WorkshopSuite.Views
                     .ToListAsync();
 
                 // Summary Calculation
-                var totalInvoiced = invoiceList.Sum(i => decimal.Parse(i.Amount.Replace("$", "").Replace(",", "")));
-                var totalPaid = paymentList.Sum(p => decimal.Parse(p.Amount.Replace("$", "").Replace(",", "")));
+                var totalInvoiced = invoiceList.Sum(i => decimal.Parse(i.Amount, NumberStyles.Currency));
+                var totalPaid = paymentList.Sum(p => decimal.Parse(p.Amount, NumberStyles.Currency));
 
                 // Join
                 var combined = new List<object>();

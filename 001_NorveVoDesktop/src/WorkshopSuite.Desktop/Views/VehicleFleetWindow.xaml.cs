@@ -283,7 +283,7 @@ namespace WorkshopSuite.Views
             _currentServiceRecord = new ServiceRecord
             {
                 ServiceRecordId = record.ServiceRecordId,
-                VehicleId = ((Vehicle)ServiceVehicleCombo.SelectedItem).VehicleId
+                VehicleId = record.VehicleId
             };
         }
 
@@ -330,10 +330,10 @@ namespace WorkshopSuite.Views
                     Description = description,
                     MileageAtService = int.TryParse(ServiceMileageBox.Text, out var serviceMileage)
                         ? serviceMileage
-                        : 0,
+                        : null,
                     Cost = decimal.TryParse(ServiceCostBox.Text, out var cost)
                         ? cost
-                        : 0m,
+                        : null,
                     TechnicianId = PerformedByCombo.SelectedValue as int?,
                     PerformedBy = PerformedByCombo.SelectedItem is NorveVo.Core.Models.Staff performer ? performer.FullName : "Unknown",
                     PartsUsed = string.IsNullOrWhiteSpace(PartsUsedBox.Text) ? null : PartsUsedBox.Text.Trim(),

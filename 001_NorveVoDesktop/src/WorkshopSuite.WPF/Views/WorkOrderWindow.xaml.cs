@@ -14,6 +14,7 @@ namespace WorkshopSuite.Views
     {
         private readonly TenantApiClient _tenantApiClient = new TenantApiClient();
         private WorkOrderStatus? _initialStatusFilter;
+        private int _loadRequest;
 
         public WorkOrderWindow()
         {
@@ -71,10 +72,13 @@ namespace WorkshopSuite.Views
             {
                 if (CloudModeHelper.IsCloudApiMode())
                 {
+                    var request = ++_loadRequest;
                     var results = await _tenantApiClient.SearchWorkOrdersAsync(
                         string.IsNullOrWhiteSpace(searchTerm) ? null : searchTerm,
                         statusFilter?.ToString(),
                         200);
+                    if (request != _loadRequest)
+                        return; // a newer search is under way: its results are the ones to show
 
                     var workOrders = results.Select(MapSummaryToWorkOrder).ToList();
 

@@ -41,7 +41,11 @@ namespace WorkshopSuite.Views
                 return;
             }
 
-            decimal.TryParse(DiscountBox.Text, out var discount);
+            if (!decimal.TryParse(string.IsNullOrWhiteSpace(DiscountBox.Text) ? "0" : DiscountBox.Text, out var discount) || discount < 0 || discount > quantity * price)
+            {
+                System.Windows.MessageBox.Show("Please enter a valid discount.", "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             // Build the item
             InvoiceItem = new InvoiceItem

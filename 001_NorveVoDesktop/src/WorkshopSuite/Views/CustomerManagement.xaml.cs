@@ -155,12 +155,19 @@ namespace WorkshopSuite.Views
             }
         }
 
-        private void CustomerGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void CustomerGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (CustomerGrid.SelectedItem is Customer customer)
             {
                 _currentCustomer = customer;
-                _ = LoadCustomerToFormAsync(customer);
+                try
+                {
+                    await LoadCustomerToFormAsync(customer);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"Error loading customer: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
@@ -168,6 +175,8 @@ namespace WorkshopSuite.Views
         {
             if (CloudModeHelper.IsCloudApiMode())
                 customer = BuildCustomerFromDetail(await _tenantApiClient.GetCustomerAsync(customer.CustomerId));
+            if (_currentCustomer?.CustomerId != customer.CustomerId)
+                return; // another customer was selected while this one loaded
             FirstNameBox.Text = customer.FirstName;
             LastNameBox.Text = customer.LastName;
             EmailBox.Text = customer.Email;
@@ -274,8 +283,9 @@ namespace WorkshopSuite.Views
                 CustomerVehiclesGrid.SelectedItem = vehicleToSelect;
                 PopulateVehicleFields(vehicleToSelect);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show($"Error loading vehicles: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 _currentCustomerVehicles = new List<Vehicle>();
                 CustomerVehiclesGrid.ItemsSource = _currentCustomerVehicles;
                 _currentVehicle = null;

@@ -29,13 +29,20 @@ namespace WorkshopSuite.Views
             CmbUsageRange.SelectedIndex = 1; // Default 30 days
             Loaded += async (_, __) =>
             {
-                await RefreshAsync();
-                await RefreshVinReportAsync();
-                await RefreshLocationsAsync();
-                await RefreshTransfersAsync();
-                await RefreshCountAuditAsync();
-                await RefreshCustomerIntelligenceAsync();
-                await RefreshVehicleIntelligenceAsync();
+                try
+                {
+                    await RefreshAsync();
+                    await RefreshVinReportAsync();
+                    await RefreshLocationsAsync();
+                    await RefreshTransfersAsync();
+                    await RefreshCountAuditAsync();
+                    await RefreshCustomerIntelligenceAsync();
+                    await RefreshVehicleIntelligenceAsync();
+                }
+                catch (Exception ex)
+                {
+                    UiDialog.ShowError(GetOwner(), "Error loading reports.", ex);
+                }
             };
         }
         
@@ -98,6 +105,7 @@ namespace WorkshopSuite.Views
                 p.Part,
                 p.Sku,
                 p.Unit,
+                p.Qty,
                 p.WS,
                 p.WSPct,
                 p.BF,
@@ -176,7 +184,17 @@ namespace WorkshopSuite.Views
             TxtStatus.Text = $"Showing usage for last {days} days.";
         }
 
-        private async void BtnRefreshUsage_Click(object sender, RoutedEventArgs e) => await RefreshUsageAsync();
+        private async void BtnRefreshUsage_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                await RefreshUsageAsync();
+            }
+            catch (Exception ex)
+            {
+                UiDialog.ShowError(GetOwner(), "Error loading reports.", ex);
+            }
+        }
 
         private async System.Threading.Tasks.Task RefreshVinReportAsync()
         {
@@ -199,7 +217,8 @@ namespace WorkshopSuite.Views
         {
             TxtTransferStatus.Text = "Loading reconciliation transfers...";
             var q = TxtTransferSearch.Text?.Trim();
-            var list = await Data.Inventory.GetTransfersAsync();
+            var list = (await Data.Inventory.GetTransfersAsync())
+                .Where(t => string.IsNullOrEmpty(q) || $"{t.CaseNumber} {t.Part}".Contains(q, StringComparison.OrdinalIgnoreCase)).ToList();
             GridTransfers.ItemsSource = list;
             TxtTransferStatus.Text = $"Loaded {list.Count} transfer rows.";
         }
@@ -229,7 +248,17 @@ namespace WorkshopSuite.Views
             TxtCountAuditStatus.Text = $"Loaded {report.TotalRecords} reconciliation records. {report.NeedsAttention} need attention.";
         }
 
-        private async void BtnRefreshCountAudit_Click(object sender, RoutedEventArgs e) => await RefreshCountAuditAsync();
+        private async void BtnRefreshCountAudit_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                await RefreshCountAuditAsync();
+            }
+            catch (Exception ex)
+            {
+                UiDialog.ShowError(GetOwner(), "Error loading reports.", ex);
+            }
+        }
 
         private void Tabs_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
@@ -237,16 +266,29 @@ namespace WorkshopSuite.Views
         }
 
         private void BtnExportWorkshopSoldExcel_Click(object sender, RoutedEventArgs e)
-            => ExportWorkshopSoldExcel();
+            => RunExport(ExportWorkshopSoldExcel);
 
         private void BtnExportWorkshopSoldPdf_Click(object sender, RoutedEventArgs e)
-            => ExportWorkshopSoldPdf();
+            => RunExport(ExportWorkshopSoldPdf);
 
         private void BtnExportTransfersExcel_Click(object sender, RoutedEventArgs e)
-            => ExportTransfersExcel();
+            => RunExport(ExportTransfersExcel);
 
         private void BtnExportTransfersPdf_Click(object sender, RoutedEventArgs e)
-            => ExportTransfersPdf();
+            => RunExport(ExportTransfersPdf);
+
+        /// <summary>Runs an export, telling the user when its file cannot be written (e.g. open in another program).</summary>
+        private void RunExport(Action export)
+        {
+            try
+            {
+                export();
+            }
+            catch (Exception ex)
+            {
+                UiDialog.ShowError(GetOwner(), "Export failed.", ex);
+            }
+        }
 
 
 
@@ -371,15 +413,15 @@ namespace WorkshopSuite.Views
 
                         foreach (var item in items)
                         {
-                            var gross = decimal.TryParse(item.Gross?.ToString()?.Replace("$", "")?.Replace(",", ""), out decimal g) ? g : 0;
+                            var gross = decimal.TryParse(item.Gross?.ToString(), out decimal g) ? g : 0;
                             total += gross;
                             
-                            var qty = decimal.TryParse(item.Unit?.ToString()?.Replace("$", "")?.Replace(",", ""), out decimal u) ? u : 1;
+                            var qty = (decimal)item.Qty;
                             
-                            var wsPrice = decimal.TryParse(item.WS?.ToString()?.Replace("$", "")?.Replace(",", ""), out decimal ws) ? ws : 0;
+                            var wsPrice = decimal.TryParse(item.WS?.ToString(), out decimal ws) ? ws : 0;
                             wsSum += wsPrice;
                             
-                            var factoryPrice = decimal.TryParse(item.BF?.ToString()?.Replace("$", "")?.Replace(",", ""), out decimal bf) ? bf : 0;
+                            var factoryPrice = decimal.TryParse(item.BF?.ToString(), out decimal bf) ? bf : 0;
                             factSum += factoryPrice;
                             
                             var type = item.Type?.ToString() ?? "";

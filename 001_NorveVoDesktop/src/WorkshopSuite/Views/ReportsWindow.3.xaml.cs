@@ -32,7 +32,7 @@ namespace WorkshopSuite.Views
                 List<WorkOrderSummaryDto> completedWorkOrders;
                 if (CloudModeHelper.IsCloudApiMode())
                 {
-                    var allWo = await _tenantApiClient.SearchWorkOrdersAsync(null, "Completed", 200);
+                    var allWo = await _tenantApiClient.SearchWorkOrdersAsync(null, "Completed", int.MaxValue); // all of them: the range is filtered below
                     completedWorkOrders = allWo
                         .Where(w => w.CompletedDate >= fromDate && w.CompletedDate < toDate)
                         .ToList();
@@ -108,8 +108,8 @@ namespace WorkshopSuite.Views
 
                 // Update summary KPIs
                 FinTotalRevenueText.Text = totalRevenue.ToString("C");
-                FinPartsRevenueText.Text = $"{totalPartsRevenue:C} ({(totalPartsRevenue / totalRevenue) * 100:F1}%)";
-                FinLaborRevenueText.Text = $"{totalLaborRevenue:C} ({(totalLaborRevenue / totalRevenue) * 100:F1}%)";
+                FinPartsRevenueText.Text = $"{totalPartsRevenue:C} ({(totalRevenue == 0 ? 0 : totalPartsRevenue / totalRevenue) * 100:F1}%)";
+                FinLaborRevenueText.Text = $"{totalLaborRevenue:C} ({(totalRevenue == 0 ? 0 : totalLaborRevenue / totalRevenue) * 100:F1}%)";
                 FinAvgTicketText.Text = avgTicket.ToString("C");
 
                 // Group by month for detailed breakdown

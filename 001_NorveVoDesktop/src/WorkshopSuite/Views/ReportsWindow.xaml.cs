@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using WorkshopSuite.Models;
@@ -12,7 +13,8 @@ namespace WorkshopSuite.Views
         {
             InitializeComponent();
             StatusText.Text = $"Connected to: {LocalApiService.ServerAddress}";
-            _ = LoadReportsAsync();
+            _ = LoadReportsAsync().ContinueWith(t => StatusText.Text = $"Unable to load the overview: {t.Exception!.GetBaseException().Message}",
+                CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private async System.Threading.Tasks.Task LoadReportsAsync()
@@ -35,7 +37,7 @@ namespace WorkshopSuite.Views
             TechCountText.Text = $"{tech.Count} technicians";
 
             var inventory = await LocalApiService.GetInventorySummaryAsync();
-            decimal inventoryValue = decimal.Parse(inventory.TotalValue.Replace("$","").Replace(",",""));
+            decimal inventoryValue = decimal.Parse(inventory.TotalValue, NumberStyles.Currency, CultureInfo.GetCultureInfo("en-US")); // the server's format
             InventoryValueText.Text = inventoryValue.ToString("C");
 
             var parts = await LocalApiService.GetPartsAsync();
@@ -70,7 +72,7 @@ namespace WorkshopSuite.Views
                     Status = "Active"
                 }).ToList<dynamic>();
 
-            var topValuable = reports.OrderByDescending(p => p.QuantityOnHand * decimal.Parse(p.CostPrice.Replace("$","").Replace(",",""))).Take(10);
+            var topValuable = reports.OrderByDescending(p => p.QuantityOnHand * decimal.Parse(p.CostPrice, NumberStyles.Currency)).Take(10);
             TopValueGrid.ItemsSource = topValuable;
 
             var catSummary = reports.GroupBy(p => p.Category)
@@ -79,9 +81,9 @@ namespace WorkshopSuite.Views
                     CategoryName = g.Key,
                     ItemCount = g.Count(),
                     TotalUnits = g.Sum(p => p.QuantityOnHand),
-                    TotalValue = g.Sum(p => (decimal)decimal.Parse(p.TotalValue.ToString().Replace("$","").Replace(",",""))).ToString("C"),
+                    TotalValue = g.Sum(p => (decimal)decimal.Parse(p.TotalValue.ToString(), NumberStyles.Currency)).ToString("C"),
                     AvgValuePerUnit = g.Sum(p => p.QuantityOnHand) > 0 ?
-                        (g.Sum(p => (decimal)decimal.Parse(p.TotalValue.ToString().Replace("$","").Replace(",",""))) / g.Sum(p => p.QuantityOnHand)).ToString("C") : "$0.00"
+                        (g.Sum(p => (decimal)decimal.Parse(p.TotalValue.ToString(), NumberStyles.Currency)) / g.Sum(p => p.QuantityOnHand)).ToString("C") : "$0.00"
                 }).ToList();
 
             CategorySummaryGrid.ItemsSource = catSummary;

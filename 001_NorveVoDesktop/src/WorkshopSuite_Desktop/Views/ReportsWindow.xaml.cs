@@ -68,6 +68,7 @@ public partial class ReportsWindow : Window
             _invoices = await InvoiceMemoryStore.Shared.GetAllAsync() ?? [];
             _inventoryParts = await InventoryMemoryStore.Shared.GetAllAsync() ?? [];
             Log.Info($"ReportsWindow: loaded {_appointments.Count} appts, {_customers.Count} customers, {_inventoryParts.Count} inventory parts.");
+            QuickReports_SelectionChanged(QuickReportsListBox, null!); // the report selected at start ran before the data was here
         }
         catch (Exception ex)
         {
@@ -406,7 +407,7 @@ public partial class ReportsWindow : Window
             ShowLoading(true);
             HideMessage();
 
-            var end = DateTime.Today;
+            var end = DateTime.Today.AddDays(1); // today included
             var start = end.AddDays(-days);
 
             _filteredWorkOrders = _workOrders
@@ -440,9 +441,10 @@ public partial class ReportsWindow : Window
 
             var end = DateTime.Today;
             var currentQuarter = (end.Month - 1) / 3;
-            var start = new DateTime(end.Year, currentQuarter * 3 + 1, 1);
+            var start = new DateTime(end.Year, Math.Max(currentQuarter - 1, 0) * 3 + 1, 1); // the last quarter's start
             if (currentQuarter == 0)
                 start = new DateTime(end.Year - 1, 10, 1);
+            end = start.AddMonths(3); // the last whole quarter, up to the start of this one
 
             _filteredWorkOrders = _workOrders
                 .Where(w => w.CreatedDate >= start && w.CreatedDate < end)
@@ -474,7 +476,7 @@ public partial class ReportsWindow : Window
             HideMessage();
 
             var start = new DateTime(DateTime.Today.Year, 1, 1);
-            var end = DateTime.Today;
+            var end = DateTime.Today.AddDays(1); // today included
 
             _filteredWorkOrders = _workOrders
                 .Where(w => w.CreatedDate >= start && w.CreatedDate < end)
@@ -504,8 +506,9 @@ public partial class ReportsWindow : Window
             ShowLoading(true);
             HideMessage();
 
-            _filteredWorkOrders = _workOrders;
-            _filteredInvoices = _invoices;
+            var start = DateTime.Today.AddYears(-1); // the last twelve months
+            _filteredWorkOrders = _workOrders.Where(w => w.CreatedDate >= start).ToList();
+            _filteredInvoices = _invoices.Where(i => i.InvoiceDate >= start).ToList();
 
             UpdateDataSummary();
         }

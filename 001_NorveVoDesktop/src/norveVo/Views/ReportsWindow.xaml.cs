@@ -36,9 +36,9 @@ namespace WorkshopSuite.Views
                     var staff = await _tenantApiClient.GetStaffAsync(null, null, "active");
                     var technicians = staff.Where(s =>
                         Enum.TryParse<StaffRole>(s.Role, true, out var role) &&
-                        (role == StaffRole.Technician || role == StaffRole.ServiceAdvisor)).ToList();
+                        (role == StaffRole.Technician || role == StaffRole.SeniorTechnician || role == StaffRole.ServiceAdvisor)).ToList();
 
-                    var workOrders = await _tenantApiClient.SearchWorkOrdersAsync(null, "Completed", 200);
+                    var workOrders = await _tenantApiClient.SearchWorkOrdersAsync(null, "Completed", int.MaxValue); // all of them: the range is filtered below
                     var completedWo = workOrders.Where(w =>
                         w.CompletedDate.HasValue && w.CompletedDate.Value >= from && w.CompletedDate.Value < to).ToList();
 
@@ -83,7 +83,7 @@ namespace WorkshopSuite.Views
                     reportData = await context.Staff
                         .AsNoTracking()
                         .Where(s => s.IsActive && 
-                        (s.Role == NorveVo.Core.Models.StaffRole.Technician || s.Role == NorveVo.Core.Models.StaffRole.ServiceAdvisor))
+                        (s.Role == NorveVo.Core.Models.StaffRole.Technician || s.Role == NorveVo.Core.Models.StaffRole.SeniorTechnician || s.Role == NorveVo.Core.Models.StaffRole.ServiceAdvisor))
                         .Select(s => new
                         {
                             TechnicianName = s.FirstName + " " + s.LastName,

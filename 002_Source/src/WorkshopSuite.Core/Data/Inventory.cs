@@ -8,7 +8,7 @@ namespace WorkshopSuite.Data;
 public static class Inventory
 {
     /// <summary>
-    /// Sale stock movements in the range: WS is the billed value at the selling price, BF the cost,
+    /// Sale stock movements in the range: Unit is the selling price and Qty the quantity sold, WS the billed value, BF the cost,
     /// Gross their difference; each percentage is of the billed value (WS% of all that was billed).
     /// </summary>
     public static async Task<List<PartSoldRow>> GetPartsSoldAsync(DateTime from, DateTime to)
@@ -28,7 +28,7 @@ public static class Inventory
             var cost = t.Quantity * t.UnitCost;
             return new PartSoldRow
             {
-                Date = t.TransactionDate, Part = part.PartName, Sku = part.PartNumber, Unit = part.SellingPrice.ToString("F2"),
+                Date = t.TransactionDate, Part = part.PartName, Sku = part.PartNumber, Unit = part.SellingPrice.ToString("F2"), Qty = t.Quantity,
                 WS = billed, BF = cost, BFPct = Percent(cost, billed), Gross = billed - cost, GrossPct = Percent(billed - cost, billed), Type = "Parts"
             };
         }).ToList();
@@ -66,6 +66,7 @@ public sealed class PartSoldRow
     public string Part { get; set; } = string.Empty;
     public string Sku { get; set; } = string.Empty;
     public string? Unit { get; set; }
+    public int Qty { get; set; }
     public decimal WS { get; set; }
     public decimal WSPct { get; set; }
     public decimal BF { get; set; }

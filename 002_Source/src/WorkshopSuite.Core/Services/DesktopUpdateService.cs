@@ -124,7 +124,7 @@ namespace WorkshopSuite.Services
                 UseShellExecute = true
             };
 
-            Process.Start(processInfo);
+            Process.Start(processInfo)?.Dispose(); // the installer runs on its own: release only our handle to it
             return true;
         }
 

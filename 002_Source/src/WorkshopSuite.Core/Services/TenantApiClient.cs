@@ -1128,7 +1128,7 @@ public sealed class TenantApiClient : IDisposable
         string? payload = null,
         string? contentType = null)
     {
-        HttpRequestException? lastException = null;
+        Exception? lastException = null;
         for (var i = 0; i < _baseUris.Count; i++)
         {
             var fullUri = new Uri(_baseUris[i], relativeUrl);
@@ -1157,6 +1157,10 @@ public sealed class TenantApiClient : IDisposable
             catch (HttpRequestException ex)
             {
                 lastException = ex;
+            }
+            catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                lastException = ex; // the client's timeout, not the caller's cancellation: try the next address
             }
         }
 

@@ -19,6 +19,7 @@ namespace WorkshopSuite.Views
         
         private List<InventoryPart> _allParts;
         private InventoryPart _currentPart;
+        private int _partLoadRequest;
 
         public InventoryManagement()
         {
@@ -202,6 +203,7 @@ namespace WorkshopSuite.Views
         private void ClearForm()
         {
             _currentPart = null;
+            _partLoadRequest++;
 
             PartNumberBox.Clear();
             PartNameBox.Clear();
@@ -453,9 +455,12 @@ namespace WorkshopSuite.Views
         /// </summary>
         private async Task LoadPartFromApiAsync(int partId)
         {
+            var request = ++_partLoadRequest;
             try
             {
                 var detail = await _tenantApiClient.GetInventoryPartAsync(partId);
+                if (request != _partLoadRequest)
+                    return; // another part was selected, or Add Part pressed, while this one loaded
                 var part = MapDetailToPart(detail);
                 LoadPartToForm(part);
             }

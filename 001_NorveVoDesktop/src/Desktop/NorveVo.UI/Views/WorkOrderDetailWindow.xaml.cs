@@ -123,6 +123,7 @@ namespace WorkshopSuite.Views
                     WorkOrderNumberText.Text = $"WO #: {detail.WorkOrderNumber}";
 
                     CustomerCombo.SelectedValue = detail.CustomerId;
+                    _vehicleLoadCts?.Cancel(); // the list below replaces the one the customer change started loading
                     var vehiclesDto = await _tenantApiClient.GetVehiclesAsync(detail.CustomerId);
                     var vehicles = vehiclesDto.Select(MapVehicleSummaryToEntity).ToList();
                     VehicleCombo.ItemsSource = vehicles;
@@ -461,11 +462,9 @@ namespace WorkshopSuite.Views
                         workOrder.TechnicianNotes = TechnicianNotesBox.Text;
                         workOrder.Notes = InternalNotesBox.Text;
 
-                        if (int.TryParse(MileageInBox.Text, out int mileageIn))
-                            workOrder.MileageIn = mileageIn;
+                        workOrder.MileageIn = int.TryParse(MileageInBox.Text, out int mileageIn) ? mileageIn : null;
 
-                        if (int.TryParse(MileageOutBox.Text, out int mileageOut))
-                            workOrder.MileageOut = mileageOut;
+                        workOrder.MileageOut = int.TryParse(MileageOutBox.Text, out int mileageOut) ? mileageOut : null;
 
                         // Calculate totals
                         decimal partsTotal = _items.Where(i => i.Type == "Part").Sum(i => i.Total);

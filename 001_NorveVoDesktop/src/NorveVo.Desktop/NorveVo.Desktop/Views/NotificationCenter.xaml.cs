@@ -31,6 +31,7 @@ namespace WorkshopSuite.Views
         protected override void OnClosed(EventArgs e)
         {
             _tenantApiClient.Dispose();
+            _httpClient.Dispose();
             base.OnClosed(e);
         }
 

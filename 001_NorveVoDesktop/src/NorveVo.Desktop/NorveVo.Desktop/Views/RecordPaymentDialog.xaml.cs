@@ -61,6 +61,8 @@ namespace WorkshopSuite.Views
                 return;
             }
 
+            var recordButton = (UIElement)sender;
+            recordButton.IsEnabled = false; // until this payment is recorded, so a second click cannot record it twice
             try
             {
                 var methodContent = ((System.Windows.Controls.ComboBoxItem)PaymentMethodCombo.SelectedItem).Content.ToString();
@@ -128,6 +130,10 @@ namespace WorkshopSuite.Views
             {
                 MessageBox.Show($"Error recording payment: {ex.Message}", 
                     "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                recordButton.IsEnabled = true;
             }
         }
 

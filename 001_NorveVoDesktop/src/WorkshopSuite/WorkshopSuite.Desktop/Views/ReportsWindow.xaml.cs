@@ -56,7 +56,7 @@ namespace WorkshopSuite.Views
         private PrintDocument BuildDataGridPrintDocument(System.Windows.Controls.DataGrid grid, string filePrefix)
         {
             var names = grid.Name == "FullInventoryGrid"
-                ? new[] { "Part No", "Part Name", "Category", "Qty", "Min", "Cost", "Value", "Margin" }
+                ? new[] { "PartNumber", "PartName", "Category", "QuantityOnHand", "MinimumStockLevel", "CostPrice", "TotalValue" }
                 : grid.Name == "TyreSalesGrid"
                     ? new[] { "Date", "Payment", "Sold/Installed By", "Installed By", "Invoice", "Client", "Vehicle", "Reg", "Cost", "Total", "Paid" }
                     : null;
@@ -157,8 +157,15 @@ namespace WorkshopSuite.Views
 
             var dialog = new SaveFileDialog { Filter = "CSV files (*.csv)|*.csv", FileName = "InventoryReport.csv" };
             if (dialog.ShowDialog() != true) return;
-            await _reportService.ExportCsvAsync(grid.ItemsSource, dialog.FileName);
-            System.Windows.MessageBox.Show($"Report exported to {dialog.FileName}", "Export", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                await _reportService.ExportCsvAsync(grid.ItemsSource, dialog.FileName);
+                System.Windows.MessageBox.Show($"Report exported to {dialog.FileName}", "Export", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"Export failed: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void PrintInventoryExcel_Click(object sender, RoutedEventArgs e)
@@ -170,40 +177,48 @@ namespace WorkshopSuite.Views
                 return;
             }
 
-            var preview = new PrintPreviewDialog { Document = BuildDataGridPrintDocument(grid, grid.Name), Width = 900, Height = 600 };
+            using var document = BuildDataGridPrintDocument(grid, grid.Name);
+            using var preview = new PrintPreviewDialog { Document = document, Width = 900, Height = 600 };
             preview.ShowDialog();
         }
 
         private async void ExportPdf_Click(object sender, RoutedEventArgs e)
         {
-            SaveFileDialog dialog;
-
-            if (InventoryReportTab.IsSelected)
+            try
             {
-                if (FullInventoryGrid.ItemsSource is not (DataView or System.Collections.IEnumerable))
+                SaveFileDialog dialog;
+
+                if (InventoryReportTab.IsSelected)
                 {
-                    System.Windows.MessageBox.Show("Run an inventory report first.", "Export PDF", MessageBoxButton.OK, MessageBoxImage.Information);
-                    return;
+                    if (FullInventoryGrid.ItemsSource is not (DataView or System.Collections.IEnumerable))
+                    {
+                        System.Windows.MessageBox.Show("Run an inventory report first.", "Export PDF", MessageBoxButton.OK, MessageBoxImage.Information);
+                        return;
+                    }
+
+                    dialog = new SaveFileDialog { Filter = "PDF files (*.pdf)|*.pdf", FileName = $"InventoryReport_{DateTime.Now:yyyyMMdd}.pdf" };
+                    if (dialog.ShowDialog() != true) return;
+                    await _reportService.ExportDataGridPdfAsync(FullInventoryGrid, dialog.FileName, "Inventory Report", IncludeTotalsCheckBox.IsChecked == true);
+                }
+                else
+                {
+                    if (ReportText.Document.Blocks.Count == 0)
+                    {
+                        System.Windows.MessageBox.Show("Run a report first.", "Export PDF", MessageBoxButton.OK, MessageBoxImage.Information);
+                        return;
+                    }
+
+                    dialog = new SaveFileDialog { Filter = "PDF files (*.pdf)|*.pdf", FileName = $"Report_{DateTime.Now:yyyyMMdd_HHmmss}.pdf" };
+                    if (dialog.ShowDialog() != true) return;
+                    await _reportService.ExportPdfAsync(ReportText.Document, dialog.FileName);
                 }
 
-                dialog = new SaveFileDialog { Filter = "PDF files (*.pdf)|*.pdf", FileName = $"InventoryReport_{DateTime.Now:yyyyMMdd}.pdf" };
-                if (dialog.ShowDialog() != true) return;
-                await _reportService.ExportDataGridPdfAsync(FullInventoryGrid, dialog.FileName, "Inventory Report", IncludeTotalsCheckBox.IsChecked == true);
+                System.Windows.MessageBox.Show("PDF generated. A print dialog should open.", "Export PDF", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            else
+            catch (Exception ex)
             {
-                if (ReportText.Document.Blocks.Count == 0)
-                {
-                    System.Windows.MessageBox.Show("Run a report first.", "Export PDF", MessageBoxButton.OK, MessageBoxImage.Information);
-                    return;
-                }
-
-                dialog = new SaveFileDialog { Filter = "PDF files (*.pdf)|*.pdf", FileName = $"Report_{DateTime.Now:yyyyMMdd_HHmmss}.pdf" };
-                if (dialog.ShowDialog() != true) return;
-                await _reportService.ExportPdfAsync(ReportText.Document, dialog.FileName);
+                System.Windows.MessageBox.Show($"Export failed: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
-
-            System.Windows.MessageBox.Show("PDF generated. A print dialog should open.", "Export PDF", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private async void LowStock_Click(object sender, RoutedEventArgs e)
@@ -350,7 +365,8 @@ namespace WorkshopSuite.Views
                 System.Windows.MessageBox.Show("Run the report first.", "Print Preview", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            var preview = new PrintPreviewDialog { Document = BuildDataGridPrintDocument(TyreSalesGrid, "TyreSalesBook"), Width = 950, Height = 620 };
+            using var document = BuildDataGridPrintDocument(TyreSalesGrid, "TyreSalesBook");
+            using var preview = new PrintPreviewDialog { Document = document, Width = 950, Height = 620 };
             preview.ShowDialog();
         }
 
@@ -363,7 +379,14 @@ namespace WorkshopSuite.Views
             }
             var dialog = new SaveFileDialog { Filter = "PDF files (*.pdf)|*.pdf", FileName = $"TyreSalesBook_{DateTime.Now:yyyyMMdd}.pdf" };
             if (dialog.ShowDialog() != true) return;
-            await _reportService.ExportDataGridPdfAsync(TyreSalesGrid, dialog.FileName, "Tyre Sales Book");
+            try
+            {
+                await _reportService.ExportDataGridPdfAsync(TyreSalesGrid, dialog.FileName, "Tyre Sales Book");
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"Export failed: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async Task LoadOutOfStockAsync()
@@ -410,7 +433,7 @@ namespace WorkshopSuite.Views
             StatementSeriesPanel.Visibility = Visibility.Visible;
             StatementSeries.ItemsSource = series;
 
-            var totalSoldexVat = rows.Sum(r => r.Quantity);
+            var totalSoldexVat = rows.Where(r => r.Type == NorveVo.Core.Models.TransactionType.Sale).Sum(r => r.TotalValue);
             MovementSummaryText.Text = $"Sold: {totalSoldexVat:C} ex VAT over {series.Count} day(s) ({start:d} - {end:d})";
             TopProductsText.Text = "Selected period stock adjustments: IN and SALE transactions, net value change (sold INC VAT)";
         }
@@ -496,7 +519,7 @@ namespace WorkshopSuite.Views
 
             _reportCts?.Cancel();
             _reportCts?.Dispose();
-            _reportCts = new CancellationTokenSource();
+            var reportCts = _reportCts = new CancellationTokenSource();
             SetReportRunState(true);
             LowStockText.Text = "Running report (500k rows max)...";
 
@@ -516,7 +539,8 @@ namespace WorkshopSuite.Views
             }
             finally
             {
-                SetReportRunState(false);
+                if (_reportCts == reportCts) // a newer run that cancelled this one is still running
+                    SetReportRunState(false);
             }
         }
     }

@@ -149,12 +149,12 @@ namespace WorkshopSuite.Views
                     InvoicePdfGenerator.GenerateInvoicePdf(invoice, companySettings, tempPath);
 
                     var emailSent = await EmailService.SendInvoiceEmail(invoice, companySettings, tempPath);
+                    File.Delete(tempPath);
 
                     if (emailSent)
                     {
                         MessageBox.Show($"Invoice emailed successfully to {invoice.Customer.Email}!",
                             "Success", MessageBoxButton.OK, MessageBoxImage.Information);
-                        File.Delete(tempPath);
                     }
                     else
                     {
@@ -176,7 +176,7 @@ namespace WorkshopSuite.Views
             {
                 if (CloudModeHelper.IsCloudApiMode())
                 {
-                    var dtos = await _tenantApiClient.SearchWorkOrdersAsync(null, "Completed", 200);
+                    var dtos = await _tenantApiClient.SearchWorkOrdersAsync(null, "Completed", int.MaxValue); // all of them, as locally: the invoiced ones are left out below
                     var lookup = dtos.Where(w => !_invoicedWorkOrderIds.Contains(w.WorkOrderId))
                         .Select(w => new WorkOrderLookup { WorkOrderId = w.WorkOrderId, WorkOrderNumber = w.WorkOrderNumber })
                         .ToList();
@@ -280,6 +280,8 @@ namespace WorkshopSuite.Views
         private void CreateInvoice_Click(object sender, RoutedEventArgs e)
         {
             _currentInvoice = null;
+            _selectedWorkOrder = null; // the last invoice's work order is not this one's
+            WorkOrderCombo.SelectedItem = null;
             _currentInvoiceItems.Clear();
 
             InvoiceEditorTab.Visibility = Visibility.Visible;
@@ -290,29 +292,37 @@ namespace WorkshopSuite.Views
 
         private async void WorkOrderCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (CloudModeHelper.IsCloudApiMode())
+            try
             {
-                if (WorkOrderCombo.SelectedItem is WorkOrderLookup lookup)
+                if (CloudModeHelper.IsCloudApiMode())
                 {
-                    var detail = await _tenantApiClient.GetWorkOrderAsync(lookup.WorkOrderId);
-                    _selectedWorkOrder = MapWorkOrderDetailToEntity(detail);
-                    LoadInvoiceItemsFromWorkOrder(_selectedWorkOrder);
+                    if (WorkOrderCombo.SelectedItem is WorkOrderLookup lookup)
+                    {
+                        var detail = await _tenantApiClient.GetWorkOrderAsync(lookup.WorkOrderId);
+                        _selectedWorkOrder = MapWorkOrderDetailToEntity(detail);
+                        LoadInvoiceItemsFromWorkOrder(_selectedWorkOrder);
+                    }
+                }
+                else
+                {
+                    if (WorkOrderCombo.SelectedItem is WorkOrder workOrder)
+                    {
+                        _selectedWorkOrder = workOrder;
+                        using var context = new WorkshopDbContext();
+                        _selectedWorkOrder = await context.WorkOrders
+                            .Include(w => w.Customer)
+                            .Include(w => w.Vehicle)
+                            .Include(w => w.WorkOrderItems)
+                            .FirstOrDefaultAsync(w => w.WorkOrderId == workOrder.WorkOrderId);
+                        if (_selectedWorkOrder != null)
+                            LoadInvoiceItemsFromWorkOrder(_selectedWorkOrder);
+                    }
                 }
             }
-            else
+            catch (Exception ex)
             {
-                if (WorkOrderCombo.SelectedItem is WorkOrder workOrder)
-                {
-                    _selectedWorkOrder = workOrder;
-                    using var context = new WorkshopDbContext();
-                    _selectedWorkOrder = await context.WorkOrders
-                        .Include(w => w.Customer)
-                        .Include(w => w.Vehicle)
-                        .Include(w => w.WorkOrderItems)
-                        .FirstOrDefaultAsync(w => w.WorkOrderId == workOrder.WorkOrderId);
-                    if (_selectedWorkOrder != null)
-                        LoadInvoiceItemsFromWorkOrder(_selectedWorkOrder);
-                }
+                MessageBox.Show($"Error loading work order: {ex.Message}", "Error",
+                              MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
