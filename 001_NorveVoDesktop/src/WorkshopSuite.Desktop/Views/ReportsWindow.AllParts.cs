@@ -29,7 +29,7 @@ public partial class ReportsWindow : Window
                     p.QuantityOnHand,
                     p.MinimumStockLevel,
                     UnitCost = p.CostPrice.ToString("C"),
-                    TotalValue = ((decimal)p.QuantityOnHand * p.CostPrice).ToString("C"),
+                    TotalValue = (p.QuantityOnHand * p.CostPrice).ToString("C"),
                     Status = "Active"
                 })
                 .Cast<object>()
@@ -60,7 +60,7 @@ public partial class ReportsWindow : Window
         decimal totalValue;
         if (CloudModeHelper.IsCloudApiMode())
         {
-            totalValue = parts.Sum(p => decimal.Parse((string)p.GetType().GetProperty("TotalValue")!.GetValue(p)!.ToString()!, NumberStyles.Currency));
+            totalValue = parts.Sum(p => decimal.Parse(p.GetType().GetProperty("TotalValue")!.GetValue(p)!.ToString()!, NumberStyles.Currency));
         }
         else
         {

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
 using NorveVo.Core.Data;
+using NorveVo.Core.Models;
 using WorkshopSuite.Services;
 using WorkshopSuite.Models;
 
@@ -23,7 +24,7 @@ namespace WorkshopSuite.Views
                 foreach (var p in inv)
                 {
                     var txs = await _tenantApiClient.GetStockHistoryAsync(p.PartId);
-                    int soldRecent = txs.Where(t => (int)t.Type == 1 && t.TransactionDate >= thirtyDaysAgo)
+                    int soldRecent = txs.Where(t => t.Type == TransactionType.Sale && t.TransactionDate >= thirtyDaysAgo)
                                         .Sum(t => t.Quantity);
                     if (soldRecent <= 0) continue;
                     rows.Add(new {
@@ -59,7 +60,7 @@ namespace WorkshopSuite.Views
                     UnitCost = p.CostPrice.ToString("C"),
                     TotalValue = (p.QuantityOnHand * p.CostPrice).ToString("C"),
                     UnitsSold = context.StockTransactions
-                        .Where(t => t.PartId == p.PartId && (int)t.Type == 1 && t.TransactionDate >= thirtyDaysAgo)
+                        .Where(t => t.PartId == p.PartId && t.Type == TransactionType.Sale && t.TransactionDate >= thirtyDaysAgo)
                         .Sum(t => (int?)t.Quantity) ?? 0
                 })
                 .Where(p => p.UnitsSold > 0)

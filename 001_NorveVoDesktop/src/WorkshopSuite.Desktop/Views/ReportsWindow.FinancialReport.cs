@@ -40,7 +40,7 @@ namespace WorkshopSuite.Views
                 else
                 {
                     using var db = new WorkshopDbContext();
-                    var cloudOrders = await db.WorkOrders
+                    completedWorkOrders = await db.WorkOrders
                         .AsNoTracking()
                         .Where(w => w.CompletedDate >= fromDate && w.CompletedDate < toDate &&
                                    w.Status == WorkOrderStatus.Completed)
@@ -56,7 +56,6 @@ namespace WorkshopSuite.Views
                             TotalAmount = w.TotalAmount
                         })
                         .ToListAsync();
-                    completedWorkOrders = cloudOrders;
                 }
 
                 if (completedWorkOrders.Count == 0)
@@ -87,8 +86,8 @@ namespace WorkshopSuite.Views
                     }
                     else
                     {
-                        using var db2 = new WorkshopDbContext();
-                        var wo = await db2.WorkOrders
+                        using var db = new WorkshopDbContext();
+                        var wo = await db.WorkOrders
                             .Include(w => w.WorkOrderItems)
                             .FirstOrDefaultAsync(w => w.WorkOrderId == summary.WorkOrderId);
                         if (wo == null) continue;

@@ -329,10 +329,10 @@ namespace WorkshopSuite.Views
             ws.Cell(1, 1).Value = "Report Title";
             ws.Cell(1, 2).Value = "Workshop Parts Billed";
 
-            var rng = DpFinFrom.SelectedDate;
+            var from = DpFinFrom.SelectedDate;
             var to = DpFinTo.SelectedDate;
             ws.Cell(2, 1).Value = "Range From";
-            ws.Cell(2, 2).Value = rng?.ToString("yyyy-MM-dd") ?? "";
+            ws.Cell(2, 2).Value = from?.ToString("yyyy-MM-dd") ?? "";
             ws.Cell(3, 1).Value = "Range To";
             ws.Cell(3, 2).Value = to?.ToString("yyyy-MM-dd") ?? "";
 
@@ -388,7 +388,7 @@ namespace WorkshopSuite.Views
             if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
 
             var dailyRevenue = LoadDailyRevenueSafe();
-            var rng = DpFinFrom.SelectedDate;
+            var from = DpFinFrom.SelectedDate;
             var to = DpFinTo.SelectedDate;
 
             var doc = Document.Create(container =>
@@ -402,7 +402,7 @@ namespace WorkshopSuite.Views
                     page.Content().Column(col =>
                     {
                         col.Item().AlignCenter().Text("Workshop Parts Billed (Consumed in Billing)").FontSize(16).Bold();
-                        col.Item().AlignCenter().Text($"Range: {rng?.ToString("yyyy-MM-dd") ?? "?"} to {to?.ToString("yyyy-MM-dd") ?? "?"}");
+                        col.Item().AlignCenter().Text($"Range: {from?.ToString("yyyy-MM-dd") ?? "?"} to {to?.ToString("yyyy-MM-dd") ?? "?"}");
                         col.Item().Height(10);
 
                         var total = 0m;

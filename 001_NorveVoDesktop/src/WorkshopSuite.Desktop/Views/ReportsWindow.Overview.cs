@@ -24,13 +24,13 @@ namespace WorkshopSuite.Views
                 t.TechnicianName,
                 t.JobsCompleted,
                 LaborHours = $"{t.LaborHours:F1} hrs",
-                Revenue = ((decimal)t.Revenue).ToString("C"),
-                AvgTicket = ((decimal)t.AvgTicket).ToString("C"),
+                Revenue = t.Revenue.ToString("C"),
+                AvgTicket = t.AvgTicket.ToString("C"),
                 Efficiency = t.LaborHours > 0 ? $"{(t.JobsCompleted / t.LaborHours * 8):F1}%" : "N/A"
             });
 
-            decimal totalRevenue = tech.Sum(t => (decimal)t.Revenue);
-            int totalJobs = tech.Sum(t => (int)t.JobsCompleted);
+            decimal totalRevenue = tech.Sum(t => t.Revenue);
+            int totalJobs = tech.Sum(t => t.JobsCompleted);
             TotalRevenueText.Text = totalRevenue.ToString("C");
             TotalJobsText.Text = totalJobs.ToString();
             AvgJobValueText.Text = totalJobs > 0 ? (totalRevenue / totalJobs).ToString("C") : "$0.00";

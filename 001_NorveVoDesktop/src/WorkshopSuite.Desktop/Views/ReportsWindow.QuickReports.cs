@@ -394,13 +394,13 @@ public partial class ReportsWindow : Window
     // QUERY EXECUTION (Date Range Buttons)
     // ==================================================================
 
-    private async void RunMonthly_Click(object sender, RoutedEventArgs e) => await RunLast7orMonthDays(30);
-    private async void Run7Days_Click(object sender, RoutedEventArgs e) => await RunLast7orMonthDays(7);
+    private async void RunMonthly_Click(object sender, RoutedEventArgs e) => await RunLastDaysAsync(30);
+    private async void Run7Days_Click(object sender, RoutedEventArgs e) => await RunLastDaysAsync(7);
     private async void RunQuarterly_Click(object sender, RoutedEventArgs e) => await RunLastQuarterAsync();
     private async void RunYTD_Click(object sender, RoutedEventArgs e) => await RunYearToDateAsync();
     private async void RunYearly_Click(object sender, RoutedEventArgs e) => await RunYearlyAsync();
 
-    private async Task RunLast7orMonthDays(int days)
+    private async Task RunLastDaysAsync(int days)
     {
         try
         {
@@ -530,7 +530,7 @@ public partial class ReportsWindow : Window
     public void SetRecords(IEnumerable<AppointmentSummaryDto> appointments)
     {
         _appointments = appointments?.ToList() ?? [];
-        _ = RunLast7orMonthDays(7);
+        _ = RunLastDaysAsync(7);
     }
 
     // ==================================================================

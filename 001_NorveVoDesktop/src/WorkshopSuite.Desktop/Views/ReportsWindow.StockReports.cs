@@ -60,7 +60,7 @@ namespace WorkshopSuite.Views
                 : grid.Name == "TyreSalesGrid"
                     ? new[] { "Date", "Payment", "Sold/Installed By", "Installed By", "Invoice", "Client", "Vehicle", "Reg", "Cost", "Total", "Paid" }
                     : null;
-            return BuildPrintDocument(grid.ItemsSource, filePrefix, names != null ? System.Linq.Enumerable.ToArray(names) : null);
+            return BuildPrintDocument(grid.ItemsSource, filePrefix, names);
         }
 
         private PrintDocument BuildPrintDocument(object? itemsSource, string filePrefix, string[]? columnOrder = null)
@@ -397,16 +397,16 @@ namespace WorkshopSuite.Views
             LowStockText.Text = $"Out of stock items: {rowList.Count}";
         }
 
-        private async Task LoadDashboardKpissAsync()
+        private async Task LoadDashboardKpisAsync()
         {
-            var rows = System.Linq.Enumerable.ToList(await _reportService.GetFullInventoryReportAsync());
-            var value = rows.Sum(x => (decimal)x.QuantityOnHand * x.CostPrice);
+            var rows = (await _reportService.GetFullInventoryReportAsync()).ToList();
+            var value = rows.Sum(x => x.QuantityOnHand * x.CostPrice);
             KpiInventoryGrid.ItemsSource = rows.Select(x => new
             {
                 x.PartNumber, x.PartName, Category = x.Category.ToString(),
                 x.QuantityOnHand, x.MinimumStockLevel,
                 CostPrice = x.CostPrice.ToString("C"),
-                Value = ((decimal)x.QuantityOnHand * x.CostPrice).ToString("C"),
+                Value = (x.QuantityOnHand * x.CostPrice).ToString("C"),
                 Margin = x.CostPrice > 0 ? $"Margin: {(x.SellingPrice - x.CostPrice) / x.CostPrice * 100:F1}%" : "Margin: N/A"
             }).ToList();
             KpiInventoryText.Text = $"Parts: {rows.Count}, value: {value:C}";
@@ -454,7 +454,7 @@ namespace WorkshopSuite.Views
 
         private async Task LoadOrderingConsiderationsAsync()
         {
-            var allInventory = System.Linq.Enumerable.ToList(await _reportService.GetFullInventoryReportAsync());
+            var allInventory = (await _reportService.GetFullInventoryReportAsync()).ToList();
             var lowStockRows = allInventory.Where(x => x.QuantityOnHand <= 0).ToList();
             LoadOrderingConsiderations(lowStockRows);
         }

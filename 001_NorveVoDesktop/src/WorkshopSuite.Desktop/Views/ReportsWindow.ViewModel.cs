@@ -79,8 +79,7 @@ public partial class ReportsWindow : Window
 
             var filterText = BuildDateRangeSubtitle(fromDate, toDate);
             var tier = AccountContext.CurrentAccount?.UserTier ?? 3;
-            int tierInt = tier;
-            var isUserTierAdmin = tierInt > 1;
+            var isUserTierAdmin = tier > 1;
             var currencySymbol = string.IsNullOrEmpty(AppSettings.Current.Display.CurrencySymbol)
                 ? "PLN"
                 : AppSettings.Current.Display.CurrencySymbol;
@@ -105,12 +104,11 @@ public partial class ReportsWindow : Window
             var amountLabel = LocalizationHelper.Get("Amount") ?? "Kwota";
             var descLabel = LocalizationHelper.Get("Description") ?? "Opis";
 
-            var isAdmin = isUserTierAdmin;
-            var isAdmin2 = tier > 2;
-            var columnLabel3 = isAdmin
+            var showsCustomerName = tier > 2;
+            var columnLabel3 = isUserTierAdmin
                 ? ($"{100 - (AppSettings.Current.Fees.ProfitSharePercentage)}% " + (AppSettings.Current.Pdf.ProfitShareTax ?? ""))
                 : (LocalizationHelper.Get("TransactionIdColumn") ?? "Transaction ID");
-            var columnLabel5 = isAdmin2
+            var customerColumnLabel = showsCustomerName
                 ? (LocalizationHelper.Get("CustomerName") ?? "Klient")
                 : (LocalizationHelper.Get("Description") ?? "Opis");
             var techLabel = LocalizationHelper.Get("TechnicianColumn") ?? "Technik";
@@ -156,7 +154,7 @@ public partial class ReportsWindow : Window
                                     h.Cell().Element(HeaderCell).Text(dateLabel);
                                     h.Cell().Element(HeaderCell).Text(amountLabel);
                                     h.Cell().Element(HeaderCell).Text(descLabel);
-                                    h.Cell().Element(HeaderCell).Text(columnLabel5);
+                                    h.Cell().Element(HeaderCell).Text(customerColumnLabel);
                                     if (isUserTierAdmin) h.Cell().Element(HeaderCell).Text(techLabel);
                                 });
 
@@ -171,7 +169,7 @@ public partial class ReportsWindow : Window
                                     var id = System.Convert.ToInt32(type.GetProperty("Id")?.GetValue(item) ?? 0);
                                     var date = (DateTime)(type.GetProperty("Date")?.GetValue(item) ?? DateTime.Now);
                                     var vehicle = GetText("Description");
-                                    var customer = isAdmin2 ? GetText("CustomerName") : vehicle;
+                                    var customer = showsCustomerName ? GetText("CustomerName") : vehicle;
                                     var amount = (decimal)(type.GetProperty("Amount")?.GetValue(item) ?? 0m);
                                     var partsAmount = (decimal)(type.GetProperty("PartsAmount")?.GetValue(item) ?? 0m);
                                     var labourAmount = (decimal)(type.GetProperty("LabourAmount")?.GetValue(item) ?? 0m);
@@ -180,7 +178,7 @@ public partial class ReportsWindow : Window
                                     table.Cell().Element(DataItemCell).AlignLeft().Text($"{i + 1}");
                                     table.Cell().Element(DataItemCell).AlignLeft().Text($"#{id:D5}");
                                     var profit = (100 - AppSettings.Current.Fees.ProfitSharePercentage);
-                                    var taxAmount = isUserTierAdmin ? (amount * ((decimal)profit / 100m)) : 0m;
+                                    var taxAmount = isUserTierAdmin ? (amount * (profit / 100m)) : 0m;
                                     table.Cell().Element(DataItemCell).AlignLeft().Text(isUserTierAdmin ? $"{profit}% {taxAmount:N2} {AppSettings.Current.Pdf.ProfitShareTax ?? ""}" : $"#{id:D5}");
                                     table.Cell().Element(DataItemCell).AlignLeft().Text(date.ToString("dd.MM.yyyy HH:mm"));
                                     table.Cell().Element(DataItemCell).AlignRight().Text($"{amount:N2} {currencySymbol}");
