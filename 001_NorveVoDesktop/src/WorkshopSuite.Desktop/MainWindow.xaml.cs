@@ -1572,8 +1572,7 @@ namespace WorkshopSuite
 
         private void ApplyDashboardSummary(DashboardSummaryDto summary)
         {
-            var today = DateTime.Now;
-            _ = today.Date;
+            var now = DateTime.Now;
 
             TodaysCheckinsText.Text = summary.TodaysCheckins.ToString();
             CheckinsChangeText.Text = FormatDailyDelta(summary.TodaysCheckins - summary.YesterdayCheckins);
@@ -1596,7 +1595,7 @@ namespace WorkshopSuite
             TotalCustomersText.Text = $"{summary.ActiveCustomers} active customers";
             if (CurrentDateText != null)
             {
-                CurrentDateText.Text = today.ToString("f");
+                CurrentDateText.Text = now.ToString("f");
             }
 
             ActiveWorkOrdersText.Text = summary.ActiveWorkOrders.ToString();

@@ -12,10 +12,10 @@ namespace WorkshopSuite.Views
     /// </summary>
     public partial class AddEditStaffWindow : System.Windows.Window
     {
-        private System.Int32? _staffId;
+        private int? _staffId;
         private readonly TenantApiClient _tenantApiClient = new TenantApiClient();
 
-        public AddEditStaffWindow(System.Int32? staffId = null)
+        public AddEditStaffWindow(int? staffId = null)
         {
             InitializeComponent();
             _staffId = staffId;
@@ -93,7 +93,7 @@ namespace WorkshopSuite.Views
             }
         }
 
-        private async void Save_Click(System.Object sender, System.Windows.RoutedEventArgs e)
+        private async void Save_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (!ValidateForm())
                 return;
@@ -176,7 +176,7 @@ namespace WorkshopSuite.Views
             }
         }
 
-        private System.String GenerateStaffNumber(WorkshopDbContext context)
+        private string GenerateStaffNumber(WorkshopDbContext context)
         {
             var lastStaff = context.Staff.Where(s => s.StaffNumber.StartsWith("STF-")).OrderByDescending(s => s.StaffNumber).FirstOrDefault();
             var nextNumber = 1;
@@ -192,7 +192,7 @@ namespace WorkshopSuite.Views
             return $"STF-{nextNumber:D3}";
         }
 
-        private System.Boolean ValidateForm()
+        private bool ValidateForm()
         {
             if (string.IsNullOrWhiteSpace(FirstNameBox.Text))
             {
@@ -237,7 +237,7 @@ namespace WorkshopSuite.Views
             return true;
         }
 
-        private void Cancel_Click(System.Object sender, System.Windows.RoutedEventArgs e)
+        private void Cancel_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             DialogResult = false;
             Close();

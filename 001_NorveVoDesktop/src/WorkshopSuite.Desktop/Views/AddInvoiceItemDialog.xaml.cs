@@ -20,7 +20,7 @@ namespace WorkshopSuite.Views
             Title = $"Add {itemType}";
         }
 
-        private void SaveButton_Click(System.Object sender, System.Windows.RoutedEventArgs e)
+        private void SaveButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // Validate
             if (string.IsNullOrWhiteSpace(DescriptionBox.Text))
@@ -61,7 +61,7 @@ namespace WorkshopSuite.Views
             Close();
         }
 
-        private void CancelButton_Click(System.Object sender, System.Windows.RoutedEventArgs e)
+        private void CancelButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             DialogResult = false;
             Close();

@@ -109,12 +109,10 @@ namespace WorkshopSuite.Views
                     // Desktop SQLite: query Payments per-customer via Invoice navigation
                     using var context = new WorkshopDbContext();
 
-                    var customers = await context.Customers
+                    _allCustomers = await context.Customers
                         .Where(c => c.IsActive)
                         .OrderBy(c => c.LastName)
                         .ToListAsync();
-
-                    _allCustomers = customers;
 
                     // TotalSpent = sum of payments per customer (via Invoice)
                     var spentByCustomer = await context.Payments
@@ -254,13 +252,11 @@ namespace WorkshopSuite.Views
                 {
                     using var context = new WorkshopDbContext();
 
-                    var vehicles = context.Vehicles
+                    _currentCustomerVehicles = context.Vehicles
                         .Where(v => v.CustomerId == customerId)
                         .OrderBy(v => v.Make)
                         .ThenBy(v => v.Model)
                         .ToList();
-
-                    _currentCustomerVehicles = vehicles;
                 }
 
                 CustomerVehiclesGrid.ItemsSource = _currentCustomerVehicles;
@@ -272,7 +268,7 @@ namespace WorkshopSuite.Views
                     return;
                 }
 
-                var vehicleToSelect = (Vehicle?)null;
+                Vehicle? vehicleToSelect = null;
 
                 if (selectVehicleId.HasValue)
                 {

@@ -104,8 +104,8 @@ namespace WorkshopSuite.Views
                 
                 if (TenantStorageSyncService.Instance.IsCloudStorageEnabled)
                 {
-                    var today2 = DateTime.UtcNow.Date;
-                    var cloudIntakes = await _tenantApiClient.GetTodaysIntakesAsync(today2);
+                    var todayUtc = DateTime.UtcNow.Date;
+                    var cloudIntakes = await _tenantApiClient.GetTodaysIntakesAsync(todayUtc);
                     var allIntakes = cloudIntakes.OrderByDescending(i => i.SubmittedAt).ToList();
                     _cachedCloudIntakes = allIntakes;
                     var pendingIntakes = allIntakes.Where(i => i.Status == IntakeStatus.Pending).ToList();
@@ -935,10 +935,10 @@ namespace WorkshopSuite.Views
 
             using var context = new WorkshopDbContext();
 
-            List<VehicleIntakePhoto>? photos2;
+            List<VehicleIntakePhoto>? localPhotos;
             try
             {
-                photos2 = context.VehicleIntakePhotos
+                localPhotos = context.VehicleIntakePhotos
                     .Where(p => p.IntakeId == intakeId)
                     .ToList();
             }
@@ -952,7 +952,7 @@ namespace WorkshopSuite.Views
                 return;
             }
 
-            if (photos2 == null || photos2.Count == 0)
+            if (localPhotos == null || localPhotos.Count == 0)
             {
                 MessageBox.Show("No photos available to download.", "Photos", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -962,7 +962,7 @@ namespace WorkshopSuite.Views
             var photosFolder = Path.Combine(localAppData, "NorveVo", "IntakePhotos");
 
             var downloadedCount = 0;
-            foreach (var photo in photos2)
+            foreach (var photo in localPhotos)
             {
                 var sourcePath = Path.Combine(photosFolder, photo.FileName);
                 if (!System.IO.File.Exists(sourcePath))

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using WorkshopSuite.Services;
 using WorkshopSuite.Models;
-using GeneratedApiModels = WorkshopSuite.Models;
 
 namespace WorkshopSuite.Views
 {
@@ -323,7 +322,7 @@ namespace WorkshopSuite.Views
                 var serviceType = ServiceTypeCombo.SelectedItem?.ToString() ?? "";
                 var description = ServiceDescriptionBox.Text?.Trim() ?? "";
 
-                var request = new GeneratedApiModels.ServiceRecordUpsertDto
+                var request = new ServiceRecordUpsertDto
                 {
                     ServiceDate = ServiceDatePicker.SelectedDate.Value,
                     ServiceType = serviceType,
@@ -441,7 +440,7 @@ namespace WorkshopSuite.Views
 
             try
             {
-                var request = new GeneratedApiModels.VehicleUpsertDto
+                var request = new VehicleUpsertDto
                 {
                     CustomerId = ((NorveVo.Core.Models.Customer)CustomerCombo.SelectedItem).CustomerId,
                     Make = MakeBox.Text.Trim(),
@@ -795,7 +794,7 @@ namespace WorkshopSuite.Views
             }
         }
 
-        private static NorveVo.Core.Models.Vehicle MapVehicleSummaryToEntity(GeneratedApiModels.VehicleSummaryDto dto)
+        private static NorveVo.Core.Models.Vehicle MapVehicleSummaryToEntity(VehicleSummaryDto dto)
         {
             return new NorveVo.Core.Models.Vehicle
             {
