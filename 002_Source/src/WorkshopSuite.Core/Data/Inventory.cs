@@ -38,7 +38,7 @@ public static class Inventory
         return rows;
     }
 
-    /// <summary>Part transfers to other shops: model A records none.</summary>
+    /// <summary>Part transfers to other shops: the workshop's data records none.</summary>
     public static Task<List<TransferRow>> GetTransfersAsync() => Task.FromResult(new List<TransferRow>());
 
     /// <summary>Active parts by location, optionally those whose location, number or name contains <paramref name="search"/>.</summary>

@@ -121,7 +121,7 @@ public sealed class FinancialReport
     public decimal GrossPct { get; set; }
 }
 
-/// <summary>An invoice's parts, fees and other lines; model A has no insurance jobs.</summary>
+/// <summary>An invoice's parts, fees and other lines; the workshop's data has no insurance jobs.</summary>
 public sealed class PartsRev
 {
     public string PartType { get; set; } = string.Empty;
@@ -148,7 +148,7 @@ public sealed class LaborRev
     public string Customer { get; set; } = string.Empty;
 }
 
-/// <summary>A technician's hours and revenue; model A records no clock-in or tag times.</summary>
+/// <summary>A technician's hours and revenue; the workshop's data records no clock-in or tag times.</summary>
 public sealed class LaborParam
 {
     public string TechNum { get; set; } = string.Empty;

@@ -96,7 +96,7 @@ public sealed class YearRow : VehicleGroupRow
     public int Year { get; set; }
 }
 
-/// <summary>InHub: the make is in this shop's database (always, in model A).</summary>
+/// <summary>InHub: the make is in this shop's database (always: the reports read only this shop's database).</summary>
 public sealed class MakeRow : VehicleGroupRow
 {
     public bool InHub { get; set; }

@@ -27,7 +27,7 @@ public abstract class MemoryStore<T>
     protected abstract Task<List<T>> LoadLocalAsync(WorkshopDbContext db);
 }
 
-/// <summary>Model A has no appointments: this store has nothing to hold.</summary>
+/// <summary>The workshop's data has no appointments: this store has nothing to hold.</summary>
 public sealed class AppointmentMemoryStore : MemoryStore<AppointmentSummaryDto>
 {
     public static AppointmentMemoryStore Shared { get; } = new();
