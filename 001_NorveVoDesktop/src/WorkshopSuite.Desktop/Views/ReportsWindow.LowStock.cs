@@ -68,7 +68,7 @@ namespace WorkshopSuite.Views
             if (CloudModeHelper.IsCloudApiMode())
             {
                 totalValue = lowStock.Sum(p =>
-                    decimal.Parse(((dynamic)p).TotalValue.ToString(), NumberStyles.Currency)
+                    (decimal)decimal.Parse(((dynamic)p).TotalValue.ToString(), NumberStyles.Currency)
                 );
             }
             else
